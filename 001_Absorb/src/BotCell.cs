@@ -1,0 +1,6 @@
+namespace Absorb;
+
+public sealed class BotCell : Cell
+{
+    public override bool IsBot => true;
+}

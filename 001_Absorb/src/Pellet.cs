@@ -1,0 +1,11 @@
+using SFML.Game.Framework;
+
+namespace Absorb;
+
+public abstract class Pellet
+{
+    public int Id { get; set; }
+    public Vector2 Position { get; set; }
+
+    public float NoConsumeSeconds { get; set; }
+}

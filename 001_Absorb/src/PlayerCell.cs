@@ -1,0 +1,6 @@
+namespace Absorb;
+
+public sealed class PlayerCell : Cell
+{
+    public override bool IsBot => false;
+}

@@ -1,0 +1,7 @@
+using SFML.Game.Framework.Graphics;
+
+namespace Absorb;
+
+public sealed class RedPellet : Pellet
+{
+}

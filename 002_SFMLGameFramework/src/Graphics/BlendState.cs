@@ -1,0 +1,9 @@
+namespace SFML.Game.Framework.Graphics;
+
+public enum BlendState
+{
+    Alpha,
+    Additive,
+    Multiply,
+    None
+}

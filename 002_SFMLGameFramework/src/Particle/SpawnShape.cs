@@ -1,0 +1,8 @@
+namespace SFML.Game.Framework.Particle;
+
+public enum SpawnShape
+{
+    Point,
+    Circle,
+    Rectangle
+}

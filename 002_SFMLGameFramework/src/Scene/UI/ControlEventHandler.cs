@@ -1,0 +1,2 @@
+namespace SFML.Game.Framework.Scene.UI;
+public delegate void ControlEventHandler();

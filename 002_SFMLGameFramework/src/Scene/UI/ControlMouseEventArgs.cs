@@ -1,0 +1,5 @@
+using SFML.Game.Framework.Input.Devices;
+
+namespace SFML.Game.Framework.Scene.UI;
+
+public record ControlMouseEventArgs(ControlBase Sender, Point Position, MouseButton buttonsPressed);
