@@ -156,7 +156,7 @@ internal sealed class QuickPlayModePopupScene : AbsorbScene
         int listCoreHeight = options.Length * rowHeight + Math.Max(0, options.Length - 1) * rowGap;
         float desiredHeight = headerHeight + listCoreHeight + 10f;
 
-        Rectangle popup = BuildResponsivePopupRect(width, desiredHeight, 360f, 250f, 18f, 18f, contentBottomReserve: 76f);
+        Rectangle popup = BuildResponsivePopupRect(width, desiredHeight, 360f, 250f, 18f, 18f, bottomReserve: 76f);
         return ApplyPopupAnimation(popup, popupAnim, closing);
     }
 

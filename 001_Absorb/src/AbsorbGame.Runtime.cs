@@ -396,7 +396,7 @@ namespace Absorb
             var reason = string.IsNullOrWhiteSpace(result.BanReason) ? "no reason provided" : result.BanReason.Trim();
             var period = string.IsNullOrWhiteSpace(result.BanLength) ? "permanent" : result.BanLength.Trim();
             var message = $"your banned for {reason} untill {period}";
-            NotifyError(username, message, 8.0f, NotificationAnchor.MiddleCenter, NotificationAnimationStyle.Bottom, unique: true);
+            NotifyError(username, message, 8.0f, NotificationAnchor.Center, NotificationAnimationStyle.Slide, unique: true);
         }
 
         private void RefreshConnectivityStateAtStartup()
@@ -427,8 +427,8 @@ namespace Absorb
                     "Offline",
                     "No network connection detected. Online services, Host, and Direct Connect are disabled.",
                     durationSeconds: 6.5f,
-                    anchor: NotificationAnchor.MiddleCenter,
-                    style: NotificationAnimationStyle.Bottom,
+                    anchor: NotificationAnchor.Center,
+                    style: NotificationAnimationStyle.Slide,
                     unique: true);
             }
             else if (!HasInternetConnection)
@@ -437,8 +437,8 @@ namespace Absorb
                     "No Internet",
                     "Network is connected, but internet is unavailable. Public browser and account login/register are disabled.",
                     durationSeconds: 6.5f,
-                    anchor: NotificationAnchor.MiddleCenter,
-                    style: NotificationAnimationStyle.Bottom,
+                    anchor: NotificationAnchor.Center,
+                    style: NotificationAnimationStyle.Slide,
                     unique: true);
             }
         }
@@ -759,8 +759,8 @@ namespace Absorb
                 "Account Banned",
                 reason,
                 durationSeconds: 8.2f,
-                anchor: NotificationAnchor.MiddleCenter,
-                style: NotificationAnimationStyle.Bottom,
+                anchor: NotificationAnchor.Center,
+                style: NotificationAnimationStyle.Slide,
                 unique: true);
         }
 

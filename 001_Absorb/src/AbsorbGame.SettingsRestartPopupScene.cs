@@ -78,7 +78,7 @@ internal sealed class SettingsRestartPopupScene : AbsorbScene
     {
         int messageSize = Math.Clamp((int)MathF.Round(19f * UiScale), 13, 19);
         float desiredHeight = 88f * UiScale + messageSize + 10f;
-        Rectangle popup = BuildResponsivePopupRect(760f * UiScale, desiredHeight, 420f, 150f, 18f, 18f, contentBottomReserve: 76f);
+        Rectangle popup = BuildResponsivePopupRect(760f * UiScale, desiredHeight, 420f, 150f, 18f, 18f, bottomReserve: 76f);
         return ApplyPopupAnimation(popup, popupAnim, closing);
     }
 

@@ -149,7 +149,7 @@ internal sealed class SinglePlayerModePopupScene : AbsorbScene
     {
         int rowHeight = Math.Clamp((int)MathF.Round(44f * UiScale), 34, 44);
         float desiredHeight = MathF.Round(96f * UiScale) + rowHeight + 10f;
-        Rectangle popup = BuildResponsivePopupRect(620f * UiScale, desiredHeight, 420f, 156f, 18f, 18f, contentBottomReserve: 76f);
+        Rectangle popup = BuildResponsivePopupRect(620f * UiScale, desiredHeight, 420f, 156f, 18f, 18f, bottomReserve: 76f);
         return ApplyPopupAnimation(popup, popupAnim, closing);
     }
 

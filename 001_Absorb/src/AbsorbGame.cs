@@ -5,7 +5,6 @@ using Absorb.Rendering;
 using SFML.Audio;
 using SFML.Game.Framework;
 using SFML.Game.Framework.Animation;
-using SFML.Game.Framework.Audio;
 using SFML.Game.Framework.Content;
 using SFML.Game.Framework.Graphics;
 using SFML.Game.Framework.Input.Devices;
@@ -224,7 +223,7 @@ public sealed partial class AbsorbGame : Game
         clientSettings.Width = Math.Clamp(width, 800, 7680);
         clientSettings.Height = Math.Clamp(height, 600, 4320);
         clientSettings.WindowMode = windowMode.ToString();
-        clientSettings.Fullscreen = windowMode == ResulotionMode.FullScreen;
+        clientSettings.Fullscreen = windowMode == ResulotionMode.Fullscreen;
     }
 
     public void SetVSyncSetting(bool enableVSync)
@@ -261,16 +260,16 @@ public sealed partial class AbsorbGame : Game
         gameplayCameraInitialized = false;
         gameplayCameraOwnerId = int.MinValue;
         gameplayCameraHadTrackedCell = false;
-        SceneSystem.AnimationManager.RemoveChannel("absorb.world.camera");
-        SceneSystem.AnimationManager.RemoveChannel("absorb.world.zoom");
-        SceneSystem.AnimationManager.RemoveChannel("absorb.world.flow.origin");
-        SceneSystem.AnimationManager.RemoveChannel("absorb.world.flow.direction");
-        SceneSystem.AnimationManager.RemoveChannel("absorb.world.flow.strength");
+        SceneSystem.AnimationManager.RemoveAnimationChannel("absorb.world.camera");
+        SceneSystem.AnimationManager.RemoveAnimationChannel("absorb.world.zoom");
+        SceneSystem.AnimationManager.RemoveAnimationChannel("absorb.world.flow.origin");
+        SceneSystem.AnimationManager.RemoveAnimationChannel("absorb.world.flow.direction");
+        SceneSystem.AnimationManager.RemoveAnimationChannel("absorb.world.flow.strength");
         if (activeCellMassChannelIds.Count > 0)
         {
             foreach (var id in activeCellMassChannelIds)
             {
-                SceneSystem.AnimationManager.RemoveChannel($"absorb.world.cell.mass.{id}");
+                SceneSystem.AnimationManager.RemoveAnimationChannel($"absorb.world.cell.mass.{id}");
             }
 
             activeCellMassChannelIds.Clear();
@@ -284,8 +283,8 @@ public sealed partial class AbsorbGame : Game
 
     public void SetCameraModeSetting(CameraMode2D mode)
     {
-        clientSettings.CameraMode = CameraMode2D.FollowTarget;
-        worldCamera.SetMode(CameraMode2D.FollowTarget);
+        clientSettings.CameraMode = CameraMode2D.TopDown;
+        worldCamera.SetMode(CameraMode2D.TopDown);
     }
 
     public void SetNetworkSettings(bool showNetworkStatsOverlay, bool showFpsStatsOverlay)
@@ -523,7 +522,7 @@ public sealed partial class AbsorbGame : Game
         foreach (MouseButton candidate in Enum.GetValues<MouseButton>())
         {
             // ButtonExtra1 is intentionally unsupported.
-            if (candidate == MouseButton.ButtonExtra1)
+            if (candidate == MouseButton.None)
             {
                 continue;
             }

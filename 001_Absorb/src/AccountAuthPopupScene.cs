@@ -59,7 +59,7 @@ namespace Absorb
                 {
                     status = "Auth error: " + (pendingAuth.Exception?.GetBaseException().Message ?? "Unknown error");
                     TriggerErrorShake();
-                    GameApp.NotifyError("Login Error", status, 6f, NotificationAnchor.BottomRight, NotificationAnimationStyle.CornerGlide);
+                    GameApp.NotifyError("Login Error", status, 6f, NotificationAnchor.BottomRight, NotificationAnimationStyle.Slide);
                 }
                 else
                 {
@@ -70,7 +70,7 @@ namespace Absorb
                     success = res.Success;
                     if (res.Success)
                     {
-                        GameApp.NotifySuccess("Logged In", "Welcome, " + GameApp.DisplayPlayerName + ".", 4.8f, NotificationAnchor.BottomRight, NotificationAnimationStyle.CornerPop);
+                        GameApp.NotifySuccess("Logged In", "Welcome, " + GameApp.DisplayPlayerName + ".", 4.8f, NotificationAnchor.BottomRight, NotificationAnimationStyle.Bop);
                         BeginClose();
                     }
                     else if (res.IsBanned)
@@ -86,12 +86,12 @@ namespace Absorb
                         string banMessage = "your banned for " + reason + " untill " + until;
                         status = banMessage;
                         TriggerErrorShake();
-                        GameApp.NotifyError(bannedUser, banMessage, 7f, NotificationAnchor.BottomRight, NotificationAnimationStyle.CornerGlide);
+                        GameApp.NotifyError(bannedUser, banMessage, 7f, NotificationAnchor.BottomRight, NotificationAnimationStyle.Slide);
                     }
                     else
                     {
                         TriggerErrorShake();
-                        GameApp.NotifyError("Login Error", status, 6f, NotificationAnchor.BottomRight, NotificationAnimationStyle.CornerGlide);
+                        GameApp.NotifyError("Login Error", status, 6f, NotificationAnchor.BottomRight, NotificationAnimationStyle.Slide);
                     }
                 }
 
@@ -325,7 +325,7 @@ namespace Absorb
             {
                 status = "Username and password are required.";
                 TriggerErrorShake();
-                GameApp.NotifyError("Login Error", status, 5.5f, NotificationAnchor.BottomRight, NotificationAnimationStyle.CornerGlide);
+                GameApp.NotifyError("Login Error", status, 5.5f, NotificationAnchor.BottomRight, NotificationAnimationStyle.Slide);
                 return;
             }
 

@@ -24,7 +24,7 @@ namespace Absorb
             : base(game, "AccountLeaderboardPopup")
         {
             this.onClosed = onClosed;
-            loadingSpinner = CreatePopupSpinner(forceShow: true);
+            loadingSpinner = CreatePopupSpinner();
             IsPopup = true;
         }
 
@@ -237,7 +237,7 @@ namespace Absorb
                 : 5;
             int tableHeight = 44 + (rowCount * 34) + 20;
             float popupHeight = 88f + tableHeight + 10f;
-            Rectangle popupBaseRect = BuildResponsivePopupRect(width: 760f * UiScale, height: popupHeight, minWidth: 520f, minHeight: 220f, minSidePadding: 18f, minVerticalPadding: 18f, minTopMargin: 76f);
+            Rectangle popupBaseRect = BuildResponsivePopupRect(targetWidth: 760f * UiScale, targetHeight: popupHeight, minWidth: 520f, minHeight: 220f, horizontalMargin: 18f, bottomReserve: 18f, topMargin: 76f);
             return ApplyPopupAnimation(popupBaseRect, popupAnim, closing);
         }
 

@@ -282,7 +282,7 @@ namespace Absorb
 
             int panelHeight = nameBarHeight + afterNameGap + statsStripHeight + afterStatsGap + footerRowHeight;
             float popupHeight = topMargin + panelHeight + 10f;
-            Rectangle popupBaseRect = BuildResponsivePopupRect(width: 580f * UiScale, height: popupHeight, minWidth: 410f, minHeight: 180f, minSidePadding: 18f, minVerticalPadding: 18f, minTopMargin: 84f);
+            Rectangle popupBaseRect = BuildResponsivePopupRect(targetWidth: 580f * UiScale, targetHeight: popupHeight, minWidth: 410f, minHeight: 180f, horizontalMargin: 18f, bottomReserve: 18f, topMargin: 84f);
             return ApplyPopupAnimation(popupBaseRect, popupAnim, closing);
         }
 

@@ -253,7 +253,7 @@ internal sealed class AccountRegisterPopupScene : AbsorbScene
         }
 
         status = "Registering...";
-        pendingAuth = GameApp.LoginOrRegisterAccountAsync(username.Trim(), password, createIfMissing: true, email: email.Trim());
+        pendingAuth = GameApp.LoginOrRegisterAccountAsync(username.Trim(), password, register: true, email: email.Trim());
     }
 
     private static void DrawInputRect(GraphicsDrawer batch, Rectangle rect, bool selected)

@@ -79,7 +79,7 @@ internal sealed class ConnectionStatusPopupScene : AbsorbScene
             panel,
             cornerRadius: 12f,
             fillAlpha: PopupOverlayAlpha(198, popupAnim),
-            borderAlpha: PopupOverlayAlpha(95, popupAnim));
+            shadowAlpha: PopupOverlayAlpha(95, popupAnim));
 
         Font titleFont = GameApp.TitleFont ?? GameApp.UiFont;
         Font font = GameApp.UiFont;
@@ -99,7 +99,7 @@ internal sealed class ConnectionStatusPopupScene : AbsorbScene
             new Vector2(panel.X + 30, panel.Y + 92f * UiScale),
             new Color(82, 94, 109));
 
-        DrawPopupFooterHints(batch, panel, "Close", "Close", confirmUsesA: false, navigationLabel: "Navigate", hasNavigation: false, animProgress: popupAnim);
+        DrawPopupFooterHints(batch, panel, "Close", "Close", navigationLabel: "Navigate", includeNavigationHint: false, popupProgress: popupAnim);
 
         batch.End();
     }

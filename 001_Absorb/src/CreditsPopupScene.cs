@@ -67,7 +67,7 @@ internal sealed class CreditsPopupScene : AbsorbScene
             animatedPopup,
             cornerRadius: 12f,
             fillAlpha: PopupOverlayAlpha(198, popupAnim),
-            borderAlpha: PopupOverlayAlpha(95, popupAnim));
+            shadowAlpha: PopupOverlayAlpha(95, popupAnim));
 
         batch.DrawRectangleRounded(
             markdownPanel,
@@ -88,7 +88,7 @@ internal sealed class CreditsPopupScene : AbsorbScene
         float textY = markdownPanel.Y + 18f * UiScale;
         DrawCreditsMarkdown(batch, font, textX, textY, markdownPanel.Width - 40f, bodySize);
 
-        DrawPopupFooterHints(batch, animatedPopup, "Close", "Close", confirmUsesA: false, navigationLabel: "Navigate", hasNavigation: false, animProgress: popupAnim);
+        DrawPopupFooterHints(batch, animatedPopup, "Close", "Close", navigationLabel: "Navigate", includeNavigationHint: false, popupProgress: popupAnim);
 
         batch.End();
     }

@@ -144,7 +144,7 @@ internal sealed class DailyRewardPopupScene : AbsorbScene
             new Vector2(buttonX, buttonY),
             readyToClaim ? Color.White : new Color(78, 90, 109, 255));
 
-        DrawPopupFooterHints(batch, popup, readyToClaim ? "Claim" : "Close", "Close", showBackHint: false, navigationHintText: "Navigate", showNavigationHint: false, popupAnimation: popupAnim);
+        DrawPopupFooterHints(batch, popup, readyToClaim ? "Claim" : "Close", "Close", navigationLabel: "Navigate", includeNavigationHint: false, popupProgress: popupAnim);
         batch.End();
     }
 
@@ -156,9 +156,9 @@ internal sealed class DailyRewardPopupScene : AbsorbScene
             GameApp.NotifyInfo(
                 "Daily Reward",
                 $"Reward claimed: +{coins} coins.",
-                duration: 4.2f,
-                anchor: NotificationAnchor.RightBottom,
-                animation: NotificationAnimationStyle.Slide);
+                durationSeconds: 4.2f,
+                anchor: NotificationAnchor.BottomRight,
+                style: NotificationAnimationStyle.Slide);
         }
 
         BeginClose();

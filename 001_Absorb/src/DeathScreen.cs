@@ -68,7 +68,7 @@ internal sealed class DeathScreen : AbsorbScene
 
         batch.DrawString("You Were Absorbed", titleFont, titleSize, new Vector2(panel.X + 26, panel.Y + (28f * UiScale)), new Color(43, 56, 74, 255));
         batch.DrawString(fittedMessage, textFont, textSize, new Vector2(panel.X + 28, panel.Y + (84f * UiScale)), new Color(84, 96, 114, 255));
-        DrawPopupFooterHints(batch, panel, selectedOption, "Main Menu", showBackHint: false, navigationHintText: "Navigate", showNavigationHint: false);
+        DrawPopupFooterHints(batch, panel, selectedOption, "Main Menu", navigationLabel: "Navigate", includeNavigationHint: false);
         batch.End();
     }
 

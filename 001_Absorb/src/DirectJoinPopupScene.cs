@@ -154,7 +154,7 @@ internal sealed class DirectJoinPopupScene : AbsorbScene
             new Vector2(portRect.X + 12, portRect.Y + MathF.Max(4f, (portRect.Height - textSize) * 0.35f)),
             portHasValue ? new Color(50, 62, 79, 255) : new Color(112, 124, 140, 210));
 
-        DrawPopupFooterHints(batch, popup, "Join", "Cancel", showBackHint: true, navigationHintText: "Up/Down", showNavigationHint: false, popupAnimation: popupAnim);
+        DrawPopupFooterHints(batch, popup, "Join", "Cancel", navigationLabel: "Up/Down", includeNavigationHint: false, popupProgress: popupAnim);
         batch.End();
     }
 
@@ -188,15 +188,14 @@ internal sealed class DirectJoinPopupScene : AbsorbScene
     {
         string result = current;
         foreach (char c in GameApp.GetTypedCharacters(
-                     includeSpace: true,
-                     includeDigits: true,
-                     includeSymbols: false,
-                     includeDot: true,
-                     includeDash: true,
-                     includeColon: true,
-                     includeUnderscore: true,
-                     includeForwardSlash: true,
-                     includeBackSlash: true))
+                     allowLetters: true,
+                     allowSpace: true,
+                     allowDigits: true,
+                     allowSpecialChars: false,
+                     allowDot: true,
+                     allowHyphen: true,
+                     allowColon: true,
+                     allowSlash: true))
         {
             if (result.Length >= maxLength)
             {
@@ -218,15 +217,14 @@ internal sealed class DirectJoinPopupScene : AbsorbScene
     {
         string result = current;
         foreach (char c in GameApp.GetTypedCharacters(
-                     includeSpace: false,
-                     includeDigits: true,
-                     includeSymbols: false,
-                     includeDot: false,
-                     includeDash: false,
-                     includeColon: true,
-                     includeUnderscore: false,
-                     includeForwardSlash: false,
-                     includeBackSlash: false))
+                     allowLetters: false,
+                     allowSpace: false,
+                     allowDigits: true,
+                     allowSpecialChars: false,
+                     allowDot: false,
+                     allowHyphen: false,
+                     allowColon: true,
+                     allowSlash: false))
         {
             if (result.Length >= maxLength)
             {

@@ -89,7 +89,7 @@ namespace Absorb
             tabsControl.SetTabs(new[] { "Details", "Gameplay" });
             tabsControl.ManageBeginEnd = false;
             tabsControl.CanFocus = false;
-            tabsControl.Theme = TabControlTheme.Flat;
+            tabsControl.Theme = TabControlTheme.Classic;
             tabsControl.CornerRadius = 0f;
             tabsControl.TabHeight = Math.Clamp((int)MathF.Round(30f * UiScale), 24, 30);
             tabsControl.TabGap = Math.Clamp((int)MathF.Round(8f * UiScale), 4, 8);
@@ -253,7 +253,7 @@ namespace Absorb
                 DrawModeDropdown(batch, uiFont);
             
             string right = "Create";
-            DrawPopupFooterHints(batch, popup, right, "Cancel", cancelRight: true, centerText: "Up/Down", centerOnRight: false, popupAnim, 12f);
+            DrawPopupFooterHints(batch, popup, right, "Cancel", includeNavigationHint: true, navigationLabel: "Up/Down", navigationIsHorizontal: false, popupAnim, 12f);
             batch.End();
         }
 
@@ -301,7 +301,7 @@ namespace Absorb
                 {
                     Rectangle modeValueRect = GetModeValueRect(row);
                     batch.DrawRectangle(modeValueRect, selected ? new Color(223, 234, 246, 240) : new Color(241, 247, 255, 210));
-                    batch.DrawRectangle(modeValueRect, selected ? new Color(77, 132, 198, 245) : new Color(167, 180, 199, 208), outlineSize: selected ? 1.4f : 1f);
+                    batch.DrawRectangle(modeValueRect, selected ? new Color(77, 132, 198, 245) : new Color(167, 180, 199, 208), filled: false, thickness: selected ? 1.4f : 1f);
 
                     string clipped = FitTextByWidth(uiFont, value, valueSize, modeValueRect.Width - 36f);
                     batch.DrawString(clipped, uiFont, valueSize, new Vector2(modeValueRect.X + 10, modeValueRect.Y + MathF.Max(3f, (modeValueRect.Height - valueSize) * 0.35f)),
@@ -772,7 +772,7 @@ namespace Absorb
         {
             Rectangle dropdown = GetModeDropdownRect();
             batch.DrawRectangleRounded(dropdown, 7f, new Color(244, 250, 255, 252), filled: true);
-            batch.DrawRectangleRounded(dropdown, 7f, new Color(157, 171, 190, 232), outlineSize: 1.2f);
+            batch.DrawRectangleRounded(dropdown, 7f, new Color(157, 171, 190, 232), filled: false, thickness: 1.2f);
 
             string current = GetModeDisplayName(pending.GameMode);
             Vector2 mouse = GameApp.MousePosition();
@@ -803,7 +803,7 @@ namespace Absorb
                         : new Color(173, 187, 208, 214);
 
                 batch.DrawRectangleRounded(itemRect, 5f, fill, filled: true);
-                batch.DrawRectangleRounded(itemRect, 5f, border, outlineSize: selected ? 1.5f : 1f);
+                batch.DrawRectangleRounded(itemRect, 5f, border, filled: false, thickness: selected ? 1.5f : 1f);
 
                 int size = Math.Clamp((int)MathF.Round(16f * UiScale), 12, 17);
                 batch.DrawString(option, uiFont, size, new Vector2(itemRect.X + 10, itemRect.Y + MathF.Max(3f, (itemRect.Height - size) * 0.33f)),

@@ -374,7 +374,7 @@ internal sealed class MenuScreen : AbsorbScene
         {
             Title = "Credits",
             Message = "\n## Composer\n- Music/Songs (url=https://composer.example/, text=Pixabay)\n--\n## Contributor\n- Teams vs Team gamemode (url=https://contributor.example/, text=Discord)\n--\nThis game is heavily inspired by the Agar.io game. So thanks to the Agar.io team, for making a brilient cell game.",
-            Icon = NotificationIconType.Information,
+            Icon = NotificationIconType.Info,
             Anchor = NotificationAnchor.Center,
             Animation = NotificationAnimationStyle.Fade,
             AutoDismiss = false,
@@ -388,7 +388,7 @@ internal sealed class MenuScreen : AbsorbScene
         creditsPopup.AddButton("Close", (_) =>
         {
 
-        }, isPrimary: true);
+        }, closeAfterClick: true);
 
         // Stage 3: display the popup in the menu.
         GameApp.Notifications.Show(creditsPopup);
@@ -435,7 +435,7 @@ internal sealed class MenuScreen : AbsorbScene
         int borderAlpha = (int)Math.Clamp(255f * (1f - pulse), 0f, 255f);
         Color selectedBorder = new(242, 248, 255, borderAlpha);
 
-        batch.DrawRectangleRounded(rect, 10f, bg, solidFill: true, thickness: 1f);
+        batch.DrawRectangleRounded(rect, 10f, bg, filled: true, thickness: 1f);
         if (solidSelectedBorder)
         {
             batch.DrawRectangleRounded(rect, 10f, selectedBorder, false, 2.4f);
@@ -554,7 +554,7 @@ internal sealed class MenuScreen : AbsorbScene
             batch.DrawLine(start, end, new Color(baseColor.R, baseColor.G, baseColor.B, (int)(32f * alphaScale)), Math.Max(0.6f, radius * 0.04f));
         }
 
-        batch.DrawCircle(center + new Vector2(radius * 0.12f, radius * 0.08f), radius * 0.52f, new Color(255, 255, 255, (int)(14f * alphaScale)), solidFill: true);
+        batch.DrawCircle(center + new Vector2(radius * 0.12f, radius * 0.08f), radius * 0.52f, new Color(255, 255, 255, (int)(14f * alphaScale)), filled: true);
     }
 
     private static Color GetCellButtonColor(string label)
@@ -796,9 +796,9 @@ internal sealed class MenuScreen : AbsorbScene
         strength = Math.Clamp(strength, 0f, 1f);
         Rectangle outer = new(rect.X - 3, rect.Y - 3, rect.Width + 6, rect.Height + 6);
         Rectangle inner = new(rect.X - 1, rect.Y - 1, rect.Width + 2, rect.Height + 2);
-        batch.DrawRectangleRounded(outer, 12f, new Color(220, 230, 245, (int)(20f + 34f * strength)), solidFill: true);
-        batch.DrawRectangleRounded(inner, 11f, new Color(200, 214, 234, (int)(16f + 30f * strength)), solidFill: true);
-        batch.DrawRectangleRounded(rect, 10f, new Color(188, 203, 224, (int)(22f + 44f * strength)), solidFill: true);
+        batch.DrawRectangleRounded(outer, 12f, new Color(220, 230, 245, (int)(20f + 34f * strength)), filled: true);
+        batch.DrawRectangleRounded(inner, 11f, new Color(200, 214, 234, (int)(16f + 30f * strength)), filled: true);
+        batch.DrawRectangleRounded(rect, 10f, new Color(188, 203, 224, (int)(22f + 44f * strength)), filled: true);
     }
 
     private void DrawVersionLabel(GraphicsDrawer batch, Font uiFont)

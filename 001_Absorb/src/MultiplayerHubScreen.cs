@@ -7,7 +7,6 @@ using System.Text.Json;
 using SFML.Audio;
 using SFML.Game.Framework;
 using SFML.Game.Framework.Content;
-using SFML.Game.Framework.Audio;
 using SFML.Game.Framework.Graphics;
 using SFML.Game.Framework.Input.Devices;
 using SFML.Game.Framework.Input;
@@ -315,7 +314,7 @@ internal sealed class MultiplayerHubScreen : AbsorbScene
         hostPopupOpen = false;
         hostSettings = settings.Clone();
         advertiseAddress = hostSettings.AdvertiseAddress;
-        GameApp.SetHostServerSettings(hostSettings, persist: true);
+        GameApp.SetHostServerSettings(hostSettings, save: true);
         string directoryEndpoint = string.IsNullOrWhiteSpace(hostSettings.DirectoryHost)
             ? ResolveDirectoryEndpoint()
             : hostSettings.DirectoryHost.Trim();
@@ -330,7 +329,7 @@ internal sealed class MultiplayerHubScreen : AbsorbScene
                 new MultiplayerScreen(
                     GameApp,
                     isHost: true,
-                    hostAddress: "127.0.0.1",
+                    host: "127.0.0.1",
                     port: gamePort,
                     lobbyName: lobbyName,
                     directoryHost: directoryEndpoint,
@@ -362,7 +361,7 @@ internal sealed class MultiplayerHubScreen : AbsorbScene
                 new MultiplayerScreen(
                     GameApp,
                     isHost: false,
-                    hostAddress: server.Address,
+                    host: server.Address,
                     port: server.Port,
                     lobbyName: server.Name,
                     directoryHost: directoryEndpoint,
@@ -402,7 +401,7 @@ internal sealed class MultiplayerHubScreen : AbsorbScene
                 new MultiplayerScreen(
                     GameApp,
                     isHost: false,
-                    hostAddress: joinAddress,
+                    host: joinAddress,
                     port: joinPort,
                     lobbyName: "Direct Join",
                     directoryHost: directoryEndpoint,

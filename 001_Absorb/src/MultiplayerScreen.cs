@@ -1425,7 +1425,7 @@ namespace Absorb
                 GameApp,
                 popupTitle,
                 normalizedMessage,
-                onClose: () => connectionPopupOpen = false));
+                onClosed: () => connectionPopupOpen = false));
         }
 
         private void RequestLeaveServerConfirmation()
@@ -1438,12 +1438,12 @@ namespace Absorb
             leaveConfirmPopupOpen = true;
             GameApp.ShowPopup(new LeaveServerConfirmPopupScene(
                 GameApp,
-                onConfirm: () =>
+                onYes: () =>
                 {
                     leaveConfirmPopupOpen = false;
                     LeaveServerAndReturnToHub();
                 },
-                onCancel: () => leaveConfirmPopupOpen = false));
+                onNo: () => leaveConfirmPopupOpen = false));
         }
 
         private void LeaveServerAndReturnToHub()
@@ -2432,11 +2432,11 @@ namespace Absorb
                 minWidth: 420f,
                 minHeight: 300f,
                 horizontalMargin: 24f,
-                verticalMargin: 30f,
-                progressThreshold: 90f);
+                topMargin: 30f,
+                bottomReserve: 90f);
 
             batch.DrawRectangle(new Rectangle(0, 0, GameApp.ScreenWidth, GameApp.ScreenHeight), new Color(7, 12, 19, 138));
-            DrawPopupPanelBackground(batch, popupRect, shadowOffset: 12f, backgroundAlpha: 200, shadowAlpha: 92);
+            DrawPopupPanelBackground(batch, popupRect, cornerRadius: 12f, fillAlpha: 200, shadowAlpha: 92);
 
             var titleSize = 38;
             var subtitleSize = 20;
@@ -2504,10 +2504,9 @@ namespace Absorb
             DrawPopupFooterHints(
                 batch,
                 popupRect,
-                primaryAction: "Select",
-                secondaryAction: "No Power",
-                showMovePad: true,
-                showSecondaryController: false);
+                confirmLabel: "Select",
+                backLabel: "No Power",
+                includeNavigationHint: true);
         }
 
         private static string GetTeamPowerLabel(AbsorbSimulation.TeamPowerKind kind)
@@ -2572,7 +2571,7 @@ namespace Absorb
                 : won
                     ? $"Match result: Victory (+{reward} coins)"
                     : $"Match result: Defeat ({reward} coins)";
-            GameApp.NotifyInfo("Ranked", message, 4.8f, NotificationAnchor.BelowMana, NotificationAnimationStyle.BelowMana);
+            GameApp.NotifyInfo("Ranked", message, 4.8f, NotificationAnchor.TopCenter, NotificationAnimationStyle.Slide);
             lastRankedRoundProcessed = true;
         }
 

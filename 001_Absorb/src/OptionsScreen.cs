@@ -4,7 +4,6 @@ namespace Absorb
     using SFML.Game.Framework.Content;
     using SFML.Game.Framework.Graphics;
     using SFML.Game.Framework.Input.Devices;
-    using global::Network;
     using static Absorb.AbsorbGame;
     using SFML.Game.Framework.Scene.UI;
     using GameColor = SFML.Game.Framework.Color;
@@ -139,7 +138,7 @@ namespace Absorb
             tabsControl.SetTabs(TabNames);
             tabsControl.ManageBeginEnd = false;
             tabsControl.CanFocus = false;
-            tabsControl.Theme = TabControlTheme.Tint;
+            tabsControl.Theme = TabControlTheme.Classic;
             animationSmoothingCombo.ClearItems();
             foreach (var label in AnimationSmoothingLabels)
                 animationSmoothingCombo.AddItem(label, label);
@@ -1739,8 +1738,8 @@ namespace Absorb
                     AutoDismiss = false,
                     Width = Math.Clamp(GameApp.ScreenWidth >= 1600 ? 500 : 450, 380, 560)
                 };
-                restartToast.AddButton("Restart", _ => GameApp.RestartApplication(), dismiss: true);
-                restartToast.AddButton("Later", _ => { }, dismiss: true);
+                restartToast.AddButton("Restart", _ => GameApp.RestartApplication(), closeAfterClick: true);
+                restartToast.AddButton("Later", _ => { }, closeAfterClick: true);
                 GameApp.Notifications.Show(restartToast);
             }
             else
@@ -2397,8 +2396,8 @@ namespace Absorb
                 MouseButton.Left => "LMB",
                 MouseButton.Right => "RMB",
                 MouseButton.Middle => "MMB",
-                MouseButton.Button4 => "M4",
-                MouseButton.Button5 => "M5",
+                MouseButton.XButton1 => "M4",
+                MouseButton.XButton2 => "M5",
                 _ => button.ToString()
             };
         }

@@ -36,7 +36,7 @@ namespace Absorb
             tabsControl.SetTabs(ShopTabs);
             tabsControl.ManageBeginEnd = false;
             tabsControl.CanFocus = false;
-            tabsControl.Theme = TabControlTheme.Plain;
+            tabsControl.Theme = TabControlTheme.Classic;
             tabsControl.SelectionChanged += (_, index, _) => SwitchTab(index);
         }
 

@@ -13,12 +13,14 @@ namespace SFML.Game.Framework.Networking
         private readonly string gameId;
         private readonly string clientVersion;
         private const int TelemetryPingIntervalMs = 250;
+        private const int MaxQueuedSnapshots = 240;
 
         private PeerClientTransport? transport;
         private TaskCompletionSource<bool>? welcomeTcs;
         private readonly JsonSerializerOptions jsonOptions = CreateJsonOptions();
 
         private TSnapshot? latestSnapshot;
+        private readonly Queue<TSnapshot> snapshotQueue = new();
         private readonly object snapshotLock = new();
 
         private TInput? pendingInput;
@@ -41,6 +43,15 @@ namespace SFML.Game.Framework.Networking
         public int PlayerId { get; private set; }
 
         public bool IsConnected { get; private set; }
+
+        public int PendingSnapshotCount
+        {
+            get
+            {
+                lock (snapshotLock)
+                    return snapshotQueue.Count;
+            }
+        }
         public float PingMs
         {
             get
@@ -154,6 +165,23 @@ namespace SFML.Game.Framework.Networking
             }
         }
 
+        public bool TryDequeueSnapshot(out TSnapshot? snapshot)
+        {
+            lock (snapshotLock)
+                return snapshotQueue.TryDequeue(out snapshot);
+        }
+
+        public bool TryDequeueLatestSnapshot(out TSnapshot? snapshot)
+        {
+            lock (snapshotLock)
+            {
+                snapshot = snapshotQueue.LastOrDefault();
+                bool any = snapshotQueue.Count > 0;
+                snapshotQueue.Clear();
+                return any;
+            }
+        }
+
         public void Disconnect()
         {
             IsConnected = false;
@@ -179,7 +207,10 @@ namespace SFML.Game.Framework.Networking
             PlayerId = 0;
 
             lock (snapshotLock)
+            {
                 latestSnapshot = default;
+                snapshotQueue.Clear();
+            }
 
             lock (inputLock)
             {
@@ -255,7 +286,16 @@ namespace SFML.Game.Framework.Networking
                             return;
 
                         lock (snapshotLock)
+                        {
                             latestSnapshot = snapshot.Snapshot;
+                            if (snapshot.Snapshot != null)
+                            {
+                                if (snapshotQueue.Count >= MaxQueuedSnapshots)
+                                    snapshotQueue.Dequeue();
+
+                                snapshotQueue.Enqueue(snapshot.Snapshot);
+                            }
+                        }
 
                         break;
                     }

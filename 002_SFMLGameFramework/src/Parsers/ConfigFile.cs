@@ -161,7 +161,7 @@ namespace SFML.Game.Framework.Parsers
 
         public int GetInt(string sectionHeader, string name, int defaultValue = 0)
         {
-            return TryParseInt(GetString(sectionHeader, name), defaultValue);
+            return TryParseInt(GetString(sectionHeader, name, string.Empty), defaultValue);
         }
 
         public float GetFloat(string name, float defaultValue = 0f)
@@ -171,7 +171,7 @@ namespace SFML.Game.Framework.Parsers
 
         public float GetFloat(string sectionHeader, string name, float defaultValue = 0f)
         {
-            return TryParseFloat(GetString(sectionHeader, name), defaultValue);
+            return TryParseFloat(GetString(sectionHeader, name, string.Empty), defaultValue);
         }
 
         public bool GetBool(string name, bool defaultValue = false)
@@ -181,7 +181,7 @@ namespace SFML.Game.Framework.Parsers
 
         public bool GetBool(string sectionHeader, string name, bool defaultValue = false)
         {
-            return TryParseBool(GetString(sectionHeader, name), defaultValue);
+            return TryParseBool(GetString(sectionHeader, name, string.Empty), defaultValue);
         }
 
         public ConfigSection? GetSection(string header)

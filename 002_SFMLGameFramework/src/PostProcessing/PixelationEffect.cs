@@ -25,7 +25,7 @@ void main()
 }";
 
     public PixelationEffect()
-        : base(System.Text.Encoding.UTF8.GetBytes(FragmentShaderSource))
+        : base(global::System.Text.Encoding.UTF8.GetBytes(FragmentShaderSource))
     {
         SetTargetSize(1280, 720);
         SetPixelSize(3f);

@@ -83,7 +83,7 @@ void main()
 }";
 
     public ScreenDisplacementEffect()
-        : base(System.Text.Encoding.UTF8.GetBytes(FragmentShaderSource))
+        : base(global::System.Text.Encoding.UTF8.GetBytes(FragmentShaderSource))
     {
         ApplyUniforms();
     }

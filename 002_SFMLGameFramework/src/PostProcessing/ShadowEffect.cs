@@ -7,7 +7,7 @@ public sealed class ShadowEffect : PostProcessingEffect
 {
     public ShadowEffect(float offsetX = 0f, float offsetY = 0f, float opacity = 0.12f, float blurRadius = 2.35f)
         : base(
-            System.Text.Encoding.UTF8.GetBytes(@"
+            global::System.Text.Encoding.UTF8.GetBytes(@"
                 uniform vec2 shadowOffsetPixels;
                 uniform vec2 viewportSize;
 
@@ -26,7 +26,7 @@ public sealed class ShadowEffect : PostProcessingEffect
                     gl_TexCoord[0] = gl_TextureMatrix[0] * gl_MultiTexCoord0;
                     gl_FrontColor = gl_Color;
                 }"),
-            System.Text.Encoding.UTF8.GetBytes(@"
+            global::System.Text.Encoding.UTF8.GetBytes(@"
                 uniform sampler2D texture;
                 uniform vec3 shadowColor;
                 uniform float shadowOpacity;

@@ -197,14 +197,14 @@ namespace SFML.Game.Framework.Scene.UI
             if (DrawPanelShadow)
             {
                 Rectangle shadow = new Rectangle(panel.X + 3, panel.Y + 5, panel.Width, panel.Height);
-                graphicsBatch.DrawRectangleRounded(shadow, 10f, new Color(12, 21, 34, 34), fill: true);
+                graphicsBatch.DrawRectangleRounded(shadow, 10f, new Color(12, 21, 34, 34), filled: true);
             }
 
-            graphicsBatch.DrawRectangleRounded(panel, 10f, Background, fill: true);
-            graphicsBatch.DrawRectangleRounded(panel, 10f, new Color(151, 168, 190, 230), fill: false, 1.1f);
+            graphicsBatch.DrawRectangleRounded(panel, 10f, Background, filled: true);
+            graphicsBatch.DrawRectangleRounded(panel, 10f, new Color(151, 168, 190, 230), filled: false, 1.1f);
 
-            graphicsBatch.DrawRectangleRounded(header, 7f, new Color(223, 235, 249, 244), fill: true);
-            graphicsBatch.DrawRectangleRounded(header, 7f, new Color(168, 184, 204, 222), fill: false);
+            graphicsBatch.DrawRectangleRounded(header, 7f, new Color(223, 235, 249, 244), filled: true);
+            graphicsBatch.DrawRectangleRounded(header, 7f, new Color(168, 184, 204, 222), filled: false);
 
             DrawHeader(graphicsBatch, header, fontSize);
             DrawRows(graphicsBatch, body, fontSize);
@@ -313,7 +313,7 @@ namespace SFML.Game.Framework.Scene.UI
                 if (selected || hovered)
                 {
                     Color fill = selected ? new Color(88, 151, 230, hovered ? 224 : 210) : new Color(214, 231, 250, 214);
-                    graphicsBatch.DrawRectangleRounded(rowRect, 6f, fill, fill: true);
+                    graphicsBatch.DrawRectangleRounded(rowRect, 6f, fill, filled: true);
                 }
 
                 DrawRowCells(graphicsBatch, rowRect, rows[rowIndex], fontSize, selected);
@@ -371,7 +371,7 @@ namespace SFML.Game.Framework.Scene.UI
 
             int barWidth = 8;
             Rectangle track = new Rectangle(body.Right - barWidth - 2, body.Y + 4, barWidth, body.Height - 8);
-            graphicsBatch.DrawRectangleRounded(track, 4f, new Color(220, 230, 244, 220), fill: true);
+            graphicsBatch.DrawRectangleRounded(track, 4f, new Color(220, 230, 244, 220), filled: true);
 
             float thumbRatio = visible / Math.Max(1f, rows.Count);
             int thumbHeight = Math.Max(20, (int)MathF.Round(track.Height * thumbRatio));
@@ -380,7 +380,7 @@ namespace SFML.Game.Framework.Scene.UI
             int thumbY = track.Y + (int)MathF.Round((track.Height - thumbHeight) * t);
 
             Rectangle thumb = new Rectangle(track.X, thumbY, track.Width, thumbHeight);
-            graphicsBatch.DrawRectangleRounded(thumb, 4f, new Color(148, 170, 198, 224), fill: true);
+            graphicsBatch.DrawRectangleRounded(thumb, 4f, new Color(148, 170, 198, 224), filled: true);
         }
 
         private void SetSelectedIndex(int value, bool raiseEvent)

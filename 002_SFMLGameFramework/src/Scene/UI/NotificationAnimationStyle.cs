@@ -8,5 +8,6 @@ public enum NotificationAnimationStyle
     Slide,
     Bop,
     Shake,
-    Zoom
+    Zoom,
+    Fade
 }

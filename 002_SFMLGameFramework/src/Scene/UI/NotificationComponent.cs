@@ -6,7 +6,6 @@ using global::System.Text.RegularExpressions;
 using global::System.Threading;
 using SFML.Game.Framework;
 using SFML.Game.Framework.Animation;
-using SFML.Game.Framework.Audio.Sources;
 using SFML.Game.Framework.Content;
 using SFML.Game.Framework.Graphics;
 using SFML.Game.Framework.Input;
@@ -28,6 +27,7 @@ public class NotificationComponent : IDrawableGameComponent
     private float previousControllerPovX;
     private float previousControllerAxisY;
     private float previousControllerPovY;
+    private float previousWheel;
     private readonly int notificationComponentId = Interlocked.Increment(ref nextNotificationComponentId);
     private bool isLinkHovered;
     private readonly struct StyledLine
@@ -347,7 +347,8 @@ public class NotificationComponent : IDrawableGameComponent
             break;
         }
 
-        float wheel = mouse.WheelDelta;
+        float wheel = mouse.WheelDelta - previousWheel;
+        previousWheel = mouse.WheelDelta;
         if (MathF.Abs(wheel) > 0.001f)
         {
             for (int i = active.Count - 1; i >= 0; i--)
@@ -963,6 +964,8 @@ public class NotificationComponent : IDrawableGameComponent
                 scale = 0.75f + 0.25f * p;
                 break;
             }
+            case NotificationAnimationStyle.Fade:
+                break;
             default:
             {
                 float travel = (1f - p) * 26f;

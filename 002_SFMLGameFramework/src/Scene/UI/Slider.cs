@@ -75,9 +75,9 @@ namespace SFML.Game.Framework.Scene.UI
         public override void Update(GameTime frameTime)
         {
             float dt = Math.Clamp(frameTime.UnscaledDelta, 1f / 240f, 0.1f);
-            visualNormalized = AnimateFloatChannel("value", NormalizeValue(currentValue), dt, tau: 0.080f, maxVelocity: 50f);
-            hoverBlend = AnimateFloatChannel("hover", ((IsMouseOver || dragging) ? 1f : 0f), dt, tau: 0.080f, maxVelocity: 100f);
-            focusBlend = AnimateFloatChannel("focus", (Focused ? 1f : 0f), dt, tau: 0.080f, maxVelocity: 100f);
+            visualNormalized = AnimateFloatChannel("value", NormalizeValue(currentValue), dt, smoothTime: 0.080f, maxSpeed: 50f);
+            hoverBlend = AnimateFloatChannel("hover", ((IsMouseOver || dragging) ? 1f : 0f), dt, smoothTime: 0.080f, maxSpeed: 100f);
+            focusBlend = AnimateFloatChannel("focus", (Focused ? 1f : 0f), dt, smoothTime: 0.080f, maxSpeed: 100f);
         }
 
         /// <inheritdoc />

@@ -110,7 +110,7 @@ namespace SFML.Game.Framework.Scene.UI
 
             float dt = Math.Clamp(frameTime.UnscaledDelta, 0f, 0.1f);
             phaseTarget += dt * Math.Max(0f, Speed);
-            phase = AnimateFloatChannel("phase", phaseTarget, dt, tau: 0.060f, maxVelocity: 400f);
+            phase = AnimateFloatChannel("phase", phaseTarget, dt, smoothTime: 0.060f, maxSpeed: 400f);
 
             float wrap = MathF.PI * 4f;
             if (phase > wrap)

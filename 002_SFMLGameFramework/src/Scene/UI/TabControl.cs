@@ -190,7 +190,7 @@ public class TabControl : ControlBase
     {
         float delta = Math.Clamp(frameTime.UnscaledDelta > 0f ? frameTime.UnscaledDelta : frameTime.Delta, 1f / 240f, 0.1f);
         float target = tabs.Count <= 0 ? 0f : Math.Clamp(selectedIndex, 0, tabs.Count - 1);
-        selectedVisualIndex = AnimateFloatChannel("selected", target, delta, responseSeconds: 0.16f, speed: 24f);
+        selectedVisualIndex = AnimateFloatChannel("selected", target, delta, smoothTime: 0.16f, maxSpeed: 24f);
     }
 
     public override void HandleInput()
@@ -240,12 +240,12 @@ public class TabControl : ControlBase
             if (HeaderBackgroundCornerRadius <= 0.01f)
             {
                 graphicsBatch.DrawRectangle(HeaderBackgroundRect, HeaderBackgroundFill);
-                graphicsBatch.DrawRectangle(HeaderBackgroundRect, HeaderBackgroundBorder, filled: false, borderThickness: HeaderBackgroundBorderThickness);
+                graphicsBatch.DrawRectangle(HeaderBackgroundRect, HeaderBackgroundBorder, filled: false, thickness: HeaderBackgroundBorderThickness);
             }
             else
             {
                 graphicsBatch.DrawRectangleRounded(HeaderBackgroundRect, HeaderBackgroundCornerRadius, HeaderBackgroundFill, filled: true);
-                graphicsBatch.DrawRectangleRounded(HeaderBackgroundRect, HeaderBackgroundCornerRadius, HeaderBackgroundBorder, filled: false, borderThickness: HeaderBackgroundBorderThickness);
+                graphicsBatch.DrawRectangleRounded(HeaderBackgroundRect, HeaderBackgroundCornerRadius, HeaderBackgroundBorder, filled: false, thickness: HeaderBackgroundBorderThickness);
             }
         }
 
@@ -254,12 +254,12 @@ public class TabControl : ControlBase
             if (BodyBackgroundCornerRadius <= 0.01f)
             {
                 graphicsBatch.DrawRectangle(BodyBackgroundRect, BodyBackgroundFill);
-                graphicsBatch.DrawRectangle(BodyBackgroundRect, BodyBackgroundBorder, filled: false, borderThickness: BodyBackgroundBorderThickness);
+                graphicsBatch.DrawRectangle(BodyBackgroundRect, BodyBackgroundBorder, filled: false, thickness: BodyBackgroundBorderThickness);
             }
             else
             {
                 graphicsBatch.DrawRectangleRounded(BodyBackgroundRect, BodyBackgroundCornerRadius, BodyBackgroundFill, filled: true);
-                graphicsBatch.DrawRectangleRounded(BodyBackgroundRect, BodyBackgroundCornerRadius, BodyBackgroundBorder, filled: false, borderThickness: BodyBackgroundBorderThickness);
+                graphicsBatch.DrawRectangleRounded(BodyBackgroundRect, BodyBackgroundCornerRadius, BodyBackgroundBorder, filled: false, thickness: BodyBackgroundBorderThickness);
             }
         }
 
@@ -279,12 +279,12 @@ public class TabControl : ControlBase
         if (CornerRadius <= 0.01f)
         {
             graphicsBatch.DrawRectangle(selectedRect, SelectedFill);
-            graphicsBatch.DrawRectangle(selectedRect, SelectedBorder, filled: false, borderThickness: 2f);
+            graphicsBatch.DrawRectangle(selectedRect, SelectedBorder, filled: false, thickness: 2f);
         }
         else
         {
             graphicsBatch.DrawRectangleRounded(selectedRect, CornerRadius, SelectedFill, filled: true);
-            graphicsBatch.DrawRectangleRounded(selectedRect, CornerRadius, SelectedBorder, filled: false, borderThickness: 2f);
+            graphicsBatch.DrawRectangleRounded(selectedRect, CornerRadius, SelectedBorder, filled: false, thickness: 2f);
         }
 
         int textSize = Math.Max(8, FontSize);
@@ -391,12 +391,12 @@ public class TabControl : ControlBase
             if (CornerRadius <= 0.01f)
             {
                 graphicsBatch.DrawRectangle(rect, NavigationArrowFill);
-                graphicsBatch.DrawRectangle(rect, NavigationArrowBorder, filled: false, borderThickness: 1.1f);
+                graphicsBatch.DrawRectangle(rect, NavigationArrowBorder, filled: false, thickness: 1.1f);
             }
             else
             {
                 graphicsBatch.DrawRectangleRounded(rect, MathF.Max(5f, CornerRadius - 1f), NavigationArrowFill, filled: true);
-                graphicsBatch.DrawRectangleRounded(rect, MathF.Max(5f, CornerRadius - 1f), NavigationArrowBorder, filled: false, borderThickness: 1.1f);
+                graphicsBatch.DrawRectangleRounded(rect, MathF.Max(5f, CornerRadius - 1f), NavigationArrowBorder, filled: false, thickness: 1.1f);
             }
         }
 

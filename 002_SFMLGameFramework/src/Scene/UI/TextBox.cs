@@ -42,8 +42,8 @@ public class TextBox : ControlBase
     public override void Update(GameTime frameTime)
     {
         float delta = Math.Clamp(frameTime.UnscaledDelta, 1f / 240f, 0.1f);
-        hoverBlend = AnimateFloatChannel("hover", IsMouseOver ? 1f : 0f, delta, responseSeconds: 0.08f, speed: 100f);
-        focusBlend = AnimateFloatChannel("focus", Focused ? 1f : 0f, delta, responseSeconds: 0.08f, speed: 100f);
+        hoverBlend = AnimateFloatChannel("hover", IsMouseOver ? 1f : 0f, delta, smoothTime: 0.08f, maxSpeed: 100f);
+        focusBlend = AnimateFloatChannel("focus", Focused ? 1f : 0f, delta, smoothTime: 0.08f, maxSpeed: 100f);
 
         if (Focused)
         {
@@ -56,7 +56,7 @@ public class TextBox : ControlBase
 
         float blinkWave = 0.5f + 0.5f * MathF.Sin(caretPhase);
         float targetCaretAlpha = Focused ? 0.35f + 0.65f * blinkWave : 0f;
-        caretAlpha = AnimateFloatChannel("caret.alpha", targetCaretAlpha, delta, responseSeconds: 0.06f, speed: 120f);
+        caretAlpha = AnimateFloatChannel("caret.alpha", targetCaretAlpha, delta, smoothTime: 0.06f, maxSpeed: 120f);
     }
 
     public override void HandleInput()
@@ -193,7 +193,7 @@ public class TextBox : ControlBase
 
         graphicsBatch.Begin();
         graphicsBatch.DrawRectangleRounded(rect, cornerRadius: 8f, fill: bg, filled: true);
-        graphicsBatch.DrawRectangleRounded(rect, cornerRadius: 8f, fill: border, filled: false, borderThickness: Focused ? 2f : 1.2f);
+        graphicsBatch.DrawRectangleRounded(rect, cornerRadius: 8f, fill: border, filled: false, thickness: Focused ? 2f : 1.2f);
 
         float textY = rect.Y + PaddingY;
         if (string.IsNullOrEmpty(visualText))

@@ -1,0 +1,5 @@
+namespace Absorb;
+
+public sealed class FoodPellet : Pellet
+{
+}
