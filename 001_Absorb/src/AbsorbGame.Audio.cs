@@ -16,7 +16,7 @@ public sealed partial class AbsorbGame : Game
         uiNavigateSound = new Sound(Content.LoadSoundBuffer("Sounds/ui_navigate.wav"));
         uiConfirmSound = new Sound(Content.LoadSoundBuffer("Sounds/ui_confirm.wav"));
         uiBackSound = new Sound(Content.LoadSoundBuffer("Sounds/ui_back.wav"));
-        var songFolder = Path.Combine(AppContext.BaseDirectory, "Content", "Songs");
+        var songFolder = Path.Combine(Content.RootDirectory, "Songs");
         if (Directory.Exists(songFolder))
         {
             foreach (var file in Directory.GetFiles(songFolder).Order())

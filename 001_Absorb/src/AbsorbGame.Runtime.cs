@@ -14,7 +14,7 @@ using SFML.Game.Framework.Graphics;
 using SFML.Game.Framework.Input;
 using SFML.Game.Framework.Input.Devices;
 using SFML.Game.Framework.Networking;
-using SFML.Game.Framework.Particles;
+using SFML.Game.Framework.Particle;
 using SFML.Game.Framework.PostProcessing;
 using SFML.Game.Framework.Scene.UI;
 using SFML.Window;

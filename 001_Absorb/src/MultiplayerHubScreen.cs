@@ -117,6 +117,10 @@ internal sealed class MultiplayerHubScreen : AbsorbScene
             }
             return;
         }
+        if (otherScreenHasFocus)
+        {
+            return;
+        }
         if (GameApp.UiBackPressed())
         {
             GameApp.PlayUiBackSound();
@@ -182,6 +186,10 @@ internal sealed class MultiplayerHubScreen : AbsorbScene
         if (GameApp.KeyPressed(Keys.R))
         {
             RequestRefresh();
+        }
+        if (GameApp.KeyPressed(Keys.H))
+        {
+            HostGame();
         }
     }
 
@@ -281,6 +289,10 @@ internal sealed class MultiplayerHubScreen : AbsorbScene
         {
             JoinDirect();
         }
+        if (GameApp.ControllerPressed(ControllerButton.Start))
+        {
+            HostGame();
+        }
         if (GameApp.UiConfirmPressed())
         {
             JoinSelected();
@@ -372,6 +384,17 @@ internal sealed class MultiplayerHubScreen : AbsorbScene
                 )
             )
         );
+    }
+
+    internal async Task<MultiplayerScreen?> FindQuickPlayServerAsync(string filter)
+    {
+        RequestRefresh();
+        RefreshResult result = await pendingRefresh!;
+        activeMasterHost = result.MasterHost;
+        ServerDirectoryInfo? server = result.Servers.FirstOrDefault(s => filter == "any"
+            || (s.IsRanked ? "ranked" : string.IsNullOrWhiteSpace(s.GameMode) ? "ffa" : s.GameMode).Contains(filter, StringComparison.OrdinalIgnoreCase));
+        return server == null ? null : new MultiplayerScreen(GameApp, isHost: false, host: server.Address, port: server.Port, lobbyName: server.Name,
+            directoryHost: ResolveDirectoryEndpoint(), directoryPort: MasterServerPort, advertiseAddress: advertiseAddress.Trim(), gameMode: "ffa", hostSettings: null);
     }
 
     private void JoinDirect()
@@ -758,6 +781,7 @@ internal sealed class MultiplayerHubScreen : AbsorbScene
             (GameApp.GetKeyBindingLabel(AbsorbGame.ControlAction.UiNavigateUp) + "/" + GameApp.GetKeyBindingLabel(AbsorbGame.ControlAction.UiNavigateDown), ControllerButton.Dpad, "Navigate"),
             ("Enter", ControllerButton.A, "Join"),
             ("R", ControllerButton.Y, "Refresh"),
+            ("H", ControllerButton.Start, "Host"),
             (GameApp.GetKeyBindingLabel(AbsorbGame.ControlAction.UiBack), ControllerButton.B, "Back")
         ];
         float totalWidth = 0f;

@@ -7,6 +7,7 @@ using SFML.Game.Framework.Logging;
 using SFML.Game.Framework.Scene;
 using SFML.Game.Framework.Window;
 using SFML.Graphics;
+using SFML.System;
 using SFML.Window;
 
 namespace SFML.Game.Framework;
@@ -190,6 +191,12 @@ public class Game : IGameWindow
         };
         var title = Assembly.GetEntryAssembly()?.GetName().Name ?? nameof(Game);
         window = new RenderWindow(mode, title, style, new ContextSettings(0, 0, Properties.Settings.Antialising));
+        if (style != Styles.Fullscreen)
+        {
+            var desktop = VideoMode.DesktopMode;
+            window.Position = new Vector2i(Math.Max(0, ((int)desktop.Width - (int)mode.Width) / 2), Math.Max(0, ((int)desktop.Height - (int)mode.Height) / 2));
+        }
+
         window.SetVerticalSyncEnabled(Properties.VSyncronization);
         IsFocused = window.HasFocus();
         window.Closed += (_, _) => running = false;
@@ -198,6 +205,8 @@ public class Game : IGameWindow
         window.Resized += (_, e) => window.SetView(new View(new FloatRect(0f, 0f, e.Width, e.Height)));
         window.TextEntered += (_, e) => Input.OnTextEntered((uint)char.ConvertToUtf32(e.Unicode, 0));
         window.MouseWheelScrolled += (_, e) => Input.OnMouseWheelScrolled(e.Delta);
+        window.KeyPressed += (_, e) => Input.OnKeyPressed((int)e.Code);
+        window.MouseButtonPressed += (_, e) => Input.OnMouseButtonPressed((int)e.Button);
         logger?.Write($"Window opened ({mode.Width}x{mode.Height}, {Properties.ResolutionMode})", this);
     }
 }

@@ -36,7 +36,7 @@ namespace MasterServer
 {
     public sealed class MasterServerHost : IDisposable
     {
-        private const string DefaultSkinId = "default";
+        private const string DefaultSkinId = "classic";
         private static readonly TimeSpan EntryTimeout = TimeSpan.FromSeconds(4);
 
         private readonly HttpListener listener = new();

@@ -1,4 +1,5 @@
 using SFML.Game.Framework;
+using SFML.Game.Framework.Content;
 using SFML.Game.Framework.Input;
 using SFML.Game.Framework.Input.Devices;
 using SFML.Game.Framework.Scene.UI;
@@ -46,7 +47,8 @@ public class FrameworkInputTests : IDisposable
     [Fact]
     public void TextBox_TypesEachKeyOnce_WithShiftAndAliases_AndBackspaceDeletes()
     {
-        var box = new TextBox { Font = TestFonts.Load() };
+        using var content = new ContentManager();
+        var box = new TextBox { Font = content.LoadFont("Fonts/DejaVuSans.ttf") };
         var changes = 0;
         box.TextChanged += (_, _) => changes++;
         box.Focus();

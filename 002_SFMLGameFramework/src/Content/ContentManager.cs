@@ -33,15 +33,10 @@ public class ContentManager : IDisposable
     /// <summary>
     /// Opens a music file for streaming, e.g. "Songs/song1.wav"; every call opens its own stream.
     /// </summary>
-    public Music LoadMusic(string path)
-    {
-        var music = new Music(Resolve(path));
-        loaded[$"{path}#{loaded.Count}"] = music;
-        return music;
-    }
+    public Music LoadMusic(string path) => new(Resolve(path));
 
     /// <summary>
-    /// Releases everything this manager loaded.
+    /// Releases the fonts, textures and sound buffers this manager loaded.
     /// </summary>
     public void Dispose()
     {

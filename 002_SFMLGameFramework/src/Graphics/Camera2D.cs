@@ -18,7 +18,7 @@ public class Camera2D
     /// <summary>
     /// Gets the mode the camera views the scene in.
     /// </summary>
-    public CameraMode2D Mode { get; private set; }
+    internal CameraMode2D Mode { get; private set; }
 
     /// <summary>
     /// Sets the mode the camera views the scene in.

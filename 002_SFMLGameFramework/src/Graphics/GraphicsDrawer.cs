@@ -50,8 +50,10 @@ public class GraphicsDrawer : IDisposable
         this.text ??= new Text(string.Empty, font.SFMLFont, 12);
         if (!ReferenceEquals(this.text.Font, font.SFMLFont))
             this.text.Font = font.SFMLFont;
-        this.text.CharacterSize = (uint)textSize;
-        this.text.DisplayedString = text;
+        if (this.text.CharacterSize != (uint)textSize)
+            this.text.CharacterSize = (uint)textSize;
+        if (!string.Equals(this.text.DisplayedString, text, StringComparison.Ordinal))
+            this.text.DisplayedString = text;
         this.text.FillColor = color.ToSFMLColor();
         this.text.Position = new Vector2f(MathF.Round(position.X), MathF.Round(position.Y));
         device.Draw(this.text);

@@ -5,7 +5,7 @@ namespace SFML.Game.Framework.Graphics;
 /// <summary>
 /// An off-screen surface that the <see cref="GraphicsDevice"/> can draw to instead of the window.
 /// </summary>
-public class RenderTarget2D : IDisposable
+public class RenderTarget2D
 {
     /// <summary>
     /// Creates a render target of the given size in pixels.
@@ -19,9 +19,4 @@ public class RenderTarget2D : IDisposable
     /// Gets the SFML render texture drawn to; its Texture holds the result after <see cref="GraphicsDrawer.End"/>.
     /// </summary>
     public RenderTexture RenderTexture { get; }
-
-    /// <summary>
-    /// Releases the render texture.
-    /// </summary>
-    public void Dispose() => RenderTexture.Dispose();
 }

@@ -40,6 +40,10 @@ public sealed class GameInput
             typedCharacters.Add((char)unicode);
     }
 
+    internal void OnKeyPressed(int code) => Keyboard.OnKeyPressed(code);
+
+    internal void OnMouseButtonPressed(int button) => InputSystem.GetDevice<Mouse>()!.OnButtonPressed(button);
+
     internal void OnMouseWheelScrolled(float delta) => InputSystem.GetDevice<Mouse>()!.Scroll(delta);
 
     internal void Update(bool focused)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
@@ -13,7 +14,6 @@ namespace SFML.Game.Framework.Networking
         private readonly string gameId;
         private readonly string clientVersion;
         private const int TelemetryPingIntervalMs = 250;
-        private const int MaxQueuedSnapshots = 240;
 
         private PeerClientTransport? transport;
         private TaskCompletionSource<bool>? welcomeTcs;
@@ -52,6 +52,7 @@ namespace SFML.Game.Framework.Networking
                     return snapshotQueue.Count;
             }
         }
+
         public float PingMs
         {
             get
@@ -165,20 +166,25 @@ namespace SFML.Game.Framework.Networking
             }
         }
 
-        public bool TryDequeueSnapshot(out TSnapshot? snapshot)
+        public bool TryDequeueSnapshot([MaybeNullWhen(false)] out TSnapshot snapshot)
         {
             lock (snapshotLock)
                 return snapshotQueue.TryDequeue(out snapshot);
         }
 
-        public bool TryDequeueLatestSnapshot(out TSnapshot? snapshot)
+        public bool TryDequeueLatestSnapshot([MaybeNullWhen(false)] out TSnapshot snapshot)
         {
             lock (snapshotLock)
             {
-                snapshot = snapshotQueue.LastOrDefault();
-                bool any = snapshotQueue.Count > 0;
+                if (snapshotQueue.Count == 0)
+                {
+                    snapshot = default;
+                    return false;
+                }
+
+                snapshot = snapshotQueue.Last();
                 snapshotQueue.Clear();
-                return any;
+                return true;
             }
         }
 
@@ -289,12 +295,7 @@ namespace SFML.Game.Framework.Networking
                         {
                             latestSnapshot = snapshot.Snapshot;
                             if (snapshot.Snapshot != null)
-                            {
-                                if (snapshotQueue.Count >= MaxQueuedSnapshots)
-                                    snapshotQueue.Dequeue();
-
                                 snapshotQueue.Enqueue(snapshot.Snapshot);
-                            }
                         }
 
                         break;

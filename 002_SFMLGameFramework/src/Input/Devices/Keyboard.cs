@@ -10,6 +10,7 @@ public sealed class Keyboard
     private const int KeyCount = (int)Keys.Pause + 1;
     private bool[] down = new bool[KeyCount];
     private bool[] downBefore = new bool[KeyCount];
+    private readonly bool[] pressed = new bool[KeyCount];
 
     /// <summary>
     /// Gets whether a key went down this frame, or, with <paramref name="read"/> or <paramref name="allowRepeat"/>,
@@ -28,6 +29,15 @@ public sealed class Keyboard
         Advance(code => focused && global::SFML.Window.Keyboard.IsKeyPressed((global::SFML.Window.Keyboard.Key)code));
 
     /// <summary>
+    /// Records a key press from the window's events, so a press released before the next sample still counts.
+    /// </summary>
+    internal void OnKeyPressed(int code)
+    {
+        if (code >= 0 && code < KeyCount)
+            pressed[code] = true;
+    }
+
+    /// <summary>
     /// Starts a frame in which exactly the given keys are held.
     /// </summary>
     internal void Inject(params Keys[] held) => Advance(code => held.Any(key => (int)key % 1000 == code));
@@ -36,6 +46,9 @@ public sealed class Keyboard
     {
         (downBefore, down) = (down, downBefore);
         for (int code = 0; code < KeyCount; code++)
-            down[code] = isDown(code);
+        {
+            down[code] = pressed[code] || isDown(code);
+            pressed[code] = false;
+        }
     }
 }

@@ -10,6 +10,7 @@ public sealed class Mouse
     private const int ButtonCount = (int)MouseButton.XButton2 + 1;
     private bool[] down = new bool[ButtonCount];
     private bool[] downBefore = new bool[ButtonCount];
+    private readonly bool[] pressed = new bool[ButtonCount];
 
     /// <summary>
     /// Gets the cursor position in window pixels.
@@ -54,12 +55,24 @@ public sealed class Mouse
         Advance(index => held.Contains((MouseButton)index));
     }
 
+    /// <summary>
+    /// Records a button press from the window's events, so a click released before the next sample still counts.
+    /// </summary>
+    internal void OnButtonPressed(int index)
+    {
+        if (index >= 0 && index < ButtonCount)
+            pressed[index] = true;
+    }
+
     internal void Scroll(float delta) => WheelDelta += delta;
 
     private void Advance(Func<int, bool> isDown)
     {
         (downBefore, down) = (down, downBefore);
         for (int index = 0; index < ButtonCount; index++)
-            down[index] = isDown(index);
+        {
+            down[index] = pressed[index] || isDown(index);
+            pressed[index] = false;
+        }
     }
 }

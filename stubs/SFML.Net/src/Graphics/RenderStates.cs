@@ -15,7 +15,6 @@ namespace SFML.Graphics
     {
         Vector2u Size { get; }
         void Clear(Color color);
-        void SetView(View view);
         void Draw(Drawable drawable);
         void Draw(Drawable drawable, RenderStates states);
     }

@@ -16,6 +16,8 @@ namespace SFML.Graphics
         public event EventHandler? GainedFocus;
         public event EventHandler<TextEventArgs>? TextEntered;
         public event EventHandler<MouseWheelScrollEventArgs>? MouseWheelScrolled;
+        public event EventHandler<KeyEventArgs>? KeyPressed;
+        public event EventHandler<MouseButtonEventArgs>? MouseButtonPressed;
 
         public RenderWindow(VideoMode mode, string title, Styles style, ContextSettings settings)
             : base(sfRenderWindow_create(mode, title, (uint)style, ref settings)) { }
@@ -23,6 +25,8 @@ namespace SFML.Graphics
         public bool IsOpen => sfRenderWindow_isOpen(CPointer);
 
         public Vector2u Size => sfRenderWindow_getSize(CPointer);
+
+        public Vector2i Position { set => sfRenderWindow_setPosition(CPointer, value); }
 
         public bool HasFocus() => sfRenderWindow_hasFocus(CPointer);
 
@@ -52,7 +56,9 @@ namespace SFML.Graphics
                     case 2: LostFocus?.Invoke(this, EventArgs.Empty); break;
                     case 3: GainedFocus?.Invoke(this, EventArgs.Empty); break;
                     case 4: TextEntered?.Invoke(this, new TextEventArgs(char.ConvertFromUtf32((int)e.A))); break;
+                    case 5: KeyPressed?.Invoke(this, new KeyEventArgs((Keyboard.Key)e.A)); break;
                     case 8: MouseWheelScrolled?.Invoke(this, new MouseWheelScrollEventArgs(e.Delta)); break;
+                    case 9: MouseButtonPressed?.Invoke(this, new MouseButtonEventArgs((Mouse.Button)e.A)); break;
                 }
             }
         }
@@ -74,6 +80,7 @@ namespace SFML.Graphics
         [DllImport(Lib)] private static extern bool sfRenderWindow_isOpen(IntPtr window);
         [DllImport(Lib)] private static extern bool sfRenderWindow_hasFocus(IntPtr window);
         [DllImport(Lib)] private static extern bool sfRenderWindow_pollEvent(IntPtr window, out Event e);
+        [DllImport(Lib)] private static extern void sfRenderWindow_setPosition(IntPtr window, Vector2i position);
         [DllImport(Lib)] private static extern Vector2u sfRenderWindow_getSize(IntPtr window);
         [DllImport(Lib)] private static extern void sfRenderWindow_setVerticalSyncEnabled(IntPtr window, bool enabled);
         [DllImport(Lib)] private static extern void sfRenderWindow_display(IntPtr window);

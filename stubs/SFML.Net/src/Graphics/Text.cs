@@ -82,8 +82,6 @@ namespace SFML.Graphics
 
         private Shader(IntPtr cPointer) : base(cPointer) { }
 
-        public static bool IsAvailable => sfShader_isAvailable();
-
         public static Shader FromString(string? vertexShader, string? geometryShader, string? fragmentShader)
             => new(sfShader_createFromMemory(vertexShader, geometryShader, fragmentShader));
 
@@ -99,7 +97,6 @@ namespace SFML.Graphics
 
         protected override void Destroy(bool disposing) => sfShader_destroy(CPointer);
 
-        [DllImport(Lib)] private static extern bool sfShader_isAvailable();
         [DllImport(Lib)] private static extern IntPtr sfShader_createFromMemory(string? vertex, string? geometry, string? fragment);
         [DllImport(Lib)] private static extern void sfShader_destroy(IntPtr shader);
         [DllImport(Lib)] private static extern void sfShader_setFloatUniform(IntPtr shader, string name, float x);

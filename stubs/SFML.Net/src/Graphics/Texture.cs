@@ -16,8 +16,6 @@ namespace SFML.Graphics
 
         public Vector2u Size => sfTexture_getSize(CPointer);
 
-        public bool Smooth { set => sfTexture_setSmooth(CPointer, value); }
-
         public Image CopyToImage() => new(sfTexture_copyToImage(CPointer));
 
         protected override void Destroy(bool disposing)
@@ -29,7 +27,6 @@ namespace SFML.Graphics
         [DllImport(Lib)] private static extern IntPtr sfTexture_createFromFile(string filename, IntPtr area);
         [DllImport(Lib)] private static extern void sfTexture_destroy(IntPtr texture);
         [DllImport(Lib)] private static extern Vector2u sfTexture_getSize(IntPtr texture);
-        [DllImport(Lib)] private static extern void sfTexture_setSmooth(IntPtr texture, bool smooth);
         [DllImport(Lib)] private static extern IntPtr sfTexture_copyToImage(IntPtr texture);
     }
 
@@ -40,14 +37,11 @@ namespace SFML.Graphics
 
         internal Image(IntPtr cPointer) : base(cPointer) { }
 
-        public Vector2u Size => sfImage_getSize(CPointer);
-
         public Color GetPixel(uint x, uint y) => sfImage_getPixel(CPointer, x, y);
 
         protected override void Destroy(bool disposing) => sfImage_destroy(CPointer);
 
         [DllImport(Lib)] private static extern void sfImage_destroy(IntPtr image);
-        [DllImport(Lib)] private static extern Vector2u sfImage_getSize(IntPtr image);
         [DllImport(Lib)] private static extern Color sfImage_getPixel(IntPtr image, uint x, uint y);
     }
 
@@ -65,11 +59,7 @@ namespace SFML.Graphics
 
         public Vector2u Size => sfRenderTexture_getSize(CPointer);
 
-        public bool Smooth { set => sfRenderTexture_setSmooth(CPointer, value); }
-
         public void Clear(Color color) => sfRenderTexture_clear(CPointer, color);
-
-        public void SetView(View view) => sfRenderTexture_setView(CPointer, view.CPointer);
 
         public void Display() => sfRenderTexture_display(CPointer);
 
@@ -83,9 +73,7 @@ namespace SFML.Graphics
         [DllImport(Lib)] private static extern void sfRenderTexture_destroy(IntPtr renderTexture);
         [DllImport(Lib)] private static extern Vector2u sfRenderTexture_getSize(IntPtr renderTexture);
         [DllImport(Lib)] private static extern IntPtr sfRenderTexture_getTexture(IntPtr renderTexture);
-        [DllImport(Lib)] private static extern void sfRenderTexture_setSmooth(IntPtr renderTexture, bool smooth);
         [DllImport(Lib)] private static extern void sfRenderTexture_clear(IntPtr renderTexture, Color color);
-        [DllImport(Lib)] private static extern void sfRenderTexture_setView(IntPtr renderTexture, IntPtr view);
         [DllImport(Lib)] private static extern void sfRenderTexture_display(IntPtr renderTexture);
     }
 

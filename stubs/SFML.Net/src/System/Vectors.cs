@@ -10,10 +10,6 @@ namespace SFML.System
         public float Y;
 
         public Vector2f(float x, float y) { X = x; Y = y; }
-
-        public static Vector2f operator +(Vector2f a, Vector2f b) => new(a.X + b.X, a.Y + b.Y);
-        public static Vector2f operator -(Vector2f a, Vector2f b) => new(a.X - b.X, a.Y - b.Y);
-        public static Vector2f operator *(Vector2f v, float s) => new(v.X * s, v.Y * s);
     }
 
     [StructLayout(LayoutKind.Sequential)]

@@ -21,4 +21,10 @@ namespace SFML.Window
         [DllImport("libcsfml-window.so.2.5")]
         private static extern int sfKeyboard_isKeyPressed(Key key);
     }
+
+    public class KeyEventArgs : EventArgs
+    {
+        public KeyEventArgs(Keyboard.Key code) { Code = code; }
+        public Keyboard.Key Code { get; }
+    }
 }

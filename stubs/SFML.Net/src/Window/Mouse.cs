@@ -19,4 +19,10 @@ namespace SFML.Window
         [DllImport("libcsfml-graphics.so.2.5")]
         private static extern Vector2i sfMouse_getPositionRenderWindow(IntPtr relativeTo);
     }
+
+    public class MouseButtonEventArgs : EventArgs
+    {
+        public MouseButtonEventArgs(Mouse.Button button) { Button = button; }
+        public Mouse.Button Button { get; }
+    }
 }
