@@ -296,6 +296,17 @@ public sealed partial class AbsorbGame
 
     private void DrawBody(GraphicsDrawer batch, SkinShape shape, Vector2 center, float radius, Vector2 forward, Color fill, Color border, int id, float time, float wobble)
     {
+        if (shape == SkinShape.Circle && wobble <= 0f)
+        {
+            batch.DrawCircle(center, radius, fill);
+            if (ConfiguredEntityBorders)
+            {
+                batch.DrawCircle(center, radius, border, false, Math.Clamp(radius * 0.06f, 1.5f, 6f));
+            }
+
+            return;
+        }
+
         Span<Vector2> points = stackalloc Vector2[SkinShapeHelper.MaxPoints];
         var count = SkinShapeHelper.BuildShapePoints(shape, center, radius, forward, points);
         if (count < 3)
@@ -306,7 +317,7 @@ public sealed partial class AbsorbGame
         var polygon = new Vector2[count];
         for (var i = 0; i < count; i++)
         {
-            var scale = 1f + (wobble * MathF.Sin((i * 2.1f) + (time * 3.2f) + id));
+            var scale = 1f + (wobble * MathF.Sin((i * MathF.Tau * 3f / count) + (time * 3.2f) + id));
             polygon[i] = center + ((points[i] - center) * scale);
         }
 
@@ -499,13 +510,13 @@ public sealed partial class AbsorbGame
     private void DrawFpsOverlay(GraphicsDrawer batch)
     {
         var now = worldClock.Elapsed.TotalSeconds;
-        var frameSeconds = (float)(now - lastFpsFrameSeconds);
-        lastFpsFrameSeconds = now;
-        if (frameSeconds > 0f && frameSeconds < 1f)
+        if (lastFpsFrameSeconds > 0d)
         {
-            fpsSampleSeconds += frameSeconds;
+            fpsSampleSeconds += (float)(now - lastFpsFrameSeconds);
             fpsSampleFrames++;
         }
+
+        lastFpsFrameSeconds = now;
 
         if (fpsSampleSeconds >= 0.25f)
         {

@@ -45,6 +45,23 @@ public class FrameworkInputTests : IDisposable
     }
 
     [Fact]
+    public void GameInput_CountsATapShorterThanAFrame_AndKeepsTypedTextForOneFrame()
+    {
+        var input = new GameInput();
+        input.BeginFrame();
+        input.OnKeyPressed((int)Keys.Enter);
+        input.OnTextEntered('k');
+        input.Update(focused: true);
+        Assert.True(input.WasKeyPressed(Keys.Enter));
+        Assert.Equal("k", string.Concat(input.GetTypedCharacters()));
+
+        input.BeginFrame();
+        input.Update(focused: true);
+        Assert.False(input.WasKeyPressed(Keys.Enter));
+        Assert.Empty(input.GetTypedCharacters());
+    }
+
+    [Fact]
     public void TextBox_TypesEachKeyOnce_WithShiftAndAliases_AndBackspaceDeletes()
     {
         using var content = new ContentManager();

@@ -26,7 +26,7 @@ public sealed class Keyboard
     }
 
     internal void Update(bool focused) =>
-        Advance(code => focused && global::SFML.Window.Keyboard.IsKeyPressed((global::SFML.Window.Keyboard.Key)code));
+        Advance(code => focused && Game.window is not null && global::SFML.Window.Keyboard.IsKeyPressed((global::SFML.Window.Keyboard.Key)code));
 
     /// <summary>
     /// Records a key press from the window's events, so a press released before the next sample still counts.

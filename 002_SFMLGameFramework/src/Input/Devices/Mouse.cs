@@ -37,13 +37,14 @@ public sealed class Mouse
 
     internal void Update(bool focused)
     {
-        if (Game.window is { } window)
+        var window = Game.window;
+        if (window is not null)
         {
             var position = global::SFML.Window.Mouse.GetPosition(window);
             Position = new Point(position.X, position.Y);
         }
 
-        Advance(index => focused && global::SFML.Window.Mouse.IsButtonPressed((global::SFML.Window.Mouse.Button)index));
+        Advance(index => focused && window is not null && global::SFML.Window.Mouse.IsButtonPressed((global::SFML.Window.Mouse.Button)index));
     }
 
     /// <summary>
