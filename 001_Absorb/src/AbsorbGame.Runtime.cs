@@ -69,8 +69,10 @@ namespace Absorb
             }
 
             var shift = Input.IsKeyDown(Keys.LeftShift) || Input.IsKeyDown(Keys.RightShift);
+            var typedText = false;
             foreach (var character in Input.GetTypedCharacters())
             {
+                typedText = true;
                 if (!IsAllowedTypedCharacter(character, allowLetters, allowDigits, allowSpace, allowDot, allowHyphen, allowSlash, allowColon, allowSpecialChars) ||
                     char.IsControl(character))
                 {
@@ -78,6 +80,11 @@ namespace Absorb
                 }
 
                 yield return character;
+            }
+
+            if (typedText)
+            {
+                yield break;
             }
 
             if (allowLetters)

@@ -73,11 +73,15 @@ public sealed partial class AbsorbGame
             flowStrength = animator.AnimateFloat("absorb.world.flow.strength", Math.Clamp(lagLength / 30f, 0f, 1f), dt, profile.VortexDuration);
         }
 
-        batch.Begin();
-        batch.DrawRectangle(new Rectangle(0, 0, ScreenWidth, ScreenHeight), new Color(214, 223, 234));
         var worldTopLeft = ToScreen(0f, 0f);
         var worldBottomRight = ToScreen(snapshot.WorldWidth, snapshot.WorldHeight);
         var worldRect = new Rectangle((int)worldTopLeft.X, (int)worldTopLeft.Y, (int)(worldBottomRight.X - worldTopLeft.X), (int)(worldBottomRight.Y - worldTopLeft.Y));
+        batch.Begin();
+        if (worldRect.X > 0 || worldRect.Y > 0 || worldRect.Right < ScreenWidth || worldRect.Bottom < ScreenHeight)
+        {
+            batch.DrawRectangle(new Rectangle(0, 0, ScreenWidth, ScreenHeight), new Color(214, 223, 234));
+        }
+
         batch.DrawRectangle(worldRect, new Color(242, 246, 250));
         DrawWorldGrid(batch, snapshot, ToScreen, zoom, time, flowDirection, flowStrength);
         batch.DrawRectangle(worldRect, new Color(150, 166, 188), false, Math.Max(2f, 6f * zoom));
@@ -261,7 +265,7 @@ public sealed partial class AbsorbGame
 
         var color = new Color(222, 229, 238);
         var wave = ConfiguredWaveMotion ? (2f + (6f * flowStrength)) * zoom : 0f;
-        var segments = ConfiguredWaveMotion ? 24 : 1;
+        var segments = ConfiguredWaveMotion ? 12 : 1;
         var minX = Math.Max(0f, MathF.Floor(gameplayCullMinX / spacing) * spacing);
         var minY = Math.Max(0f, MathF.Floor(gameplayCullMinY / spacing) * spacing);
         var maxX = Math.Min(snapshot.WorldWidth, gameplayCullMaxX);

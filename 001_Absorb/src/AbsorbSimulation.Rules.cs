@@ -157,7 +157,8 @@ public sealed partial class AbsorbSimulation
         }
 
         float radius = GetCellRadius(me.Mass);
-        float sightSq = (260f + radius * 4f) * (260f + radius * 4f);
+        float sight = 260f + radius * 4f;
+        float sightSq = sight * sight;
         Vector2 flee = Vector2.Zero;
         Cell? prey = null;
         float preyDistSq = float.MaxValue;
@@ -186,8 +187,15 @@ public sealed partial class AbsorbSimulation
         }
         else
         {
-            var food = pellets.Where(p => (p.Position - me.Position).LengthSquared() < sightSq)
-                .MinBy(p => (p.Position - me.Position).LengthSquared());
+            Pellet? food = null;
+            float foodDistSq = sightSq;
+            for (int i = FirstPelletAt(me.Position.X - sight); i < pellets.Count && pellets[i].Position.X <= me.Position.X + sight; i++)
+            {
+                float distSq = (pellets[i].Position - me.Position).LengthSquared();
+                if (distSq < foodDistSq)
+                    (food, foodDistSq) = (pellets[i], distSq);
+            }
+
             if ((me.Position - me.LastBotProbePosition).LengthSquared() < 400f)
             {
                 me.BotStationarySeconds += 0.25f;
@@ -259,26 +267,25 @@ public sealed partial class AbsorbSimulation
 
     private void EatFood(float dt)
     {
-        for (int i = pellets.Count - 1; i >= 0; i--)
+        pellets.Sort((a, b) => a.Position.X.CompareTo(b.Position.X));
+        foreach (var cell in cells)
         {
-            var pellet = pellets[i];
-            if (pellet.NoConsumeSeconds > 0f)
+            float r = GetCellRadius(cell.Mass);
+            for (int i = FirstPelletAt(cell.Position.X - r); i < pellets.Count && pellets[i].Position.X <= cell.Position.X + r; i++)
             {
-                pellet.NoConsumeSeconds -= dt;
-                continue;
-            }
-
-            foreach (var cell in cells)
-            {
-                float r = GetCellRadius(cell.Mass);
-                if (MathF.Abs(cell.Position.X - pellet.Position.X) < r && (cell.Position - pellet.Position).LengthSquared() < r * r)
+                var pellet = pellets[i];
+                if (pellet.NoConsumeSeconds <= 0f && (cell.Position - pellet.Position).LengthSquared() < r * r)
                 {
                     cell.Mass += pellet is RedPellet ? 3f : 1f;
-                    pellets[i] = pellets[^1];
-                    pellets.RemoveAt(pellets.Count - 1);
-                    break;
+                    pellet.NoConsumeSeconds = float.PositiveInfinity;
                 }
             }
+        }
+
+        pellets.RemoveAll(p => float.IsPositiveInfinity(p.NoConsumeSeconds));
+        foreach (var pellet in pellets)
+        {
+            pellet.NoConsumeSeconds = Math.Max(0f, pellet.NoConsumeSeconds - dt);
         }
 
         for (int i = ejectedMasses.Count - 1; i >= 0; i--)
@@ -298,8 +305,22 @@ public sealed partial class AbsorbSimulation
         }
     }
 
+    /// <summary>Binary search in the pellets, which EatFood keeps sorted by X.</summary>
+    private int FirstPelletAt(float x)
+    {
+        int lo = 0;
+        for (int hi = pellets.Count; lo < hi;)
+        {
+            int mid = (lo + hi) / 2;
+            if (pellets[mid].Position.X < x) lo = mid + 1; else hi = mid;
+        }
+
+        return lo;
+    }
+
     private void VirusContacts()
     {
+        float maxCellRadius = cells.Count > 0 ? GetCellRadius(cells.Max(c => c.Mass)) : 0f;
         for (int v = viruses.Count - 1; v >= 0; v--)
         {
             var virus = viruses[v];
@@ -321,8 +342,11 @@ public sealed partial class AbsorbSimulation
             for (int i = 0; i < cells.Count; i++)
             {
                 var cell = cells[i];
-                float r = GetCellRadius(cell.Mass);
                 float distSq = (cell.Position - virus.Position).LengthSquared();
+                if (distSq > (maxCellRadius + virus.Radius) * (maxCellRadius + virus.Radius))
+                    continue;
+
+                float r = GetCellRadius(cell.Mass);
                 if (virus.Kind == VirusKind.Splitter)
                 {
                     if (cell.MergeLockedSeconds <= 0f && cell.Mass >= MinSplitMass && distSq < (r + virus.Radius * 0.6f) * (r + virus.Radius * 0.6f)
