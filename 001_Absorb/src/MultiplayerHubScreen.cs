@@ -391,8 +391,8 @@ internal sealed class MultiplayerHubScreen : AbsorbScene
         RequestRefresh();
         RefreshResult result = await pendingRefresh!;
         activeMasterHost = result.MasterHost;
-        ServerDirectoryInfo? server = result.Servers.FirstOrDefault(s => filter == "any"
-            || (s.IsRanked ? "ranked" : string.IsNullOrWhiteSpace(s.GameMode) ? "ffa" : s.GameMode).Contains(filter, StringComparison.OrdinalIgnoreCase));
+        ServerDirectoryInfo? server = result.Servers.FirstOrDefault(s => AbsorbRuntimeVersion.IsServerCompatibleForPlay(s.ServerVersion) && (filter == "any"
+            || (s.IsRanked ? "ranked" : string.IsNullOrWhiteSpace(s.GameMode) ? "ffa" : s.GameMode).Contains(filter, StringComparison.OrdinalIgnoreCase)));
         return server == null ? null : new MultiplayerScreen(GameApp, isHost: false, host: server.Address, port: server.Port, lobbyName: server.Name,
             directoryHost: ResolveDirectoryEndpoint(), directoryPort: MasterServerPort, advertiseAddress: advertiseAddress.Trim(), gameMode: "ffa", hostSettings: null);
     }
