@@ -55,18 +55,18 @@ public sealed partial class AbsorbGame : Game
             return;
         }
 
-        if (KeyPressed(musicPlayKey))
+        if (IsControlPressed(ControlAction.MusicPlay))
         {
             musicStoppedByPlayer = false;
         }
-        else if (KeyPressed(musicStopKey))
+        else if (IsControlPressed(ControlAction.MusicStop))
         {
             musicStoppedByPlayer = true;
         }
-        else if (KeyPressed(musicPreviousKey) || KeyPressed(musicNextKey))
+        else if (IsControlPressed(ControlAction.MusicPrevious) || IsControlPressed(ControlAction.MusicNext))
         {
             backgroundSongs[currentSongIndex].Stop();
-            var step = KeyPressed(musicNextKey) ? 1 : -1;
+            var step = IsControlPressed(ControlAction.MusicNext) ? 1 : -1;
             currentSongIndex = (currentSongIndex + step + backgroundSongs.Count) % backgroundSongs.Count;
             songStarted = false;
             musicStoppedByPlayer = false;
