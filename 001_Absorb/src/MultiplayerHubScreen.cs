@@ -379,7 +379,7 @@ internal sealed class MultiplayerHubScreen : AbsorbScene
                     directoryHost: directoryEndpoint,
                     directoryPort: MasterServerPort,
                     advertiseAddress: advertiseAddress.Trim(),
-                    gameMode: "ffa",
+                    gameMode: server.IsRanked ? "ranked" : server.GameMode,
                     hostSettings: null
                 )
             )
@@ -394,7 +394,7 @@ internal sealed class MultiplayerHubScreen : AbsorbScene
         ServerDirectoryInfo? server = result.Servers.FirstOrDefault(s => AbsorbRuntimeVersion.IsServerCompatibleForPlay(s.ServerVersion) && (filter == "any"
             || (s.IsRanked ? "ranked" : string.IsNullOrWhiteSpace(s.GameMode) ? "ffa" : s.GameMode).Contains(filter, StringComparison.OrdinalIgnoreCase)));
         return server == null ? null : new MultiplayerScreen(GameApp, isHost: false, host: server.Address, port: server.Port, lobbyName: server.Name,
-            directoryHost: ResolveDirectoryEndpoint(), directoryPort: MasterServerPort, advertiseAddress: advertiseAddress.Trim(), gameMode: "ffa", hostSettings: null);
+            directoryHost: ResolveDirectoryEndpoint(), directoryPort: MasterServerPort, advertiseAddress: advertiseAddress.Trim(), gameMode: server.IsRanked ? "ranked" : server.GameMode, hostSettings: null);
     }
 
     private void JoinDirect()

@@ -193,5 +193,7 @@ internal sealed class MultiplayerMenuScreen : AbsorbScene
         x = GameApp.DrawInputHint(batch, font, x, y, GameApp.GetPopupNavigationKeyboardHint(), ControllerButton.LStick, "Navigate", Color.White, size);
         x = GameApp.DrawInputHint(batch, font, x, y, "Enter", ControllerButton.A, "Select", Color.White, size);
         GameApp.DrawInputHint(batch, font, x, y, GameApp.GetKeyBindingLabel(AbsorbGame.ControlAction.UiBack), GameApp.GetControllerBinding(AbsorbGame.ControlAction.UiBack) ?? ControllerButton.B, "Back", Color.White, size);
+        string status = GameApp.OnlinePlayersCount >= 0 ? $"{GameApp.AccountStatusText}  |  {GameApp.OnlinePlayersCount} online" : GameApp.AccountStatusText;
+        batch.DrawString(status, font, size, new Vector2(GameApp.ScreenWidth - font.MeasureString(status, (uint)size).X - 14f, y), Color.White);
     }
 }

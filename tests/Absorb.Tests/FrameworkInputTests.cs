@@ -176,6 +176,28 @@ public class FrameworkInputTests : IDisposable
         Assert.Equal(1, clicks);
     }
 
+    [Fact]
+    public void Notification_TakesALeftPressInsideIt_FromTheScreensBeneath_AndLeavesOneOutside()
+    {
+        var notifications = new NotificationComponent { Size = new Point(800, 600) };
+        notifications.Show(new NotificationMessage { Title = "Credits", AutoDismiss = false, Anchor = NotificationAnchor.Center });
+        var time = new GameTime();
+        time.Advance(0.05f);
+        for (var frame = 0; frame < 10; frame++)
+            notifications.Update(time);
+        var size = Game.window is { } window ? new Point((int)window.Size.X, (int)window.Size.Y) : notifications.Size;
+
+        Frame(null, size.X / 2, size.Y / 2, MouseButton.Left);
+        notifications.Update(time);
+        Assert.False(mouse.IsButtonDown(MouseButton.Left));
+        Assert.True(mouse.IsButtonDown(MouseButton.Left, read: true));
+
+        Frame(null, -50, -50);
+        Frame(null, 1, 1, MouseButton.Left);
+        notifications.Update(time);
+        Assert.True(mouse.IsButtonDown(MouseButton.Left));
+    }
+
     private sealed class FloatComparer : IEqualityComparer<float>
     {
         public bool Equals(float a, float b) => MathF.Abs(a - b) < 0.001f;

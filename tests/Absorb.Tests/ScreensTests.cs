@@ -144,4 +144,17 @@ public class ScreensTests
             host.Unload();
         }
     }
+
+    [Fact]
+    public async Task QuickPlay_JoinsARankedServerAsRanked()
+    {
+        using MasterServerHost master = new(masterPort, "1.2.2.0", string.Empty, "YOUR_DIRECTORY_TOKEN", []);
+        master.Start();
+        using WebServerDirectoryClient directory = new($"http://127.0.0.1:{masterPort}", "YOUR_DIRECTORY_TOKEN");
+        await directory.RegisterServerAsync("Ranked Test", "127.0.0.1", FreePort(), 1, CancellationToken.None, "ranked", "1.2.2.0", false);
+
+        MultiplayerScreen? found = await new MultiplayerHubScreen(FocusedGame()).FindQuickPlayServerAsync("ranked");
+
+        Assert.Equal("ranked", Field<string>(found!, "gameMode"));
+    }
 }

@@ -67,6 +67,11 @@ public sealed class Mouse
 
     internal void Scroll(float delta) => WheelDelta += delta;
 
+    /// <summary>
+    /// Takes this frame's press of <paramref name="button"/>, so later readers see it held but not newly pressed.
+    /// </summary>
+    internal void Consume(MouseButton button) => downBefore[(int)button] = true;
+
     private void Advance(Func<int, bool> isDown)
     {
         (downBefore, down) = (down, downBefore);

@@ -380,6 +380,7 @@ public class NotificationComponent : IDrawableGameComponent
             if (!entry.RenderRect.Contains(p.X, p.Y))
                 continue;
 
+            mouse.Consume(MouseButton.Left);
             NotificationMessage msg = entry.Message;
             for (int b = 0; b < entry.ButtonRects.Count && b < msg.Buttons.Count; b++)
             {
