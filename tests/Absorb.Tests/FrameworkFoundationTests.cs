@@ -46,6 +46,12 @@ public class FrameworkFoundationTests : IDisposable
         Assert.Equal(27015, reread.GetInt("Network", "Port"));
         Assert.Equal("host port", reread.GetItem("Port")!.Comment!.Text);
         Assert.Equal("shown to others", reread.GetItem("Name")!.Comment!.Text);
+
+        // A section taken from the file, changed and handed back keeps its items.
+        ConfigSection video = reread.GetSection("Video")!;
+        video.Items.Add(new ConfigSectionItem { Name = "Height", Value = "1080" });
+        reread.Add(video);
+        Assert.Equal(new[] { "Width", "VSync", "Height" }, reread.GetSection("Video")!.Items.Select(i => i.Name));
     }
 
     [Fact]

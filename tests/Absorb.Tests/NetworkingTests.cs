@@ -60,6 +60,7 @@ public class NetworkingTests
 
         InvalidOperationException unknown = await Assert.ThrowsAsync<InvalidOperationException>(() => client.HeartbeatAsync("missing", 1, ct, "ffa", Version, false));
         Assert.Contains("Unknown server id", unknown.Message);
+        Assert.True(await IsDroppedAfterUnendedLine(port, 64 * 1024 + 1));
     }
 
     [Fact]
@@ -159,6 +160,29 @@ public class NetworkingTests
         Assert.Contains("Incompatible version (1.2.1.9)", refused.Message);
         Assert.False(client.IsConnected);
         Assert.Equal(0, server.ConnectedClients);
+        Assert.True(await IsDroppedAfterUnendedLine(port, 256 * 1024 + 1));
+    }
+
+    // Sends a line one char past the limit with no newline: the server must drop the connection without waiting for the end.
+    private static async Task<bool> IsDroppedAfterUnendedLine(int port, int length)
+    {
+        using TcpClient raw = new();
+        await raw.ConnectAsync(IPAddress.Loopback, port);
+        NetworkStream stream = raw.GetStream();
+        await stream.WriteAsync(new byte[length].Select(_ => (byte)'x').ToArray());
+        using CancellationTokenSource timeout = new(TimeSpan.FromSeconds(5));
+        try
+        {
+            return await stream.ReadAsync(new byte[1], timeout.Token) == 0;
+        }
+        catch (IOException)
+        {
+            return true;
+        }
+        catch (OperationCanceledException)
+        {
+            return false;
+        }
     }
 
     private static async Task WaitUntil(Func<bool> condition)

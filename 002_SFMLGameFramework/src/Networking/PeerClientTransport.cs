@@ -139,7 +139,8 @@ public sealed class PeerClientTransport : IDisposable
 
     private async Task ReceiveLoopAsync(CancellationToken cancellationToken)
     {
-        if (reader == null)
+        StreamReader? source = reader;
+        if (source == null)
         {
             return;
         }
@@ -152,7 +153,7 @@ public sealed class PeerClientTransport : IDisposable
         {
             while (!cancellationToken.IsCancellationRequested)
             {
-                string? line = await ReadLineWithLimitAsync(reader, cancellationToken);
+                string? line = await ReadLineWithLimitAsync(source, cancellationToken);
                 if (line == null)
                 {
                     break;
@@ -183,8 +184,12 @@ public sealed class PeerClientTransport : IDisposable
         }
         finally
         {
-            IsConnected = false;
-            Disconnected?.Invoke();
+            // A loop that outlived its connection leaves the state alone: a new connection may own it by now.
+            if (ReferenceEquals(reader, source))
+            {
+                IsConnected = false;
+                Disconnected?.Invoke();
+            }
         }
     }
 

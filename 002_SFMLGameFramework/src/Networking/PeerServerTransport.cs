@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 
 namespace SFML.Game.Framework.Networking;
 
@@ -220,26 +221,40 @@ public sealed class PeerServerTransport : IDisposable
             while (!cancellationToken.IsCancellationRequested)
             {
                 TcpClient client = await listener.AcceptTcpClientAsync(cancellationToken);
-                client.NoDelay = true;
-                client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
                 int peerId = Interlocked.Increment(ref nextPeerId);
-                NetworkStream stream = client.GetStream();
-
-                PeerState peer = new()
+                try
                 {
-                    Id = peerId,
-                    TcpClient = client,
-                    Reader = new StreamReader(stream),
-                    Writer = new StreamWriter(stream) { AutoFlush = true }
-                };
+                    client.NoDelay = true;
+                    client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
+                    NetworkStream stream = client.GetStream();
 
-                lock (peersLock)
-                {
-                    peers[peerId] = peer;
+                    PeerState peer = new()
+                    {
+                        Id = peerId,
+                        TcpClient = client,
+                        Reader = new StreamReader(stream),
+                        Writer = new StreamWriter(stream) { AutoFlush = true }
+                    };
+
+                    lock (peersLock)
+                    {
+                        peers[peerId] = peer;
+                    }
+
+                    PeerConnected?.Invoke(peerId, client.Client.RemoteEndPoint!);
+                    _ = Task.Run(() => PeerReceiveLoopAsync(peer, cancellationToken));
                 }
+                catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
+                {
+                    // One peer that fails while it is taken in is dropped; the listener keeps accepting.
+                    lock (peersLock)
+                    {
+                        peers.Remove(peerId);
+                    }
 
-                PeerConnected?.Invoke(peerId, client.Client.RemoteEndPoint!);
-                _ = Task.Run(() => PeerReceiveLoopAsync(peer, cancellationToken));
+                    client.Close();
+                    TransportError?.Invoke(ex.Message);
+                }
             }
         }
         catch (OperationCanceledException)
@@ -260,7 +275,7 @@ public sealed class PeerServerTransport : IDisposable
         {
             while (!cancellationToken.IsCancellationRequested)
             {
-                string? line = await peer.Reader.ReadLineAsync().WaitAsync(cancellationToken);
+                string? line = await ReadLineWithLimitAsync(peer.Reader, MaxInboundMessageChars, cancellationToken);
                 if (line is null)
                 {
                     break;
@@ -310,6 +325,32 @@ public sealed class PeerServerTransport : IDisposable
 
             PeerDisconnected?.Invoke(peer.Id);
         }
+    }
+
+    // Reads one line, but returns as soon as it grows past maxChars, so a line that never ends cannot fill memory.
+    internal static async Task<string?> ReadLineWithLimitAsync(StreamReader reader, int maxChars, CancellationToken cancellationToken)
+    {
+        StringBuilder builder = new();
+        char[] next = new char[1];
+        while (await reader.ReadAsync(next.AsMemory(), cancellationToken) > 0)
+        {
+            if (next[0] == '\n')
+            {
+                return builder.ToString();
+            }
+
+            if (next[0] != '\r')
+            {
+                builder.Append(next[0]);
+            }
+
+            if (builder.Length > maxChars)
+            {
+                return builder.ToString();
+            }
+        }
+
+        return builder.Length > 0 ? builder.ToString() : null;
     }
 
     private PeerState? GetPeer(int peerId)

@@ -220,7 +220,7 @@ public sealed class ServerDirectoryService : IDisposable
             using (StreamReader reader = new(stream))
             using (StreamWriter writer = new(stream) { AutoFlush = true })
             {
-                string? line = await reader.ReadLineAsync().WaitAsync(cancellationToken);
+                string? line = await PeerServerTransport.ReadLineWithLimitAsync(reader, MaxRequestLineChars, cancellationToken);
                 if (string.IsNullOrWhiteSpace(line))
                 {
                     return;

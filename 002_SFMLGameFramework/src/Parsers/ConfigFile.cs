@@ -43,10 +43,11 @@ namespace SFML.Game.Framework.Parsers
                 return;
 
             ConfigSection target = EnsureSection(section.Header);
+            List<ConfigSectionItem> items = section.Items.ToList();
 
             target.Items.Clear();
 
-            foreach (ConfigSectionItem item in section.Items)
+            foreach (ConfigSectionItem item in items)
             {
                 if (item == null || string.IsNullOrWhiteSpace(item.Name))
                     continue;
