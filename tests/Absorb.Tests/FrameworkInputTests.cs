@@ -84,6 +84,11 @@ public class FrameworkInputTests : IDisposable
         Assert.Equal("hI!2-3", box.Text);
         Assert.Equal(8, changes);
         Assert.True(keyboard.IsKeyDown(Keys.BackSpace) && keyboard.IsKeyDown(Keys.Back, read: true));
+
+        box.Text = "hI";
+        Frame(box);
+        Frame(box, Keys.Backspace);
+        Assert.Equal("h", box.Text);
     }
 
     [Fact]
@@ -147,7 +152,7 @@ public class FrameworkInputTests : IDisposable
     }
 
     [Fact]
-    public void Notification_Appears_RunsButtonActionWithGamepad_AndExpires()
+    public void Notification_Appears_RunsButtonActionOncePerGamepadPress_ExpiresAndClears()
     {
         var notifications = new NotificationComponent();
         var clicks = 0;
@@ -155,6 +160,9 @@ public class FrameworkInputTests : IDisposable
         notifications.NotificationClosed += message => closed.Add(message.Title);
         var prompt = new NotificationMessage { Title = "Restart", AutoDismiss = false };
         prompt.AddButton("Restart", _ => clicks++, closeAfterClick: true);
+        var follow = new NotificationMessage { Title = "Follow", AutoDismiss = false };
+        prompt.OnClosed = _ => notifications.Show(follow);
+        follow.OnClosed = _ => notifications.Show("Queued", "Shown while clearing.");
         notifications.Show(prompt);
         var toast = notifications.Show("Saved", "Settings saved.", durationSeconds: 0.5f);
         Assert.Equal(new[] { toast, prompt }, notifications.Notifications);
@@ -164,16 +172,21 @@ public class FrameworkInputTests : IDisposable
         notifications.Update(time);
         controller.IsConnected = true;
         controller.buttons[(int)ControllerButton.A] = true;
-        notifications.Update(time);
+        for (var frame = 0; frame < 3; frame++)
+            notifications.Update(time);
         controller.buttons[(int)ControllerButton.A] = false;
         Assert.Equal(1, clicks);
 
-        for (var frame = 0; frame < 60 && notifications.Notifications.Count > 0; frame++)
+        for (var frame = 0; frame < 60 && notifications.Notifications.Count > 1; frame++)
             notifications.Update(time);
 
-        Assert.Empty(notifications.Notifications);
+        Assert.Equal(new[] { follow }, notifications.Notifications);
         Assert.Equal(new[] { "Restart", "Saved" }, closed);
         Assert.Equal(1, clicks);
+
+        notifications.Clear(immediate: true);
+        Assert.Empty(notifications.Notifications);
+        Assert.Equal(new[] { "Restart", "Saved", "Follow" }, closed);
     }
 
     [Fact]

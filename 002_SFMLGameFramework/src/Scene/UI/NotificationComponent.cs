@@ -27,6 +27,7 @@ public class NotificationComponent : IDrawableGameComponent
     private float previousControllerPovX;
     private float previousControllerAxisY;
     private float previousControllerPovY;
+    private bool previousControllerConfirm;
     private float previousWheel;
     private readonly int notificationComponentId = Interlocked.Increment(ref nextNotificationComponentId);
     private bool isLinkHovered;
@@ -175,7 +176,7 @@ public class NotificationComponent : IDrawableGameComponent
     {
         if (immediate)
         {
-            foreach (ActiveNotification a in active)
+            foreach (ActiveNotification a in active.ToList())
                 NotifyClosed(a.Message);
             active.Clear();
             return;
@@ -222,7 +223,7 @@ public class NotificationComponent : IDrawableGameComponent
                 RemoveAnimationChannel($"notification.{entry.Id}.rect.y");
                 RemoveAnimationChannel($"notification.{entry.Id}.rect.w");
                 RemoveAnimationChannel($"notification.{entry.Id}.rect.h");
-                active.RemoveAt(i);
+                active.Remove(entry);
             }
         }
 
@@ -232,6 +233,8 @@ public class NotificationComponent : IDrawableGameComponent
 
     public void HandleInput()
     {
+        bool confirmWasDown = previousControllerConfirm;
+        previousControllerConfirm = IsControllerPressed(InputSystem.GetDevice<Controller>(), ControllerButton.A);
         if (!Visible || !Enabled || active.Count == 0)
         {
             isLinkHovered = false;
@@ -266,7 +269,7 @@ public class NotificationComponent : IDrawableGameComponent
                 else if (moveRight)
                     focusedButtonIndex = (focusedButtonIndex + 1) % buttonCount;
 
-                if (IsControllerPressed(controller, ControllerButton.A) &&
+                if (previousControllerConfirm && !confirmWasDown &&
                     focusedButtonIndex >= 0 && focusedButtonIndex < focused.Message.Buttons.Count)
                 {
                     NotificationActionButton button = focused.Message.Buttons[focusedButtonIndex];

@@ -90,6 +90,7 @@ public class TextBox : ControlBase
         }
 
         string workingText = Text ?? string.Empty;
+        caretIndex = Math.Clamp(caretIndex, 0, workingText.Length);
         bool changed = false;
 
         if (keyboard.IsKeyDown(Keys.Left))
