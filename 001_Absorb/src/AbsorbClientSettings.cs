@@ -137,6 +137,7 @@ namespace Absorb
             }
             catch
             {
+                return settings;
             }
 
             if (!string.IsNullOrWhiteSpace(legacyJsonPath) && File.Exists(legacyJsonPath))

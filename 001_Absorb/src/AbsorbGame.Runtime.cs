@@ -778,7 +778,7 @@ namespace Absorb
                 pendingKillsToSubmit = 0;
                 pendingDeathsToSubmit = 0;
                 pendingVirusKillsToSubmit = 0;
-                pendingTopMassToSubmit = Math.Max(pendingTopMassToSubmit, clientSettings.AccountTopMass);
+                pendingTopMassToSubmit = clientSettings.AccountTopMass;
                 lastObservedStatsBurstEventId = 0;
                 lastObservedEliminations = -1;
                 hadLivingCellLastTick = true;

@@ -87,8 +87,8 @@ internal abstract class AbsorbScene : Scene
             panel.Width,
             panel.Height);
         Rectangle outer = new Rectangle(panel.X + 1, panel.Y + 2, panel.Width, panel.Height);
-        batch.DrawRectangleRounded(inner, cornerRadius, new Color(0, 0, 0, 22), true, 1f);
-        batch.DrawRectangleRounded(outer, cornerRadius, new Color(0, 0, 0, 12), true, 1f);
+        batch.DrawRectangleRounded(inner, cornerRadius, new Color(0, 0, 0, Math.Clamp(alpha * 22 / 95, 0, 255)), true, 1f);
+        batch.DrawRectangleRounded(outer, cornerRadius, new Color(0, 0, 0, Math.Clamp(alpha * 12 / 95, 0, 255)), true, 1f);
     }
 
     protected void DrawPopupPanelBackground(
@@ -99,7 +99,7 @@ internal abstract class AbsorbScene : Scene
         int shadowAlpha = 95)
     {
         DrawPopupPanelShadow(batch, panel, cornerRadius, shadowAlpha);
-        batch.DrawRectangleRounded(panel, cornerRadius, new Color(232, 239, 248, 242), true, 1f);
+        batch.DrawRectangleRounded(panel, cornerRadius, new Color(232, 239, 248, Math.Clamp(fillAlpha * 242 / 198, 0, 255)), true, 1f);
     }
 
     protected static void DrawCoinIcon(GraphicsDrawer batch, Vector2 center, float radius)
@@ -142,8 +142,8 @@ internal abstract class AbsorbScene : Scene
             ? BuildDualKeyLabel(AbsorbGame.ControlAction.UiNavigateLeft, AbsorbGame.ControlAction.UiNavigateRight)
             : BuildDualKeyLabel(AbsorbGame.ControlAction.UiNavigateUp, AbsorbGame.ControlAction.UiNavigateDown);
         ControllerButton? navigationButton = navigationIsHorizontal
-            ? GameApp.GetControllerBinding(AbsorbGame.ControlAction.UiNavigateLeft) ?? ControllerButton.DPadRight
-            : GameApp.GetControllerBinding(AbsorbGame.ControlAction.UiNavigateUp) ?? ControllerButton.DPadRight;
+            ? GameApp.GetControllerBinding(AbsorbGame.ControlAction.UiNavigateLeft) ?? ControllerButton.Dpad
+            : GameApp.GetControllerBinding(AbsorbGame.ControlAction.UiNavigateUp) ?? ControllerButton.Dpad;
 
         string backKeyLabel = GameApp.GetKeyBindingLabel(AbsorbGame.ControlAction.UiBack);
         ControllerButton? backButton = GameApp.GetControllerBinding(AbsorbGame.ControlAction.UiBack) ?? ControllerButton.B;

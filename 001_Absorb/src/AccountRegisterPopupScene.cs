@@ -82,7 +82,7 @@ internal sealed class AccountRegisterPopupScene : AbsorbScene
 
         if (closing)
         {
-            if (ShouldFinalizePopupClose(GetPopupRect(), popupAnim))
+            if (ShouldFinalizePopupClose(GetPopupRect(), popupAnim) && pendingAuth is null)
             {
                 FinalizeClose();
             }

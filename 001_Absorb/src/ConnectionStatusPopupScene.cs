@@ -85,7 +85,7 @@ internal sealed class ConnectionStatusPopupScene : AbsorbScene
         Font font = GameApp.UiFont;
         int titleSize = Math.Clamp((int)MathF.Round(42f * UiScale), 24, 42);
         int messageSize = Math.Clamp((int)MathF.Round(22f * UiScale), 14, 22);
-        string fittedMessage = FitTextByWidth(font, message, messageSize, panel.Width - 58);
+        string fittedMessage = WrapTextByWidth(font, message, messageSize, panel.Width - 58);
         batch.DrawString(
             title,
             titleFont,
@@ -128,6 +128,27 @@ internal sealed class ConnectionStatusPopupScene : AbsorbScene
         }
 
         return "...";
+    }
+
+    private static string WrapTextByWidth(Font font, string text, int size, float maxWidth)
+    {
+        List<string> lines = [];
+        string current = string.Empty;
+        foreach (string word in text.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+        {
+            string candidate = string.IsNullOrWhiteSpace(current) ? word : current + " " + word;
+            if (string.IsNullOrWhiteSpace(current) || font.MeasureString(candidate, (uint)size).X <= maxWidth)
+            {
+                current = candidate;
+                continue;
+            }
+
+            lines.Add(FitTextByWidth(font, current, size, maxWidth));
+            current = word;
+        }
+
+        lines.Add(FitTextByWidth(font, current, size, maxWidth));
+        return string.Join('\n', lines);
     }
 
     private Rectangle GetPanelRect()

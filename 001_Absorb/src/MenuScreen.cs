@@ -19,6 +19,7 @@ internal sealed class MenuScreen : AbsorbScene
     private readonly string[] menuDescriptions = ["Play solo against bots", "Play online or ranked", "Tweak audio and controls", "See the credits", "Quit the game"];
     private int selectedIndex;
     private int hoveredIndex = -1;
+    private Vector2 lastMousePosition;
     private float previousStickY;
     private float previousPovY;
     private float previousStickX;
@@ -212,16 +213,18 @@ internal sealed class MenuScreen : AbsorbScene
             hoveredIndex = -1;
         }
 
-        // Mouse hover
+        // Mouse hover: a cursor that moves onto a tile selects it, a resting one leaves the selection alone
         hoveredIndex = -1;
         Vector2 mouse = GameApp.MousePosition();
+        bool mouseMoved = mouse.X != lastMousePosition.X || mouse.Y != lastMousePosition.Y;
+        lastMousePosition = mouse;
         for (int i = 0; i < menuItems.Length; i++)
         {
             Rectangle tileRect = GetTileRect(i);
             if (Contains(tileRect, mouse))
             {
                 hoveredIndex = i;
-                selectedIndex = i;
+                selectedIndex = mouseMoved ? i : selectedIndex;
                 break;
             }
         }
@@ -229,6 +232,7 @@ internal sealed class MenuScreen : AbsorbScene
         // Mouse click
         if (GameApp.MouseClickedLeft() && hoveredIndex >= 0)
         {
+            selectedIndex = hoveredIndex;
             ActivateSelected();
             return true;
         }

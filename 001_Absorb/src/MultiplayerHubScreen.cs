@@ -132,7 +132,7 @@ internal sealed class MultiplayerHubScreen : AbsorbScene
         {
             if (pendingRefresh.IsFaulted)
             {
-                _ = pendingRefresh.Exception?.Message;
+                GameApp.NotifyWarning("Server Browser", pendingRefresh.Exception?.GetBaseException().Message ?? "Refresh failed.");
             }
             else
             {
@@ -465,12 +465,15 @@ internal sealed class MultiplayerHubScreen : AbsorbScene
             return;
         }
 
+        // Seeds are taken before the directory found last time is cleared, since it is one of them.
+        IEnumerable<string> directorySeeds = GetDirectorySeeds(joinAddress.Trim());
         servers.Clear();
         selectedServerIndex = -1;
         listScrollOffset = 0;
         activeMasterHost = string.Empty;
         activeMasterCount = 0;
         string directHost = joinAddress.Trim();
+        int directPort = joinPort;
         pendingRefresh = Task.Run(async () =>
         {
             RefreshResult result = new();
@@ -493,7 +496,7 @@ internal sealed class MultiplayerHubScreen : AbsorbScene
                 }
             }
 
-            foreach (string seed in GetDirectorySeeds(directHost))
+            foreach (string seed in directorySeeds)
             {
                 if (DirectoryEndpointUtil.IsWebDirectoryEndpoint(seed))
                 {
@@ -624,7 +627,7 @@ internal sealed class MultiplayerHubScreen : AbsorbScene
                 try
                 {
                     ServerDirectoryProbe probe = new();
-                    ServerDirectoryInfo? direct = await probe.QueryAsync(directHost, GameServerPort, "absorb");
+                    ServerDirectoryInfo? direct = await probe.QueryAsync(directHost, directPort, "absorb");
                     if (direct != null)
                     {
                         if (AbsorbRuntimeVersion.IsServerCompatibleForPlay(direct.ServerVersion))

@@ -16,6 +16,7 @@ internal sealed class MultiplayerMenuScreen : AbsorbScene
     private readonly string[] menuItems = ["Server Browser", "Quick Play", "Store", "Leaderboard", "Daily Reward", "Back"];
     private readonly string[] menuDescriptions = ["Browse, host or join servers", "Join the first open server of a mode", "Skins and power-ups", "Top players by stats", "Claim your daily coins", "Return to the main menu"];
     private int selectedIndex;
+    private Vector2 lastMousePosition;
     private float previousStickY;
     private float previousPovY;
     private float animTime;
@@ -57,12 +58,14 @@ internal sealed class MultiplayerMenuScreen : AbsorbScene
         }
 
         Vector2 mouse = GameApp.MousePosition();
+        bool mouseMoved = mouse.X != lastMousePosition.X || mouse.Y != lastMousePosition.Y;
+        lastMousePosition = mouse;
         for (int i = 0; i < menuItems.Length; i++)
         {
             Rectangle tile = GetTileRect(i);
             if (mouse.X >= tile.X && mouse.X <= tile.Right && mouse.Y >= tile.Y && mouse.Y <= tile.Bottom)
             {
-                selectedIndex = i;
+                selectedIndex = mouseMoved ? i : selectedIndex;
                 if (GameApp.MouseClickedLeft())
                 {
                     Activate(i);

@@ -423,7 +423,7 @@ internal sealed class AccountWebClient : IDisposable
 			return 0;
 		}
 
-		if (value.TryGetInt32(out var i))
+		if (value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var i))
 		{
 			return i;
 		}
@@ -438,7 +438,7 @@ internal sealed class AccountWebClient : IDisposable
 			return 0L;
 		}
 
-		if (value.TryGetInt64(out var l))
+		if (value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var l))
 		{
 			return l;
 		}

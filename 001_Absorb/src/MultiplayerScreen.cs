@@ -976,7 +976,7 @@ namespace Absorb
             {
                 var webDirectory = IsWebDirectoryEndpoint(resolvedMasterHost);
                 ServerDirectoryClient? tcpDirectory = webDirectory ? null : new ServerDirectoryClient(resolvedMasterHost, directoryPort);
-                WebServerDirectoryClient? httpDirectory = webDirectory ? new WebServerDirectoryClient(resolvedMasterHost, "YOUR_DIRECTORY_TOKEN", null) : null;
+                using WebServerDirectoryClient? httpDirectory = webDirectory ? new WebServerDirectoryClient(resolvedMasterHost, "YOUR_DIRECTORY_TOKEN", null) : null;
                 var failures = 0;
                 while (!monitorCts.IsCancellationRequested && registeredServerId != null)
                 {
@@ -1047,8 +1047,6 @@ namespace Absorb
 
                     await Task.Delay(1500, monitorCts.Token);
                 }
-
-                httpDirectory?.Dispose();
             }, monitorCts.Token);
         }
 

@@ -80,7 +80,7 @@ namespace Absorb
             {
                 pendingName = UpdateTextInput(pendingName, 16);
             }
-            if ((GameApp.ControllerConnected && GameApp.ControllerPressed(ControllerButton.Y)) || GameApp.RawKeyPressed(Keys.R))
+            if ((GameApp.ControllerConnected && GameApp.ControllerPressed(ControllerButton.Y)) || (selectedRow != 0 && GameApp.RawKeyPressed(Keys.R)))
             {
                 pendingName = $"Player-{Random.Shared.Next(1000, 9999)}";
                 selectedActionIndex = 2;

@@ -534,7 +534,7 @@ internal static class VirusRenderHelper
                 var barnacleStroke = isGreenBarnacle
                     ? new Color(31, 68, 41, Math.Min(255, alpha))
                     : new Color(72, 46, 44, Math.Min(255, alpha));
-                spriteBatch.DrawCircle(c + new Vector2(barnacleRadius * 0.12f, barnacleRadius * 0.18f), barnacleRadius * 0.9f, new Color(7, 12, 19, 38));
+                spriteBatch.DrawCircle(c + new Vector2(barnacleRadius * 0.12f, barnacleRadius * 0.18f), barnacleRadius * 0.9f, new Color(7, 12, 19, Math.Min(alpha, 38)));
                 spriteBatch.DrawCircle(c, barnacleRadius, barnacleColor);
                 if (drawBorder)
                 {

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using MasterServer;
 using Xunit;
 
@@ -72,6 +73,39 @@ public sealed class AccountTests : IDisposable
 
         Assert.True((await game.LoginOrRegisterAccountAsync("banned", "secret", register: false)).IsBanned);
         Assert.False(game.IsAccountLoggedIn);
+
+        using var nulls = new AccountWebClient(accountEndpoint, new HttpClient(new Reply("{\"ok\":true,\"onlinePlayers\":null,\"profile\":{\"kills\":\"3\",\"mmr\":null,\"dailyRewardLastClaimUtcTicks\":null}}")));
+        var parsed = await nulls.LoginAsync("ann", "secret", "test");
+        Assert.True(parsed.Success);
+        Assert.Equal((0, 0, 0L), (parsed.Profile!.Kills, parsed.Profile.Mmr, parsed.Profile.DailyRewardLastClaimUtcTicks));
+    }
+
+    private sealed class Reply(string json) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(json) });
+    }
+
+    [Fact]
+    public async Task TopMassStaysWithTheAccountThatReachedIt()
+    {
+        var game = new AbsorbGame();
+        static WorldSnapshot Round(float mass) => new() { PlayerStatuses = { new PlayerStatusSnapshot { OwnerId = 1, IsAlive = true, Mass = mass } } };
+        async Task<int> ListedTopMass(string user)
+        {
+            var submitting = typeof(AbsorbGame).GetField("accountStatsSubmitInFlight", BindingFlags.NonPublic | BindingFlags.Instance)!;
+            for (var i = 0; i < 200 && (bool)submitting.GetValue(game)!; i++)
+                await Task.Delay(20);
+            return (await game.GetAccountLeaderboardAsync()).Top.Single(e => e.Username == user).TopMass;
+        }
+
+        await game.LoginOrRegisterAccountAsync("dan", "secret", register: true, email: "dan@example.org");
+        game.TrackAndSubmitAccountStats(Round(900), 1, 1f);
+        Assert.Equal(900, await ListedTopMass("dan"));
+        game.LogoutAccount();
+        await game.LoginOrRegisterAccountAsync("eve", "secret", register: true, email: "eve@example.org");
+        game.TrackAndSubmitAccountStats(Round(40), 1, 1f);
+        Assert.Equal(40, await ListedTopMass("eve"));
     }
 
     [Fact]

@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using MasterServer;
 using SFML.Game.Framework;
+using SFML.Game.Framework.Graphics;
 using SFML.Game.Framework.Input;
 using SFML.Game.Framework.Input.Devices;
 using SFML.Game.Framework.Networking;
@@ -17,6 +18,7 @@ public class ScreensCollection { }
 public class ScreensTests
 {
     private readonly Keyboard keyboard = InputSystem.GetDevice<Keyboard>()!;
+    private readonly Mouse mouse = InputSystem.GetDevice<Mouse>()!;
     private readonly GameTime time = new();
     private readonly int masterPort = FreePort();
     private Keys held = Keys.D;
@@ -39,6 +41,9 @@ public class ScreensTests
 
     private static T Field<T>(object owner, string name) =>
         (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
+
+    private static T Call<T>(object owner, string name, params object[] args) =>
+        (T)owner.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static)!.Invoke(owner, args)!;
 
     private void Frame(AbsorbGame game, params Keys[] held)
     {
@@ -82,6 +87,61 @@ public class ScreensTests
             Frame(game);
         DeathScreen death = Assert.IsType<DeathScreen>(Assert.Single(game.SceneSystem.Scenes));
         Assert.Contains(bot.Name, Field<string>(death, "message"));
+    }
+
+    [Fact]
+    public void MenusKeepTheKeyboardSelectionUnderAnIdleCursor_AndNameEntryTypesR()
+    {
+        AbsorbGame game = FocusedGame();
+        foreach ((AbsorbScene menu, Keys step) in new (AbsorbScene, Keys)[] { (new MenuScreen(game), Keys.Right), (new MultiplayerMenuScreen(game), Keys.Down) })
+        {
+            game.ChangeScene(menu);
+            Rectangle tile = Call<Rectangle>(menu, "GetTileRect", 0);
+            mouse.Inject(new Point(tile.X + 4, tile.Y + 4));
+            Frame(game);
+            Frame(game, step);
+            Frame(game);
+            Assert.Equal(1, Field<int>(menu, "selectedIndex"));
+        }
+
+        mouse.Inject(Point.Zero);
+        NameEntryPopupScene names = new(game, NameEntryPopupScene.TargetMode.Multiplayer);
+        game.ChangeScene(names);
+        string typed = Field<string>(names, "pendingName");
+        foreach (Keys key in new[] { Keys.R, Keys.O, Keys.R })
+        {
+            Frame(game, key);
+            Frame(game);
+        }
+
+        Assert.Equal(typed + "ror", Field<string>(names, "pendingName"));
+    }
+
+    [Fact]
+    public void ConnectionPopupShowsALongMessageOnWrappedLines()
+    {
+        AbsorbGame game = FocusedGame();
+        typeof(AbsorbGame).GetProperty(nameof(AbsorbGame.UiFont))!.SetValue(game, game.Content.LoadFont("Fonts/DejaVuSans.ttf"));
+        ConnectionStatusPopupScene popup = new(game, "Unable to Host", "Port 8093 is already in use. Close other server instances and retry.", () => { });
+        game.ChangeScene(popup);
+        for (int i = 0; i < 120; i++)
+            Frame(game);
+
+        RenderTarget2D target = new(game.ScreenWidth, game.ScreenHeight);
+        using (GraphicsDrawer drawer = new(game.GraphicsDevice))
+        {
+            game.GraphicsDevice.SetRenderTarget(target);
+            popup.Draw(time, drawer);
+            game.GraphicsDevice.SetRenderTarget(null!);
+        }
+
+        SFML.Graphics.Image image = target.RenderTexture.Texture.CopyToImage();
+        Rectangle panel = Call<Rectangle>(popup, "GetPanelRect");
+        int secondLineText = 0;
+        for (int y = panel.Y + 92 + 28; y < panel.Bottom; y++)
+            for (int x = panel.X + 20; x < panel.Right - 20; x++)
+                secondLineText += image.GetPixel((uint)x, (uint)y).R < 160 ? 1 : 0;
+        Assert.True(secondLineText > 50, $"{secondLineText} text pixels below the first line");
     }
 
     private static int FreePort()
