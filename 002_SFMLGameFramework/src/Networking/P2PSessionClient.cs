@@ -118,7 +118,7 @@ namespace SFML.Game.Framework.Networking
                 await welcomeTcs.Task.WaitAsync(TimeSpan.FromSeconds(6), cancellationToken);
 
                 IsConnected = true;
-                telemetryCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                telemetryCts = new CancellationTokenSource();
                 telemetryTask = Task.Run(() => TelemetryLoopAsync(telemetryCts.Token));
             }
             catch

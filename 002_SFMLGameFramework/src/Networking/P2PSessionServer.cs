@@ -80,7 +80,18 @@ public sealed class P2PSessionServer<TInput, TSnapshot> : IDisposable
         serverTransport.MessageReceived += OnPeerMessageReceived;
         serverTransport.TransportError += OnTransportError;
 
-        await serverTransport.StartAsync(Port, cancellationToken);
+        try
+        {
+            await serverTransport.StartAsync(Port, cancellationToken);
+        }
+        catch
+        {
+            serverTransport.PeerConnected -= OnPeerConnected;
+            serverTransport.PeerDisconnected -= OnPeerDisconnected;
+            serverTransport.MessageReceived -= OnPeerMessageReceived;
+            serverTransport.TransportError -= OnTransportError;
+            throw;
+        }
         Log($"Session host started on {Port} (game={gameId}).");
     }
 

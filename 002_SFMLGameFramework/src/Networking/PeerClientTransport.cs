@@ -67,9 +67,9 @@ public sealed class PeerClientTransport : IDisposable
                 AutoFlush = true
             };
 
-            receiveCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-            receiveTask = Task.Run(() => ReceiveLoopAsync(receiveCts.Token));
+            receiveCts = new CancellationTokenSource();
             IsConnected = true;
+            receiveTask = Task.Run(() => ReceiveLoopAsync(receiveCts.Token));
         }
         catch
         {

@@ -203,6 +203,9 @@ public sealed class PeerServerTransport : IDisposable
                 peer.SendLock.Release();
             }
         }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        {
+        }
         catch
         {
             DisconnectPeer(peer.Id);

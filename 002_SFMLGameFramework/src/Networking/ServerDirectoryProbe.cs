@@ -42,7 +42,7 @@ public sealed class ServerDirectoryProbe
                 return info;
             }
         }
-        catch (OperationCanceledException)
+        catch (Exception ex) when (ex is OperationCanceledException or SocketException)
         {
         }
 

@@ -486,17 +486,25 @@ public sealed class ServerDirectoryService : IDisposable
 
             while (!cancellationToken.IsCancellationRequested)
             {
-                UdpReceiveResult recv = await discoverySocket.ReceiveAsync(cancellationToken);
-                string text = Encoding.UTF8.GetString(recv.Buffer);
-                if (!string.Equals(text, "SGF_MASTER_DISCOVERY_V1", StringComparison.Ordinal))
+                try
                 {
-                    continue;
-                }
+                    UdpReceiveResult recv = await discoverySocket.ReceiveAsync(cancellationToken);
+                    string text = Encoding.UTF8.GetString(recv.Buffer);
+                    if (!string.Equals(text, "SGF_MASTER_DISCOVERY_V1", StringComparison.Ordinal))
+                    {
+                        continue;
+                    }
 
-                Log($"DISCOVERY ping from {recv.RemoteEndPoint}");
-                string response = $"SGF_MASTER_HERE_V1|{Port}";
-                byte[] payload = Encoding.UTF8.GetBytes(response);
-                await discoverySocket.SendAsync(payload, recv.RemoteEndPoint, cancellationToken);
+                    Log($"DISCOVERY ping from {recv.RemoteEndPoint}");
+                    string response = $"SGF_MASTER_HERE_V1|{Port}";
+                    byte[] payload = Encoding.UTF8.GetBytes(response);
+                    await discoverySocket.SendAsync(payload, recv.RemoteEndPoint, cancellationToken);
+                }
+                catch (SocketException ex)
+                {
+                    // One failed receive or reply does not end discovery.
+                    Log($"Discovery reply failed: {ex.Message}");
+                }
             }
         }
         catch (OperationCanceledException)

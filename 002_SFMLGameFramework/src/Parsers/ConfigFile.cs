@@ -295,6 +295,7 @@ namespace SFML.Game.Framework.Parsers
 
                 string rightSide = rawLine.Substring(idx + 1).Trim();
                 SplitInlineComment(rightSide, out string value, out string? commentText);
+                value = value.Replace(" \\#", " #").Replace(" \\;", " ;");
 
                 Set(currentSection.Header, name, value, commentText);
             }
@@ -321,7 +322,8 @@ namespace SFML.Game.Framework.Parsers
                     if (item == null || string.IsNullOrWhiteSpace(item.Name))
                         continue;
 
-                    string entry = item.Name + " = " + (item.Value ?? string.Empty);
+                    // " #" and " ;" inside a value are written as " \#" and " \;" so that reading does not take them for a comment.
+                    string entry = item.Name + " = " + (item.Value ?? string.Empty).Replace(" #", " \\#").Replace(" ;", " \\;");
 
                     if (item.Comment != null && !string.IsNullOrWhiteSpace(item.Comment.Text))
                         entry += "  # " + item.Comment.Text.Trim();

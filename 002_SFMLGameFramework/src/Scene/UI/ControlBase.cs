@@ -283,7 +283,8 @@ namespace SFML.Game.Framework.Scene.UI
 
                 if (isMouseOver)
                 {
-                    MouseHover?.Invoke(new ControlMouseEventArgs(this, mpos, MouseButton.None));
+                    if (wasMouseOver)
+                        MouseHover?.Invoke(new ControlMouseEventArgs(this, mpos, MouseButton.None));
 
                     if (lastMousePos.X != mpos.X || lastMousePos.Y != mpos.Y)
                         MouseMove?.Invoke(new ControlMouseEventArgs(this, mpos, MouseButton.None));

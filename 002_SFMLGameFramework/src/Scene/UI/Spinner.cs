@@ -112,7 +112,8 @@ namespace SFML.Game.Framework.Scene.UI
             phaseTarget += dt * Math.Max(0f, Speed);
             phase = AnimateFloatChannel("phase", phaseTarget, dt, smoothTime: 0.060f, maxSpeed: 400f);
 
-            float wrap = MathF.PI * 4f;
+            // Whole turns of the trail (phase), the default halo pulse (x2.4) and the center pulse (x2.1).
+            float wrap = MathF.PI * 20f;
             if (phase > wrap)
             {
                 phase -= wrap;

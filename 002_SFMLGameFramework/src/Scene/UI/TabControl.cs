@@ -269,6 +269,12 @@ public class TabControl : ControlBase
             DrawNavigationArrow(graphicsBatch, GetRightArrowRect(), isLeft: false);
         }
 
+        for (int i = 0; i < tabs.Count; i++)
+        {
+            graphicsBatch.DrawRectangleRounded(GetTabRect(i), CornerRadius, NormalFill, filled: true);
+            graphicsBatch.DrawRectangleRounded(GetTabRect(i), CornerRadius, NormalBorder, filled: false, thickness: 1.2f);
+        }
+
         float step = TabWidth + TabGap;
         Rectangle selectedRect = new(
             X: (int)MathF.Round(Position.X + selectedVisualIndex * step),

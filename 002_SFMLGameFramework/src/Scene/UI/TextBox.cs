@@ -346,7 +346,7 @@ public class TextBox : ControlBase
             return true;
         }
 
-        if (key == Keys.Comma)
+        if (key == Keys.Comma && AllowSpecialChars)
         {
             value = shift && AllowSpecialChars ? '<' : ',';
             return true;
@@ -358,19 +358,19 @@ public class TextBox : ControlBase
             return true;
         }
 
-        if (key == Keys.Equal)
+        if (key == Keys.Equal && AllowSpecialChars)
         {
             value = shift && AllowSpecialChars ? '+' : '=';
             return true;
         }
 
-        if (key == Keys.Slash)
+        if (key == Keys.Slash && AllowSpecialChars)
         {
             value = shift && AllowSpecialChars ? '?' : '/';
             return true;
         }
 
-        if (key == Keys.Semicolon)
+        if (key == Keys.Semicolon && AllowSpecialChars)
         {
             value = shift && AllowSpecialChars ? ':' : ';';
             return true;

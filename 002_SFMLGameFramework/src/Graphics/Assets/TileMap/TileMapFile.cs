@@ -137,6 +137,8 @@ public static class TileMapFile
                 throw new InvalidDataException("Tile map texture length is corrupt.");
 
             byte[] texture = reader.ReadBytes(textureLength);
+            if (texture.Length != textureLength)
+                throw new EndOfStreamException();
 
             return new TileMapData(mapWidth, mapHeight, tileWidth, tileHeight, textureName, layers[0], collisions, categories,
                 markerTypes, markerData, frameLists, durations, loops, layerNames, layers, texture);
@@ -144,6 +146,10 @@ public static class TileMapFile
         catch (EndOfStreamException ex)
         {
             throw new InvalidDataException("Tile map data is truncated.", ex);
+        }
+        catch (OverflowException ex)
+        {
+            throw new InvalidDataException("Tile map header is corrupt.", ex);
         }
     }
 }
