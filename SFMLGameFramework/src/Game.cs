@@ -175,8 +175,8 @@ public class Game : IGameWindow
     /// <summary>
     /// Called at a fixed rate of 60 steps per second.
     /// </summary>
-    /// <param name="game">Timing information for the fixed step.</param>
-    public virtual void FixedUpdate(GameTime game)
+    /// <param name="gameTime">Timing information for the fixed step.</param>
+    public virtual void FixedUpdate(GameTime gameTime)
     {
     }
 

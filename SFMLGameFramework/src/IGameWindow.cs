@@ -13,7 +13,7 @@ public interface IGameWindow
 
     void Update(GameTime gameTime);
 
-    void FixedUpdate(GameTime game);
+    void FixedUpdate(GameTime gameTime);
 
     void Initialize();
 

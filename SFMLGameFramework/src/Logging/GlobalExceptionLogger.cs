@@ -39,13 +39,13 @@ public static class GlobalExceptionLogger
         {
             string message = $"Unhandled exception: {exception}";
             Logger logger = loggerProvider?.Invoke() ?? LogFactory.GetLogger("global");
-            logger.Write(message, EntryType.Fatel, (object?)owner ?? typeof(GlobalExceptionLogger));
+            logger.Write(message, EntryType.Fatel, owner ?? typeof(GlobalExceptionLogger));
 
             try
             {
                 string? path = logFilePathProvider?.Invoke();
                 if (!string.IsNullOrWhiteSpace(path))
-                    File.AppendAllText(path, logger.Format(message, EntryType.Fatel, (object?)owner ?? typeof(GlobalExceptionLogger)) + Environment.NewLine);
+                    File.AppendAllText(path, logger.Format(message, EntryType.Fatel, owner ?? typeof(GlobalExceptionLogger)) + Environment.NewLine);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {

@@ -12,8 +12,7 @@ namespace SFML.Game.Framework.Networking
             if (string.IsNullOrWhiteSpace(version))
                 return false;
 
-            int cmp = RuntimeVersionUtil.CompareVersions(version.Trim(), MinimumSupportedVersion);
-            return cmp >= 0;
+            return RuntimeVersionUtil.CompareVersions(version.Trim(), MinimumSupportedVersion) >= 0;
         }
 
         public static string BuildRejectedVersionMessage(string version)

@@ -495,7 +495,7 @@ namespace SFML.Game.Framework.Networking
             public string Game { get; set; } = string.Empty;
             public int PlayerId { get; set; }
             public string ServerVersion { get; set; } = string.Empty;
-            public string MinSupportedVersion { get; set; } = "1.2.2.0";
+            public string MinSupportedVersion { get; set; } = NetworkVersionPolicy.MinimumSupportedVersion;
         }
 
         private sealed class SnapshotMessage

@@ -422,7 +422,7 @@ public sealed class P2PSessionServer<TInput, TSnapshot> : IDisposable
             Game = gameId,
             PlayerId = playerId,
             ServerVersion = ServerVersion,
-            MinSupportedVersion = "1.2.2.0"
+            MinSupportedVersion = NetworkVersionPolicy.MinimumSupportedVersion
         };
         _ = serverTransport.SendToAsync(peerId, JsonSerializer.Serialize(welcome, jsonOptions));
 
@@ -537,7 +537,7 @@ public sealed class P2PSessionServer<TInput, TSnapshot> : IDisposable
         public string Game { get; set; } = string.Empty;
         public int PlayerId { get; set; }
         public string ServerVersion { get; set; } = string.Empty;
-        public string MinSupportedVersion { get; set; } = "1.2.2.0";
+        public string MinSupportedVersion { get; set; } = NetworkVersionPolicy.MinimumSupportedVersion;
     }
 
     private sealed class InputMessage

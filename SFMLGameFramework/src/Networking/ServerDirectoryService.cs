@@ -490,14 +490,13 @@ public sealed class ServerDirectoryService : IDisposable
                 {
                     UdpReceiveResult recv = await discoverySocket.ReceiveAsync(cancellationToken);
                     string text = Encoding.UTF8.GetString(recv.Buffer);
-                    if (!string.Equals(text, "SGF_MASTER_DISCOVERY_V1", StringComparison.Ordinal))
+                    if (!string.Equals(text, MasterDiscoveryProtocol.DiscoverMessage, StringComparison.Ordinal))
                     {
                         continue;
                     }
 
                     Log($"DISCOVERY ping from {recv.RemoteEndPoint}");
-                    string response = $"SGF_MASTER_HERE_V1|{Port}";
-                    byte[] payload = Encoding.UTF8.GetBytes(response);
+                    byte[] payload = Encoding.UTF8.GetBytes($"{MasterDiscoveryProtocol.ResponsePrefix}|{Port}");
                     await discoverySocket.SendAsync(payload, recv.RemoteEndPoint, cancellationToken);
                 }
                 catch (SocketException ex)

@@ -157,32 +157,32 @@ namespace SFML.Game.Framework.Parsers
 
         public int GetInt(string name, int defaultValue = 0)
         {
-            return TryParseInt(GetString(name), defaultValue);
+            return ParseIntOrDefault(GetString(name), defaultValue);
         }
 
         public int GetInt(string sectionHeader, string name, int defaultValue = 0)
         {
-            return TryParseInt(GetString(sectionHeader, name, string.Empty), defaultValue);
+            return ParseIntOrDefault(GetString(sectionHeader, name, string.Empty), defaultValue);
         }
 
         public float GetFloat(string name, float defaultValue = 0f)
         {
-            return TryParseFloat(GetString(name), defaultValue);
+            return ParseFloatOrDefault(GetString(name), defaultValue);
         }
 
         public float GetFloat(string sectionHeader, string name, float defaultValue = 0f)
         {
-            return TryParseFloat(GetString(sectionHeader, name, string.Empty), defaultValue);
+            return ParseFloatOrDefault(GetString(sectionHeader, name, string.Empty), defaultValue);
         }
 
         public bool GetBool(string name, bool defaultValue = false)
         {
-            return TryParseBool(GetString(name), defaultValue);
+            return ParseBoolOrDefault(GetString(name), defaultValue);
         }
 
         public bool GetBool(string sectionHeader, string name, bool defaultValue = false)
         {
-            return TryParseBool(GetString(sectionHeader, name, string.Empty), defaultValue);
+            return ParseBoolOrDefault(GetString(sectionHeader, name, string.Empty), defaultValue);
         }
 
         public ConfigSection? GetSection(string header)
@@ -412,7 +412,7 @@ namespace SFML.Game.Framework.Parsers
             return header.Trim();
         }
 
-        private static int TryParseInt(string text, int fallback)
+        private static int ParseIntOrDefault(string text, int fallback)
         {
             if (int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int a))
                 return a;
@@ -423,7 +423,7 @@ namespace SFML.Game.Framework.Parsers
             return fallback;
         }
 
-        private static float TryParseFloat(string text, float fallback)
+        private static float ParseFloatOrDefault(string text, float fallback)
         {
             if (float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float a))
                 return a;
@@ -434,7 +434,7 @@ namespace SFML.Game.Framework.Parsers
             return fallback;
         }
 
-        private static bool TryParseBool(string value, bool defaultValue)
+        private static bool ParseBoolOrDefault(string value, bool defaultValue)
         {
             if (bool.TryParse(value, out bool b))
                 return b;

@@ -115,7 +115,7 @@ public class ComboBox : ControlBase
 
     public override void Update(GameTime frameTime)
     {
-        var dt = MathF.Min(Math.Max(frameTime.UnscaledDelta, 0.004166667f), 0.100f);
+        var dt = MathF.Min(Math.Max(frameTime.UnscaledDelta, 1f / 240f), 0.100f);
         var target = IsDropDownOpen ? 1f : 0f;
         var baseSpeed = 100f;
         var smooth = 0.085f;
@@ -147,17 +147,17 @@ public class ComboBox : ControlBase
         if (mouse != null)
         {
             var pos = mouse.Position;
-            var overClosed = bounds.Contains(pos.X, pos.Y);
-            var overOpen = IsDropDownOpen && dropDown.Contains(pos.X, pos.Y);
+            var overBox = bounds.Contains(pos.X, pos.Y);
+            var overDropDown = IsDropDownOpen && dropDown.Contains(pos.X, pos.Y);
 
             if (mouse.IsButtonDown(MouseButton.Left))
             {
-                if (overClosed)
+                if (overBox)
                 {
                     Focus();
                     IsDropDownOpen = !IsDropDownOpen;
                 }
-                else if (overOpen)
+                else if (overDropDown)
                 {
                     var itemIndex = GetDropDownIndexAt(pos);
                     if (itemIndex >= 0)
@@ -182,7 +182,7 @@ public class ComboBox : ControlBase
                 var wheelDelta = mouse.WheelDelta - previousWheel;
                 previousWheel = mouse.WheelDelta;
 
-                if (overOpen && MathF.Abs(wheelDelta) > 0.001f)
+                if (overDropDown && MathF.Abs(wheelDelta) > 0.001f)
                 {
                     var direction = wheelDelta > 0f ? -1 : 1;
                     var maxStart = Math.Max(0, items.Count - GetVisibleItemCount());
@@ -233,7 +233,7 @@ public class ComboBox : ControlBase
             return;
 
         var current = selectedIndex < 0 ? 0 : selectedIndex;
-        var visibleCount = Math.Max(1, GetVisibleItemCount() - 1);
+        var pageStep = Math.Max(1, GetVisibleItemCount() - 1);
         var changed = false;
 
         if (downDown)
@@ -262,13 +262,13 @@ public class ComboBox : ControlBase
 
         if (pageDownDown)
         {
-            current = Math.Min(items.Count - 1, current + visibleCount);
+            current = Math.Min(items.Count - 1, current + pageStep);
             changed = true;
         }
 
         if (pageUpDown)
         {
-            current = Math.Max(0, current - visibleCount);
+            current = Math.Max(0, current - pageStep);
             changed = true;
         }
 
@@ -449,12 +449,12 @@ public class ComboBox : ControlBase
 
     private void DrawChevron(GraphicsDrawer graphicsBatch, Rectangle bounds, Color color)
     {
-        var prefix = bounds.Right - 16f;
+        var centerX = bounds.Right - 16f;
         var y = bounds.Y + bounds.Height * 0.5f + 1f;
 
-        var start = new Vector2(prefix - 5f, y - 2f);
-        var middle = new Vector2(prefix, y + 3f);
-        var end = new Vector2(prefix + 5f, y - 2f);
+        var start = new Vector2(centerX - 5f, y - 2f);
+        var middle = new Vector2(centerX, y + 3f);
+        var end = new Vector2(centerX + 5f, y - 2f);
 
         graphicsBatch.DrawLine(start, middle, color, 1.6f);
         graphicsBatch.DrawLine(middle, end, color, 1.6f);

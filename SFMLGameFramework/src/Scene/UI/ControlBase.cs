@@ -25,12 +25,12 @@ namespace SFML.Game.Framework.Scene.UI
         public event ControlEventHandler? Click;
 
         /// <summary>
-        /// Emitted when a keyboard key is pressed while this control has residence focus.
+        /// Emitted when a keyboard key is pressed while this control has focus.
         /// </summary>
         public event KeyEventHandler? KeyDown;
 
         /// <summary>
-        /// Emitted when a held keyboard key is released while this control has residence focus.
+        /// Emitted when a held keyboard key is released while this control has focus.
         /// </summary>
         public event KeyEventHandler? KeyUp;
 
@@ -289,10 +289,10 @@ namespace SFML.Game.Framework.Scene.UI
                     if (lastMousePos.X != mpos.X || lastMousePos.Y != mpos.Y)
                         MouseMove?.Invoke(new ControlMouseEventArgs(this, mpos, MouseButton.None));
 
-                    bool leftDown = mouse.IsButtonDown(MouseButton.Left);
-                    bool wasDown = mouse.IsButtonDown(MouseButton.Left, read: true);
+                    bool leftPressed = mouse.IsButtonDown(MouseButton.Left);
+                    bool leftHeld = mouse.IsButtonDown(MouseButton.Left, read: true);
 
-                    if (leftDown)
+                    if (leftPressed)
                     {
                         if (CanFocus) Focus();
 
@@ -300,7 +300,7 @@ namespace SFML.Game.Framework.Scene.UI
                         MouseDown?.Invoke(new ControlMouseEventArgs(this, mpos, MouseButton.Left));
                     }
 
-                    if (wasLeftButtonHeld && !wasDown)
+                    if (wasLeftButtonHeld && !leftHeld)
                     {
                         MouseUp?.Invoke(new ControlMouseEventArgs(this, mpos, MouseButton.Left));
 
@@ -320,24 +320,24 @@ namespace SFML.Game.Framework.Scene.UI
                 lastMousePos = mpos;
             }
 
-            // Only route keyboard operations directly to this component when holding residence focus.
+            // Only route keyboard operations directly to this component when holding focus.
             if (keyboard is not null && Focused)
             {
-                HashSet<Keys> pressedThisFrame = new();
+                HashSet<Keys> heldThisFrame = new();
 
                 foreach (Keys key in Enum.GetValues<Keys>())
                 {
-                    bool wasDown = keyboard.IsKeyDown(key, read: true);
-                    bool isDown = keyboard.IsKeyDown(key);
+                    bool isHeld = keyboard.IsKeyDown(key, read: true);
+                    bool justPressed = keyboard.IsKeyDown(key);
                     bool heldAlready = heldKeys.Contains(key);
 
-                    if (isDown) KeyDown?.Invoke(new ControlKeyEventArgs(this, key));
-                    if (wasDown) pressedThisFrame.Add(key);
+                    if (justPressed) KeyDown?.Invoke(new ControlKeyEventArgs(this, key));
+                    if (isHeld) heldThisFrame.Add(key);
                     else if (heldAlready) KeyUp?.Invoke(new ControlKeyEventArgs(this, key));
                 }
 
                 heldKeys.Clear();
-                foreach (Keys key in pressedThisFrame) heldKeys.Add(key);
+                foreach (Keys key in heldThisFrame) heldKeys.Add(key);
             }
         }
 

@@ -916,8 +916,7 @@ public class NotificationComponent : IDrawableGameComponent
             height += titleSize + 6;
         }
 
-        Color msgColor = model.MessageColor;
-        List<StyledLine> lines = BuildStyledLines(model, textWidth, bodySize, msgColor);
+        List<StyledLine> lines = BuildStyledLines(model, textWidth, bodySize, model.MessageColor);
         float bodyHeight = MeasureStyledHeight(lines);
         height += (int)MathF.Ceiling(bodyHeight);
 

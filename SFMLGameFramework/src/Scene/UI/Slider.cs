@@ -92,10 +92,10 @@ namespace SFML.Game.Framework.Scene.UI
             var keyboard = Input.InputSystem.GetDevice<Input.Devices.Keyboard>();
             if (mouse is not null)
             {
-                bool down = mouse.IsButtonDown(Input.Devices.MouseButton.Left);
-                bool previouslyDown = mouse.IsButtonDown(Input.Devices.MouseButton.Left, previous: true);
+                bool pressed = mouse.IsButtonDown(Input.Devices.MouseButton.Left);
+                bool held = mouse.IsButtonDown(Input.Devices.MouseButton.Left, previous: true);
 
-                if (IsMouseOver && down)
+                if (IsMouseOver && pressed)
                 {
                     dragging = true;
                     Focus();
@@ -104,7 +104,7 @@ namespace SFML.Game.Framework.Scene.UI
 
                 if (dragging)
                 {
-                    if (previouslyDown)
+                    if (held)
                         SetValueFromMouseX(mouse.Position.X, raiseEvent: true);
                     else
                         dragging = false;
@@ -153,9 +153,9 @@ namespace SFML.Game.Framework.Scene.UI
             Color progress = UseSwitchStyle
                 ? new Color(74, 188, 96, 236)
                 : Background;
-            float u = Math.Max(hoverBlend, focusBlend);
-            if (u > 0.001f)
-                progress = progress.Lighten(0.07f * u);
+            float highlight = Math.Max(hoverBlend, focusBlend);
+            if (highlight > 0.001f)
+                progress = progress.Lighten(0.07f * highlight);
 
             graphicsBatch.DrawRectangleRounded(track, track.Height * 0.5f, baseTrack, true, 1f);
 
@@ -165,8 +165,8 @@ namespace SFML.Game.Framework.Scene.UI
             // Handle.
             float handleR = Math.Max(9f, b.Height * 0.34f);
             Color handle = new Color(239, 245, 255, 248);
-            if (u > 0.001f)
-                handle = handle.Lighten(0.05f * u);
+            if (highlight > 0.001f)
+                handle = handle.Lighten(0.05f * highlight);
             graphicsBatch.DrawCircle(new Vector2(handleX + 1.3f, handleY + 1.6f), handleR, new Color(8, 15, 27, 42), true, 1f);
             graphicsBatch.DrawCircle(new Vector2(handleX, handleY), handleR, handle, true, 1f);
             float ringThickness = 1.1f + (0.8f * focusBlend);

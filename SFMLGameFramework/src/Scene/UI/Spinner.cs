@@ -193,8 +193,8 @@ namespace SFML.Game.Framework.Scene.UI
             // --- Center pulse ---
             if (DrawCenterPulse)
             {
-                float c1 = 0.64f + (0.36f * MathF.Sin(phase * 2.1f));
-                float centerR = MathF.Max(1.1f, DotMinRadius * 0.7f) + (c1 * 0.95f);
+                float centerPulse = 0.64f + (0.36f * MathF.Sin(phase * 2.1f));
+                float centerR = MathF.Max(1.1f, DotMinRadius * 0.7f) + (centerPulse * 0.95f);
                 byte centerA = (byte)Math.Clamp(CenterColor.A * (0.7f + (0.3f * pulse)), 0f, 255f);
 
                 graphicsBatch.DrawCircle(

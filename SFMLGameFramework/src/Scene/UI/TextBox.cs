@@ -314,15 +314,13 @@ public class TextBox : ControlBase
         if (AllowDigits && key >= Keys.D0 && key <= Keys.D9)
         {
             int digit = key - Keys.D0;
-            char c;
             if (shift && AllowSpecialChars && TryMapShiftedDigit(digit, out char shifted))
             {
                 value = shifted;
             }
             else
             {
-                c = (char)('0' + digit);
-                value = c;
+                value = (char)('0' + digit);
             }
             return true;
         }
