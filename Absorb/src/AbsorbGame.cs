@@ -10,7 +10,6 @@ using SFML.Game.Framework.Graphics;
 using SFML.Game.Framework.Input.Devices;
 using SFML.Game.Framework.Networking;
 using SFML.Graphics;
-using Colour = SFML.Game.Framework.Colour;
 
 namespace Absorb;
 
