@@ -116,7 +116,7 @@ public sealed partial class AbsorbGame : Game
         return key switch
         {
             Keys.Escape => "Esc",
-            >= Keys.Num0 and <= Keys.Num9 => ((int)(key - Keys.Num0)).ToString(),
+            >= Keys.Num0 and <= Keys.Num9 => (key - Keys.Num0).ToString(),
             _ => key.ToString()
         };
     }

@@ -259,8 +259,8 @@ public sealed partial class AbsorbGame : Game
         gameplayCameraInitialized = false;
         gameplayCameraOwnerId = int.MinValue;
         gameplayCameraHadTrackedCell = false;
-        SceneSystem.AnimationManager.RemoveAnimationChannel("absorb.world.camera");
-        SceneSystem.AnimationManager.RemoveAnimationChannel("absorb.world.zoom");
+        SceneSystem.AnimationManager.RemoveAnimationChannel(CameraChannel);
+        SceneSystem.AnimationManager.RemoveAnimationChannel(ZoomChannel);
         SceneSystem.AnimationManager.RemoveAnimationChannel("absorb.world.flow.origin");
         SceneSystem.AnimationManager.RemoveAnimationChannel("absorb.world.flow.direction");
         SceneSystem.AnimationManager.RemoveAnimationChannel("absorb.world.flow.strength");

@@ -44,16 +44,16 @@ internal abstract class AbsorbScene : Scene
 
     protected Rectangle ApplyPopupAnimation(Rectangle baseRect, float progress, bool closing)
     {
-        float clamped = AnimationSmoothing.SmoothStep01(Math.Clamp(progress, 0f, 1f));
+        float eased = AnimationSmoothing.SmoothStep01(Math.Clamp(progress, 0f, 1f));
         int animatedY;
         if (closing)
         {
             float closeY = GameApp.ScreenHeight + baseRect.Height + 5f;
-            animatedY = (int)MathF.Round(baseRect.Y + (1f - clamped) * (closeY - baseRect.Y));
+            animatedY = (int)MathF.Round(baseRect.Y + (1f - eased) * (closeY - baseRect.Y));
         }
         else
         {
-            float slide = (1f - clamped) * 52f;
+            float slide = (1f - eased) * 52f;
             animatedY = (int)MathF.Round(baseRect.Y + slide);
         }
         return new Rectangle(baseRect.X, animatedY, baseRect.Width, baseRect.Height);
@@ -202,11 +202,11 @@ internal abstract class AbsorbScene : Scene
 
     private string BuildDualKeyLabel(AbsorbGame.ControlAction first, AbsorbGame.ControlAction second)
     {
-        string a = GameApp.GetKeyBindingLabel(first);
-        string b = GameApp.GetKeyBindingLabel(second);
-        if (string.Equals(a, b, StringComparison.OrdinalIgnoreCase))
-            return a;
-        return $"{a}/{b}";
+        string firstLabel = GameApp.GetKeyBindingLabel(first);
+        string secondLabel = GameApp.GetKeyBindingLabel(second);
+        if (string.Equals(firstLabel, secondLabel, StringComparison.OrdinalIgnoreCase))
+            return firstLabel;
+        return $"{firstLabel}/{secondLabel}";
     }
 
     private static float MeasurePopupHintWidth(Font font, string keyLabel, string description, int fontSize, bool usingController)
@@ -231,8 +231,7 @@ internal abstract class AbsorbScene : Scene
 
     private static float SmoothStep01(float t)
     {
-        float clamped = AnimationSmoothing.SmoothStep01(t);
-        return clamped;
+        return AnimationSmoothing.SmoothStep01(t);
     }
 
     protected static void DrawPopupContentFade(

@@ -14,7 +14,7 @@ public sealed partial class AbsorbSimulation
             WorldHeight = WorldHeight,
             RoundEnded = roundEnded,
             RoundWinnerText = roundWinnerText,
-            RoundRestartSecondsRemaining = roundEnded ? R(Math.Max(0f, roundRestartSeconds), 2) : 0f,
+            RoundRestartSecondsRemaining = roundEnded ? RoundFinite(Math.Max(0f, roundRestartSeconds), 2) : 0f,
             GameMode = currentMode,
             RoundNumber = roundNumber,
             TargetWinMass = targetWinMass,
@@ -30,7 +30,7 @@ public sealed partial class AbsorbSimulation
             {
                 OwnerId = o.Id, IsBot = o.IsBot, Name = o.Name, TeamIndex = o.TeamIndex, TeamPower = (byte)o.Power,
                 NeedsPowerSelection = selecting && NeedsPower(o), IsAlive = massByOwner.ContainsKey(o.Id),
-                Mass = R(massByOwner.GetValueOrDefault(o.Id), 2), Eliminations = o.Eliminations
+                Mass = RoundFinite(massByOwner.GetValueOrDefault(o.Id), 2), Eliminations = o.Eliminations
             });
         }
 
@@ -53,7 +53,7 @@ public sealed partial class AbsorbSimulation
                 {
                     TeamIndex = team, TeamName = TeamNames[team], ConnectedPlayers = members.Count,
                     AlivePlayers = members.Count(o => massByOwner.ContainsKey(o.Id)), Eliminations = members.Sum(o => o.Eliminations),
-                    TotalMass = R(members.Sum(o => massByOwner.GetValueOrDefault(o.Id)), 1)
+                    TotalMass = RoundFinite(members.Sum(o => massByOwner.GetValueOrDefault(o.Id)), 1)
                 });
             }
         }
@@ -62,27 +62,27 @@ public sealed partial class AbsorbSimulation
         {
             snapshot.Cells.Add(new CellSnapshot
             {
-                Id = c.Id, OwnerId = c.OwnerId, IsBot = c.IsBot, Name = c.Name, SkinId = c.SkinId, X = R(c.Position.X, 1), Y = R(c.Position.Y, 1),
-                Vx = R(c.Velocity.X, 1), Vy = R(c.Velocity.Y, 1), Mass = R(c.Mass, 2), R = c.Color.R, G = c.Color.G, B = c.Color.B
+                Id = c.Id, OwnerId = c.OwnerId, IsBot = c.IsBot, Name = c.Name, SkinId = c.SkinId, X = RoundFinite(c.Position.X, 1), Y = RoundFinite(c.Position.Y, 1),
+                Vx = RoundFinite(c.Velocity.X, 1), Vy = RoundFinite(c.Velocity.Y, 1), Mass = RoundFinite(c.Mass, 2), R = c.Color.R, G = c.Color.G, B = c.Color.B
             });
         }
 
         foreach (var p in pellets)
         {
-            snapshot.Pellets.Add(new PelletSnapshot { Id = p.Id, X = R(p.Position.X, 0), Y = R(p.Position.Y, 0) });
+            snapshot.Pellets.Add(new PelletSnapshot { Id = p.Id, X = RoundFinite(p.Position.X, 0), Y = RoundFinite(p.Position.Y, 0) });
         }
 
         foreach (var f in flowers)
         {
-            snapshot.Flowers.Add(new FlowerSnapshot { Id = f.Id, X = R(f.Position.X, 0), Y = R(f.Position.Y, 0), Radius = R(f.Radius, 1) });
+            snapshot.Flowers.Add(new FlowerSnapshot { Id = f.Id, X = RoundFinite(f.Position.X, 0), Y = RoundFinite(f.Position.Y, 0), Radius = RoundFinite(f.Radius, 1) });
         }
 
         foreach (var v in viruses)
         {
             snapshot.Viruses.Add(new VirusSnapshot
             {
-                Type = (byte)v.Kind, Id = v.Id, X = R(v.Position.X, 1), Y = R(v.Position.Y, 1), Vx = R(v.Velocity.X, 1), Vy = R(v.Velocity.Y, 1),
-                Radius = R(v.Radius, 1), StoredMass = R(v.StoredMass, 1)
+                Type = (byte)v.Kind, Id = v.Id, X = RoundFinite(v.Position.X, 1), Y = RoundFinite(v.Position.Y, 1), Vx = RoundFinite(v.Velocity.X, 1), Vy = RoundFinite(v.Velocity.Y, 1),
+                Radius = RoundFinite(v.Radius, 1), StoredMass = RoundFinite(v.StoredMass, 1)
             });
         }
 
@@ -90,7 +90,7 @@ public sealed partial class AbsorbSimulation
         {
             snapshot.EjectedMasses.Add(new EjectedMassSnapshot
             {
-                Id = e.Id, OwnerId = e.OwnerId, X = R(e.Position.X, 1), Y = R(e.Position.Y, 1), Mass = R(e.Mass, 1), SkinId = e.SkinId,
+                Id = e.Id, OwnerId = e.OwnerId, X = RoundFinite(e.Position.X, 1), Y = RoundFinite(e.Position.Y, 1), Mass = RoundFinite(e.Mass, 1), SkinId = e.SkinId,
                 R = e.Color.R, G = e.Color.G, B = e.Color.B
             });
         }
@@ -99,7 +99,7 @@ public sealed partial class AbsorbSimulation
         {
             snapshot.BurstEvents.Add(new BurstEventSnapshot
             {
-                EventId = e.EventId, X = R(e.X, 1), Y = R(e.Y, 1), FoodCount = e.FoodCount, BurstType = e.BurstType,
+                EventId = e.EventId, X = RoundFinite(e.X, 1), Y = RoundFinite(e.Y, 1), FoodCount = e.FoodCount, BurstType = e.BurstType,
                 SourceOwnerId = e.SourceOwnerId, TargetOwnerId = e.TargetOwnerId, IsVirusExplosion = e.IsVirusExplosion
             });
         }
@@ -115,5 +115,5 @@ public sealed partial class AbsorbSimulation
         return snapshot;
     }
 
-    private static float R(float value, int digits) => float.IsFinite(value) ? MathF.Round(value, digits) : 0f;
+    private static float RoundFinite(float value, int digits) => float.IsFinite(value) ? MathF.Round(value, digits) : 0f;
 }

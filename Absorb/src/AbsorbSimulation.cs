@@ -176,8 +176,8 @@ public sealed partial class AbsorbSimulation
     {
         if (ownerById.TryGetValue(ownerId, out var owner))
         {
-            owner.SpeedBoostSeconds = Finite(speedBoostSeconds, 0f, 86400f);
-            owner.StartMassBoostSeconds = Finite(startMassBoostSeconds, 0f, 86400f);
+            owner.SpeedBoostSeconds = ClampFinite(speedBoostSeconds, 0f, 86400f);
+            owner.StartMassBoostSeconds = ClampFinite(startMassBoostSeconds, 0f, 86400f);
         }
     }
 
@@ -207,8 +207,8 @@ public sealed partial class AbsorbSimulation
         if (ownerById.TryGetValue(ownerId, out var owner))
         {
             owner.Input = new PlayerInput(
-                Finite(input.MoveX, -1f, 1f),
-                Finite(input.MoveY, -1f, 1f),
+                ClampFinite(input.MoveX, -1f, 1f),
+                ClampFinite(input.MoveY, -1f, 1f),
                 input.Boost,
                 input.Split || owner.Input.Split,
                 input.Eject || owner.Input.Eject);
@@ -377,7 +377,7 @@ public sealed partial class AbsorbSimulation
         return new Vector2(Math.Clamp(position.X, r, WorldWidth - r), Math.Clamp(position.Y, r, WorldHeight - r));
     }
 
-    private static float Finite(float value, float min, float max) => float.IsFinite(value) ? Math.Clamp(value, min, max) : 0f;
+    private static float ClampFinite(float value, float min, float max) => float.IsFinite(value) ? Math.Clamp(value, min, max) : 0f;
 
     private sealed class Owner
     {

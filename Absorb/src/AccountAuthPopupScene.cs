@@ -345,15 +345,15 @@ namespace Absorb
 
         private Rectangle GetPopupRect()
         {
-            int margin = Math.Clamp((int)MathF.Round(42f * UiScale), 34, 42);
+            int inputHeight = Math.Clamp((int)MathF.Round(42f * UiScale), 34, 42);
             int sectionGap = Math.Clamp((int)MathF.Round(24f * UiScale), 16, 28);
-            int contentInset = Math.Clamp((int)MathF.Round(14f * UiScale), 10, 18);
-            int inputHeight = Math.Clamp((int)MathF.Round(34f * UiScale), 30, 36);
-            int toggleHeight = Math.Clamp((int)MathF.Round(10f * UiScale), 6, 12);
+            int keepRowGap = Math.Clamp((int)MathF.Round(14f * UiScale), 10, 18);
+            int keepRowHeight = Math.Clamp((int)MathF.Round(34f * UiScale), 30, 36);
+            int registerLinkGap = Math.Clamp((int)MathF.Round(10f * UiScale), 6, 12);
             int registerHeight = Math.Clamp((int)MathF.Round(22f * UiScale), 18, 24);
             float popupHeight = Math.Clamp((int)MathF.Round(94f * UiScale), 74, 104)
-                              + margin + sectionGap + margin + contentInset + inputHeight
-                              + toggleHeight
+                              + inputHeight + sectionGap + inputHeight + keepRowGap + keepRowHeight
+                              + registerLinkGap
                               + registerHeight + 10f;
             Rectangle popup = BuildResponsivePopupRect(620f * UiScale, popupHeight, 420f, 180f, 18f, 18f, 84f);
             return ApplyHorizontalShake(ApplyPopupAnimation(popup, popupAnim, closing), errorShakeTimer, ErrorShakeDuration);
@@ -362,19 +362,19 @@ namespace Absorb
         private void GetLayoutRects(Rectangle popup, out Rectangle userRect, out Rectangle passRect, out Rectangle keepRect, out Rectangle registerRect)
         {
             int margin = Math.Clamp((int)MathF.Round(24f * UiScale), 16, 24);
-            int popupPadding = Math.Clamp((int)MathF.Round(42f * UiScale), 34, 42);
+            int inputHeight = Math.Clamp((int)MathF.Round(42f * UiScale), 34, 42);
             int sectionGap = Math.Clamp((int)MathF.Round(24f * UiScale), 16, 28);
-            int contentInset = Math.Clamp((int)MathF.Round(14f * UiScale), 10, 18);
-            int inputHeight = Math.Clamp((int)MathF.Round(34f * UiScale), 30, 36);
-            int toggleHeight = Math.Clamp((int)MathF.Round(10f * UiScale), 6, 12);
-            int supportHeight = Math.Clamp((int)MathF.Round(22f * UiScale), 18, 24);
+            int keepRowGap = Math.Clamp((int)MathF.Round(14f * UiScale), 10, 18);
+            int keepRowHeight = Math.Clamp((int)MathF.Round(34f * UiScale), 30, 36);
+            int registerLinkGap = Math.Clamp((int)MathF.Round(10f * UiScale), 6, 12);
+            int registerLinkHeight = Math.Clamp((int)MathF.Round(22f * UiScale), 18, 24);
             int inputTop = popup.Y + Math.Clamp((int)MathF.Round(94f * UiScale), 74, 104);
             int width = popup.Width - margin * 2;
 
-            userRect = new Rectangle(popup.X + margin, inputTop, width, popupPadding);
-            passRect = new Rectangle(userRect.X, userRect.Bottom + sectionGap, width, popupPadding);
-            keepRect = new Rectangle(userRect.X, passRect.Bottom + contentInset, width, inputHeight);
-            registerRect = new Rectangle(userRect.X, keepRect.Bottom + toggleHeight, width, supportHeight);
+            userRect = new Rectangle(popup.X + margin, inputTop, width, inputHeight);
+            passRect = new Rectangle(userRect.X, userRect.Bottom + sectionGap, width, inputHeight);
+            keepRect = new Rectangle(userRect.X, passRect.Bottom + keepRowGap, width, keepRowHeight);
+            registerRect = new Rectangle(userRect.X, keepRect.Bottom + registerLinkGap, width, registerLinkHeight);
         }
 
         private static void DrawRegisterLink(GraphicsDrawer batch, SFML.Game.Framework.Content.Font font, Rectangle rect, bool hoveredOrSelected)

@@ -92,16 +92,16 @@ namespace Absorb
             int visibleRows = leaderboard != null && leaderboard.Success
                 ? Math.Clamp(Math.Min(10, leaderboard.Top.Count) + (leaderboard.Self != null && leaderboard.Self.Rank > 10 ? 2 : 0), 4, 12)
                 : 5;
-            int rowsHeight = 44 + (visibleRows * rowHeight) + 20;
+            int tableHeight = 44 + (visibleRows * rowHeight) + 20;
             int panelY = popupRect.Y + 88;
-            var rows = new Rectangle(popupRect.X + 24, panelY, popupRect.Width - 48, rowsHeight);
-            Rectangle headerRect = new Rectangle(rows.X, rows.Y, rows.Width, 36);
+            var tableRect = new Rectangle(popupRect.X + 24, panelY, popupRect.Width - 48, tableHeight);
+            Rectangle headerRect = new Rectangle(tableRect.X, tableRect.Y, tableRect.Width, 36);
 
             batch.Begin();
             batch.DrawRectangle(new Rectangle(0, 0, GameApp.ScreenWidth, GameApp.ScreenHeight), new Color(6, 11, 18, PopupOverlayAlpha(179, popupAnim)));
             DrawPopupPanelBackground(batch, popupRect, 12f, PopupOverlayAlpha(198, popupAnim), PopupOverlayAlpha(95, popupAnim));
-            batch.DrawRectangleRounded(rows, 10f, new Color(246, 250, 255, 246));
-            batch.DrawRectangleRounded(rows, 10f, new Color(158, 174, 196, 210), false, 1.8f);
+            batch.DrawRectangleRounded(tableRect, 10f, new Color(246, 250, 255, 246));
+            batch.DrawRectangleRounded(tableRect, 10f, new Color(158, 174, 196, 210), false, 1.8f);
             batch.DrawRectangleRounded(headerRect, 8f, new Color(227, 236, 248, 236));
             batch.End();
 
@@ -115,16 +115,16 @@ namespace Absorb
             batch.DrawString("Leaderboard", titleFont, titleSize, new Vector2(popupRect.X + 24, popupRect.Y + 22), new Color(46, 60, 80));
             batch.DrawString(statusText, uiFont, uiSize, new Vector2(popupRect.X + 24, popupRect.Y + 58), new Color(94, 108, 126));
 
-            float rankX = rows.X + 16f;
-            float nameX = rows.X + 74f;
-            float kdX = rows.X + rows.Width - 220f;
-            float massX = rows.X + rows.Width - 88f;
+            float rankX = tableRect.X + 16f;
+            float nameX = tableRect.X + 74f;
+            float kdX = tableRect.X + tableRect.Width - 220f;
+            float massX = tableRect.X + tableRect.Width - 88f;
 
             DrawTableHeader(batch, uiFont, rowFontSize, headerRect, rankX, nameX, kdX, massX);
 
             if (pendingLeaderboard != null)
             {
-                DrawSpinnerCentered(loadingSpinner, frameTime, batch, new Vector2(rows.X + (rows.Width * 0.5f), rows.Y + (rows.Height * 0.5f)));
+                DrawSpinnerCentered(loadingSpinner, frameTime, batch, new Vector2(tableRect.X + (tableRect.Width * 0.5f), tableRect.Y + (tableRect.Height * 0.5f)));
             }
             else if (leaderboard == null || !leaderboard.Success || leaderboard.Top.Count == 0)
             {
@@ -134,7 +134,7 @@ namespace Absorb
                     emptyText,
                     uiFont,
                     rowFontSize,
-                    new Vector2(rows.X + ((rows.Width - textWidth) * 0.5f), rows.Y + 62),
+                    new Vector2(tableRect.X + ((tableRect.Width - textWidth) * 0.5f), tableRect.Y + 62),
                     new Color(108, 121, 138));
             }
             else
@@ -144,7 +144,7 @@ namespace Absorb
                 {
                     AccountLeaderboardEntry entry = leaderboard.Top[i];
                     int rowY = headerRect.Bottom + 8 + (i * rowHeight);
-                    var rowRect = new Rectangle(rows.X + 6, rowY, rows.Width - 12, rowHeight - 4);
+                    var rowRect = new Rectangle(tableRect.X + 6, rowY, tableRect.Width - 12, rowHeight - 4);
                     bool highlight = IsSelfEntry(entry);
                     DrawLeaderboardRow(batch, uiFont, rowRect, entry, rowFontSize, rankX, nameX, kdX, massX, highlight);
                 }
@@ -154,9 +154,9 @@ namespace Absorb
                     && !leaderboard.Top.Any(e => string.Equals(e.Username, leaderboard.Self.Username, StringComparison.OrdinalIgnoreCase)))
                 {
                     int separatorY = headerRect.Bottom + 8 + (topCount * rowHeight) + 4;
-                    batch.DrawLine(new Vector2(rows.X + 12f, separatorY), new Vector2(rows.Right - 12f, separatorY), new Color(154, 170, 191, 180), 1.6f);
+                    batch.DrawLine(new Vector2(tableRect.X + 12f, separatorY), new Vector2(tableRect.Right - 12f, separatorY), new Color(154, 170, 191, 180), 1.6f);
 
-                    var selfRect = new Rectangle(rows.X + 6, separatorY + 10, rows.Width - 12, rowHeight - 4);
+                    var selfRect = new Rectangle(tableRect.X + 6, separatorY + 10, tableRect.Width - 12, rowHeight - 4);
                     DrawLeaderboardRow(batch, uiFont, selfRect, leaderboard.Self, rowFontSize, rankX, nameX, kdX, massX, highlight: true);
                 }
             }

@@ -77,11 +77,11 @@ namespace Absorb
             int nameBarHeight = Math.Clamp((int)MathF.Round(58f * UiScale), 44, 58);
             int afterNameGap = Math.Clamp((int)MathF.Round(10f * UiScale), 6, 12);
             int statsCellHeight = Math.Clamp((int)MathF.Round(36f * UiScale), 30, 38);
-            int coinsStripHeight = Math.Clamp((int)MathF.Round(42f * UiScale), 34, 44);
+            int statValuesHeight = Math.Clamp((int)MathF.Round(42f * UiScale), 34, 44);
             const int statsPadding = 10;
             const int statsGapY = 8;
             const int statsStripBottomPadding = 10;
-            int statsStripHeight = statsPadding + statsCellHeight + statsGapY + coinsStripHeight + statsStripBottomPadding;
+            int statsStripHeight = statsPadding + statsCellHeight + statsGapY + statValuesHeight + statsStripBottomPadding;
             int afterStatsGap = Math.Clamp((int)MathF.Round(10f * UiScale), 6, 12);
             int footerRowHeight = Math.Clamp((int)MathF.Round(30f * UiScale), 24, 32);
 
@@ -90,7 +90,7 @@ namespace Absorb
             var nameBar = new Rectangle(panel.X, panel.Y, panel.Width, nameBarHeight);
             var statsStrip = new Rectangle(panel.X, nameBar.Bottom + afterNameGap, panel.Width, statsStripHeight);
             var statsGrid = new Rectangle(statsStrip.X + 10, statsStrip.Y + statsPadding, statsStrip.Width - 20, statsCellHeight);
-            var coinsStrip = new Rectangle(statsStrip.X + 10, statsGrid.Bottom + statsGapY, statsStrip.Width - 20, coinsStripHeight);
+            var statValuesStrip = new Rectangle(statsStrip.X + 10, statsGrid.Bottom + statsGapY, statsStrip.Width - 20, statValuesHeight);
             var footerRow = new Rectangle(panel.X, statsStrip.Bottom + afterStatsGap, panel.Width, footerRowHeight);
 
             batch.Begin();
@@ -99,7 +99,7 @@ namespace Absorb
             batch.DrawRectangleRounded(statsStrip, 9f, new Color(245, 249, 255, 245));
             batch.DrawRectangleRounded(statsStrip, 9f, new Color(158, 175, 198, 210), false, 1.6f);
             batch.DrawRectangleRounded(statsGrid, 7f, new Color(227, 236, 248, 236));
-            batch.DrawRectangleRounded(coinsStrip, 7f, new Color(237, 245, 255, 242));
+            batch.DrawRectangleRounded(statValuesStrip, 7f, new Color(237, 245, 255, 242));
             batch.DrawRectangleRounded(footerRow, 7f, new Color(235, 243, 252, 230));
             batch.DrawRectangleRounded(footerRow, 7f, new Color(163, 177, 198, 210), false, 1.2f);
             batch.End();
@@ -110,7 +110,7 @@ namespace Absorb
             int titleSize = Math.Clamp((int)MathF.Round(30f * UiScale), 21, 30);
             int statSize = Math.Clamp((int)MathF.Round(17f * UiScale), 12, 17);
             int valueSize = Math.Clamp((int)MathF.Round(29f * UiScale), 17, 29);
-            int coinsSize = Math.Clamp((int)MathF.Round(18f * UiScale), 12, 18);
+            int footerTextSize = Math.Clamp((int)MathF.Round(18f * UiScale), 12, 18);
             int hintFontSize = Math.Clamp((int)MathF.Round(18f * UiScale), 13, 18);
 
             string username = string.IsNullOrWhiteSpace(GameApp.AccountUsername) ? "Guest" : GameApp.AccountUsername!;
@@ -122,22 +122,22 @@ namespace Absorb
             batch.DrawString(username, titleFont, userSize, new Vector2(panel.X + ((panel.Width - userWidth) * 0.5f), nameBar.Y + titleSize + 2f), new Color(63, 78, 100));
 
             float statsColumnWidth = statsGrid.Width / 4f;
-            float statOneLabelY = statsGrid.Y + Math.Max(2f, (statsGrid.Height - statSize) * 0.34f);
-            float statTwoValueY = coinsStrip.Y + Math.Max(2f, (coinsStrip.Height - valueSize) * 0.24f);
-            DrawCenteredColumnText(batch, uiFont, "Kills", statSize, statOneLabelY, statsGrid.X, statsColumnWidth, new Color(66, 82, 104));
-            DrawCenteredColumnText(batch, uiFont, "Deaths", statSize, statOneLabelY, statsGrid.X + statsColumnWidth, statsColumnWidth, new Color(66, 82, 104));
-            DrawCenteredColumnText(batch, uiFont, "Top Mass", statSize, statOneLabelY, statsGrid.X + (statsColumnWidth * 2f), statsColumnWidth, new Color(66, 82, 104));
-            DrawCenteredColumnText(batch, uiFont, "Virus Kills", statSize, statOneLabelY, statsGrid.X + (statsColumnWidth * 3f), statsColumnWidth, new Color(66, 82, 104));
-            DrawCenteredColumnText(batch, uiFont, GameApp.AccountKills.ToString(), valueSize, statTwoValueY, coinsStrip.X, statsColumnWidth, new Color(44, 59, 82));
-            DrawCenteredColumnText(batch, uiFont, GameApp.AccountDeaths.ToString(), valueSize, statTwoValueY, coinsStrip.X + statsColumnWidth, statsColumnWidth, new Color(44, 59, 82));
-            DrawCenteredColumnText(batch, uiFont, GameApp.AccountTopMass.ToString(), valueSize, statTwoValueY, coinsStrip.X + (statsColumnWidth * 2f), statsColumnWidth, new Color(44, 59, 82));
-            DrawCenteredColumnText(batch, uiFont, GameApp.AccountVirusKills.ToString(), valueSize, statTwoValueY, coinsStrip.X + (statsColumnWidth * 3f), statsColumnWidth, new Color(44, 59, 82));
+            float statLabelY = statsGrid.Y + Math.Max(2f, (statsGrid.Height - statSize) * 0.34f);
+            float statValueY = statValuesStrip.Y + Math.Max(2f, (statValuesStrip.Height - valueSize) * 0.24f);
+            DrawCenteredColumnText(batch, uiFont, "Kills", statSize, statLabelY, statsGrid.X, statsColumnWidth, new Color(66, 82, 104));
+            DrawCenteredColumnText(batch, uiFont, "Deaths", statSize, statLabelY, statsGrid.X + statsColumnWidth, statsColumnWidth, new Color(66, 82, 104));
+            DrawCenteredColumnText(batch, uiFont, "Top Mass", statSize, statLabelY, statsGrid.X + (statsColumnWidth * 2f), statsColumnWidth, new Color(66, 82, 104));
+            DrawCenteredColumnText(batch, uiFont, "Virus Kills", statSize, statLabelY, statsGrid.X + (statsColumnWidth * 3f), statsColumnWidth, new Color(66, 82, 104));
+            DrawCenteredColumnText(batch, uiFont, GameApp.AccountKills.ToString(), valueSize, statValueY, statValuesStrip.X, statsColumnWidth, new Color(44, 59, 82));
+            DrawCenteredColumnText(batch, uiFont, GameApp.AccountDeaths.ToString(), valueSize, statValueY, statValuesStrip.X + statsColumnWidth, statsColumnWidth, new Color(44, 59, 82));
+            DrawCenteredColumnText(batch, uiFont, GameApp.AccountTopMass.ToString(), valueSize, statValueY, statValuesStrip.X + (statsColumnWidth * 2f), statsColumnWidth, new Color(44, 59, 82));
+            DrawCenteredColumnText(batch, uiFont, GameApp.AccountVirusKills.ToString(), valueSize, statValueY, statValuesStrip.X + (statsColumnWidth * 3f), statsColumnWidth, new Color(44, 59, 82));
 
-            float coinsColumnWidth = footerRow.Width / 3f;
-            float coinsTextY = footerRow.Y + Math.Max(2f, (footerRow.Height - coinsSize) * 0.32f);
-            DrawCenteredCoinText(batch, uiFont, $"{GameApp.AccountMmr}", coinsSize, coinsTextY, footerRow.X, coinsColumnWidth, new Color(60, 74, 92));
-            DrawCenteredColumnText(batch, uiFont, $"W-L {GameApp.AccountRankedWins}-{GameApp.AccountRankedLosses}", coinsSize, coinsTextY, footerRow.X + coinsColumnWidth, coinsColumnWidth, new Color(60, 74, 92));
-            DrawCenteredColumnText(batch, uiFont, $"Streak {GameApp.AccountDailyRewardStreak}", coinsSize, coinsTextY, footerRow.X + (coinsColumnWidth * 2f), coinsColumnWidth, new Color(60, 74, 92));
+            float footerColumnWidth = footerRow.Width / 3f;
+            float footerTextY = footerRow.Y + Math.Max(2f, (footerRow.Height - footerTextSize) * 0.32f);
+            DrawCenteredCoinText(batch, uiFont, $"{GameApp.AccountMmr}", footerTextSize, footerTextY, footerRow.X, footerColumnWidth, new Color(60, 74, 92));
+            DrawCenteredColumnText(batch, uiFont, $"W-L {GameApp.AccountRankedWins}-{GameApp.AccountRankedLosses}", footerTextSize, footerTextY, footerRow.X + footerColumnWidth, footerColumnWidth, new Color(60, 74, 92));
+            DrawCenteredColumnText(batch, uiFont, $"Streak {GameApp.AccountDailyRewardStreak}", footerTextSize, footerTextY, footerRow.X + (footerColumnWidth * 2f), footerColumnWidth, new Color(60, 74, 92));
 
             DrawProfileFooterHints(
                 batch,
@@ -272,11 +272,11 @@ namespace Absorb
             int nameBarHeight = Math.Clamp((int)MathF.Round(58f * UiScale), 44, 58);
             int afterNameGap = Math.Clamp((int)MathF.Round(10f * UiScale), 6, 12);
             int statsCellHeight = Math.Clamp((int)MathF.Round(36f * UiScale), 30, 38);
-            int coinsStripHeight = Math.Clamp((int)MathF.Round(42f * UiScale), 34, 44);
+            int statValuesHeight = Math.Clamp((int)MathF.Round(42f * UiScale), 34, 44);
             const int statsPadding = 10;
             const int statsGapY = 8;
             const int statsStripBottomPadding = 10;
-            int statsStripHeight = statsPadding + statsCellHeight + statsGapY + coinsStripHeight + statsStripBottomPadding;
+            int statsStripHeight = statsPadding + statsCellHeight + statsGapY + statValuesHeight + statsStripBottomPadding;
             int afterStatsGap = Math.Clamp((int)MathF.Round(10f * UiScale), 6, 12);
             int footerRowHeight = Math.Clamp((int)MathF.Round(30f * UiScale), 24, 32);
 

@@ -64,11 +64,10 @@ internal sealed class AccountRegisterPopupScene : AbsorbScene
                     if (string.IsNullOrWhiteSpace(bannedUsername)) bannedUsername = "Username";
                     string reason = string.IsNullOrWhiteSpace(result.BanReason) ? "no reason provided" : result.BanReason.Trim();
                     string length = string.IsNullOrWhiteSpace(result.BanLength) ? "permanent" : result.BanLength.Trim();
-                    var banTitle = bannedUsername;
                     var banMessage = $"your banned for {reason} untill {length}";
                     status = banMessage;
                     TriggerErrorShake();
-                    GameApp.NotifyError(banTitle, banMessage, 7f);
+                    GameApp.NotifyError(bannedUsername, banMessage, 7f);
                 }
                 else
                 {
@@ -270,9 +269,9 @@ internal sealed class AccountRegisterPopupScene : AbsorbScene
     private Rectangle GetPopupRect()
     {
         int rowH = Math.Clamp((int)MathF.Round(42f * UiScale), 34, 42);
-        int rowS = Math.Clamp((int)MathF.Round(24f * UiScale), 16, 28);
+        int rowGap = Math.Clamp((int)MathF.Round(24f * UiScale), 16, 28);
         float rowTop = Math.Clamp((int)MathF.Round(94f * UiScale), 74, 106);
-        float popupH = rowTop + rowH + rowS + rowH + rowS + rowH + 10f;
+        float popupH = rowTop + rowH + rowGap + rowH + rowGap + rowH + 10f;
         Rectangle rect = BuildResponsivePopupRect(620f * UiScale, popupH, 430f, 190f, 18f, 18f, 84f);
         return ApplyHorizontalShake(ApplyPopupAnimation(rect, popupAnim, closing), errorShakeTimer, ErrorShakeDuration);
     }
@@ -281,13 +280,13 @@ internal sealed class AccountRegisterPopupScene : AbsorbScene
     {
         int inputPad = Math.Clamp((int)MathF.Round(24f * UiScale), 16, 24);
         int inputH = Math.Clamp((int)MathF.Round(42f * UiScale), 34, 42);
-        int inputS = Math.Clamp((int)MathF.Round(24f * UiScale), 16, 28);
+        int inputGap = Math.Clamp((int)MathF.Round(24f * UiScale), 16, 28);
         int rowTop = popup.Y + Math.Clamp((int)MathF.Round(94f * UiScale), 74, 106);
         int rowW = popup.Width - inputPad * 2;
 
         userRect = new Rectangle(popup.X + inputPad, rowTop, rowW, inputH);
-        emailRect = new Rectangle(userRect.X, userRect.Bottom + inputS, rowW, inputH);
-        passRect = new Rectangle(userRect.X, emailRect.Bottom + inputS, rowW, inputH);
+        emailRect = new Rectangle(userRect.X, userRect.Bottom + inputGap, rowW, inputH);
+        passRect = new Rectangle(userRect.X, emailRect.Bottom + inputGap, rowW, inputH);
     }
 
     private string UpdateTextInput(

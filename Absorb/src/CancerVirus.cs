@@ -36,7 +36,7 @@ public sealed class CancerVirus : Virus
         float ringRadius = AbsorbSimulation.GetCancerOrbitRingRadius(Radius);
         float influence = Math.Max(120f, Radius * 2.45f);
         float influenceSq = influence * influence;
-        float blendPerSecond = Math.Clamp(dt * 5.4f, 0f, 1f);
+        float radiusBlend = Math.Clamp(dt * 5.4f, 0f, 1f);
 
         for (int i = 0; i < pellets.Count; i++)
         {
@@ -49,8 +49,7 @@ public sealed class CancerVirus : Virus
             float len = MathF.Sqrt(Math.Max(0.0001f, lenSq));
             Vector2 pelletDir = len > 0.0001f ? delta / len : sim.RandomDirection();
             float angle = MathF.Atan2(pelletDir.Y, pelletDir.X) + 1.85f * dt;
-            float desiredRadius = ringRadius;
-            float newRadius = len + (desiredRadius - len) * blendPerSecond;
+            float newRadius = len + (ringRadius - len) * radiusBlend;
             Vector2 orbitDir = new Vector2(MathF.Cos(angle), MathF.Sin(angle));
             Vector2 next = Position + orbitDir * newRadius;
             p.Position = new Vector2(
@@ -96,8 +95,8 @@ public sealed class CancerVirus : Virus
             float strongAttract = 1220f * pullStrength * massResist;
             cell.Velocity += ringNormal * strongAttract * dt;
 
-            float tangentDampLerp = Math.Clamp(dt * (1.2f + pullStrength * 4.8f), 0f, 0.78f);
-            cell.Velocity *= 1f - tangentDampLerp;
+            float velDampLerp = Math.Clamp(dt * (1.2f + pullStrength * 4.8f), 0f, 0.78f);
+            cell.Velocity *= 1f - velDampLerp;
 
             float radialVelocity = Vector2.Dot(cell.Velocity, -ringNormal);
             if (radialVelocity > 0f)
@@ -108,8 +107,8 @@ public sealed class CancerVirus : Virus
 
             float extraTangential = Math.Clamp(dt * (2f + pullStrength * 5.4f), 0f, 0.76f);
             float normalComponent = Vector2.Dot(cell.Velocity, ringNormal);
-            Vector2 normalVelocity = cell.Velocity - ringNormal * normalComponent;
-            cell.Velocity -= normalVelocity * extraTangential;
+            Vector2 tangentialVelocity = cell.Velocity - ringNormal * normalComponent;
+            cell.Velocity -= tangentialVelocity * extraTangential;
 
             cell.Position += ringNormal * (10f + 54f * pullStrength) * dt;
             sim.ConstrainToWorldBounds(cell);

@@ -85,7 +85,7 @@ internal sealed class ConnectionStatusPopupScene : AbsorbScene
         Font font = GameApp.UiFont;
         int titleSize = Math.Clamp((int)MathF.Round(42f * UiScale), 24, 42);
         int messageSize = Math.Clamp((int)MathF.Round(22f * UiScale), 14, 22);
-        string fittedMessage = WrapTextByWidth(font, message, messageSize, panel.Width - 58);
+        string wrappedMessage = WrapTextByWidth(font, message, messageSize, panel.Width - 58);
         batch.DrawString(
             title,
             titleFont,
@@ -93,7 +93,7 @@ internal sealed class ConnectionStatusPopupScene : AbsorbScene
             new Vector2(panel.X + 28, panel.Y + 26f * UiScale),
             new Color(45, 58, 75));
         batch.DrawString(
-            fittedMessage,
+            wrappedMessage,
             font,
             messageSize,
             new Vector2(panel.X + 30, panel.Y + 92f * UiScale),

@@ -144,44 +144,44 @@ internal sealed class CreditsPopupScene : AbsorbScene
     private static void DrawCreditsMarkdown(GraphicsDrawer batch, Font font, float x, float y, float width, int bodySize)
     {
         string[] rawLines = CreditsMarkdown.Replace("\r", string.Empty).Split('\n');
-        float yy = y;
+        float cursorY = y;
 
         for (int i = 0; i < rawLines.Length; i++)
         {
             string line = rawLines[i]?.Trim() ?? string.Empty;
             if (string.IsNullOrEmpty(line))
             {
-                yy += Math.Max(6f, bodySize * 0.35f);
+                cursorY += Math.Max(6f, bodySize * 0.35f);
                 continue;
             }
 
             if (line.Equals("--", StringComparison.Ordinal))
             {
-                float ly = yy + 6f;
-                batch.DrawLine(new Vector2(x, ly), new Vector2(x + width, ly), new Color(118, 136, 160, 210), 1.4f);
-                yy += 14f;
+                float ruleY = cursorY + 6f;
+                batch.DrawLine(new Vector2(x, ruleY), new Vector2(x + width, ruleY), new Color(118, 136, 160, 210), 1.4f);
+                cursorY += 14f;
                 continue;
             }
 
             if (line.StartsWith("## ", StringComparison.Ordinal))
             {
-                string h = line.Substring(3).Trim();
-                int hs = Math.Max(bodySize + 4, 14);
-                batch.DrawString(h, font, hs, new Vector2(x, yy), new Color(42, 58, 79));
-                yy += hs + 6f;
+                string heading = line.Substring(3).Trim();
+                int headingSize = Math.Max(bodySize + 4, 14);
+                batch.DrawString(heading, font, headingSize, new Vector2(x, cursorY), new Color(42, 58, 79));
+                cursorY += headingSize + 6f;
                 continue;
             }
 
             if (line.StartsWith("- ", StringComparison.Ordinal))
             {
                 string item = "• " + line.Substring(2).Trim();
-                batch.DrawString(item, font, bodySize, new Vector2(x + 8f, yy), new Color(58, 78, 102));
-                yy += bodySize + 5f;
+                batch.DrawString(item, font, bodySize, new Vector2(x + 8f, cursorY), new Color(58, 78, 102));
+                cursorY += bodySize + 5f;
                 continue;
             }
 
-            batch.DrawString(line, font, bodySize, new Vector2(x, yy), new Color(58, 78, 102));
-            yy += bodySize + 5f;
+            batch.DrawString(line, font, bodySize, new Vector2(x, cursorY), new Color(58, 78, 102));
+            cursorY += bodySize + 5f;
         }
     }
 }

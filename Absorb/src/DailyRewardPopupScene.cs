@@ -101,7 +101,7 @@ internal sealed class DailyRewardPopupScene : AbsorbScene
         float contentY = popup.Y + (76f * UiScale);
         float streakWidth = Math.Max(1f, GameApp.UiFont.MeasureString(streakText, (uint)statSize).X);
         float coinsWidth = Math.Max(1f, GameApp.UiFont.MeasureString(coinsText, (uint)statSize).X);
-        float hintWidth = Math.Max(1f, GameApp.UiFont.MeasureString(nextRewardText, (uint)infoSize).X);
+        float nextRewardWidth = Math.Max(1f, GameApp.UiFont.MeasureString(nextRewardText, (uint)infoSize).X);
         batch.DrawString(
             streakText,
             GameApp.UiFont,
@@ -129,7 +129,7 @@ internal sealed class DailyRewardPopupScene : AbsorbScene
             nextRewardText,
             GameApp.UiFont,
             infoSize,
-            new Vector2(centerX - (hintWidth * 0.5f), contentY + (66f * UiScale)),
+            new Vector2(centerX - (nextRewardWidth * 0.5f), contentY + (66f * UiScale)),
             new Color(92, 104, 121, 255));
 
         string buttonText = readyToClaim ? "Claim Reward" : "Close";

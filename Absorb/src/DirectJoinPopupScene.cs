@@ -28,8 +28,7 @@ internal sealed class DirectJoinPopupScene : AbsorbScene
     {
         this.onJoin = onJoin;
         hostInput = string.IsNullOrWhiteSpace(initialHost) ? "127.0.0.1" : initialHost.Trim();
-        int normalizedPort = Math.Clamp(initialPort, 1, 65535);
-        portInput = normalizedPort.ToString();
+        portInput = Math.Clamp(initialPort, 1, 65535).ToString();
         IsPopup = true;
     }
 
@@ -49,10 +48,10 @@ internal sealed class DirectJoinPopupScene : AbsorbScene
         }
 
         Rectangle popup = GetPopupRect();
-        int titleHeight = Math.Clamp((int)MathF.Round(42f * UiScale), 34, 42);
+        int fieldHeight = Math.Clamp((int)MathF.Round(42f * UiScale), 34, 42);
         int gap = Math.Clamp((int)MathF.Round(18f * UiScale), 12, 22);
-        Rectangle hostRect = new(popup.X + 24, popup.Y + (int)MathF.Round(116f * UiScale), popup.Width - 48, titleHeight);
-        Rectangle portRect = new(popup.X + 24, hostRect.Bottom + gap, popup.Width - 48, titleHeight);
+        Rectangle hostRect = new(popup.X + 24, popup.Y + (int)MathF.Round(116f * UiScale), popup.Width - 48, fieldHeight);
+        Rectangle portRect = new(popup.X + 24, hostRect.Bottom + gap, popup.Width - 48, fieldHeight);
 
         if (GameApp.UiBackPressed())
         {
@@ -110,10 +109,10 @@ internal sealed class DirectJoinPopupScene : AbsorbScene
 
         Rectangle overlay = new(0, 0, GameApp.ScreenWidth, GameApp.ScreenHeight);
         Rectangle popup = GetPopupRect();
-        int titleHeight = Math.Clamp((int)MathF.Round(42f * UiScale), 34, 42);
+        int fieldHeight = Math.Clamp((int)MathF.Round(42f * UiScale), 34, 42);
         int gap = Math.Clamp((int)MathF.Round(18f * UiScale), 12, 22);
-        Rectangle hostRect = new(popup.X + 24, popup.Y + (int)MathF.Round(116f * UiScale), popup.Width - 48, titleHeight);
-        Rectangle portRect = new(popup.X + 24, hostRect.Bottom + gap, popup.Width - 48, titleHeight);
+        Rectangle hostRect = new(popup.X + 24, popup.Y + (int)MathF.Round(116f * UiScale), popup.Width - 48, fieldHeight);
+        Rectangle portRect = new(popup.X + 24, hostRect.Bottom + gap, popup.Width - 48, fieldHeight);
 
         batch.Begin();
         batch.DrawRectangle(overlay, new Color(6, 11, 18, AbsorbScene.PopupOverlayAlpha(179, popupAnim)));
@@ -173,8 +172,7 @@ internal sealed class DirectJoinPopupScene : AbsorbScene
         port = Math.Clamp(port, 1, 65535);
         portInput = port.ToString();
         GameApp.PlayUiConfirmSound();
-        string hostName = hostInput.Trim();
-        pendingHostJoin = hostName;
+        pendingHostJoin = hostInput.Trim();
         pendingPortJoin = port;
         BeginClosePopup();
     }
@@ -306,9 +304,9 @@ internal sealed class DirectJoinPopupScene : AbsorbScene
 
     private Rectangle GetPopupRect()
     {
-        int titleHeight = Math.Clamp((int)MathF.Round(42f * UiScale), 34, 42);
+        int fieldHeight = Math.Clamp((int)MathF.Round(42f * UiScale), 34, 42);
         int gap = Math.Clamp((int)MathF.Round(18f * UiScale), 12, 22);
-        float height = MathF.Round(116f * UiScale) + (titleHeight * 2f) + gap + 10f;
+        float height = MathF.Round(116f * UiScale) + (fieldHeight * 2f) + gap + 10f;
         Rectangle target = BuildResponsivePopupRect(560f * UiScale, height, 390f, 220f, 18f, 18f, 76f);
         return ApplyPopupAnimation(target, popupAnim, closing);
     }

@@ -252,8 +252,7 @@ namespace Absorb
             if (modeDropdownOpen)
                 DrawModeDropdown(batch, uiFont);
             
-            string right = "Create";
-            DrawPopupFooterHints(batch, popup, right, "Cancel", includeNavigationHint: true, navigationLabel: "Up/Down", navigationIsHorizontal: false, popupAnim, 12f);
+            DrawPopupFooterHints(batch, popup, "Create", "Cancel", includeNavigationHint: true, navigationLabel: "Up/Down", navigationIsHorizontal: false, popupAnim, 12f);
             batch.End();
         }
 
@@ -275,8 +274,8 @@ namespace Absorb
 
                 HostField currentField = GetActiveFields()[fieldIndex];
 
-                int rowLayoutWidth = hasScrollbar ? 14 : 0;
-                Rectangle row = new Rectangle(listRect.X, firstRowY + i * (rowHeight + rowGap), Math.Max(10, listRect.Width - rowLayoutWidth), rowHeight);
+                int scrollbarReserve = hasScrollbar ? 14 : 0;
+                Rectangle row = new Rectangle(listRect.X, firstRowY + i * (rowHeight + rowGap), Math.Max(10, listRect.Width - scrollbarReserve), rowHeight);
                 bool selected = selectedIndex == fieldIndex;
 
                 if (selected)
@@ -677,8 +676,8 @@ namespace Absorb
             int localIndex = fieldIndex - scrollOffset;
 
             bool hasScrollbar = FieldCount > GetVisibleRowCount();
-            int rowLayoutWidth = hasScrollbar ? 14 : 0;
-            return new Rectangle(listRect.X, listRect.Y + 5 + localIndex * (rowHeight + rowGap), Math.Max(10, listRect.Width - rowLayoutWidth), rowHeight);
+            int scrollbarReserve = hasScrollbar ? 14 : 0;
+            return new Rectangle(listRect.X, listRect.Y + 5 + localIndex * (rowHeight + rowGap), Math.Max(10, listRect.Width - scrollbarReserve), rowHeight);
         }
 
         private static bool IsNumericField(HostField field)

@@ -43,10 +43,10 @@ public sealed class LeechVirus : Virus
 
             if (cell.Mass > 11f)
             {
-                float drainKg = 3.8f * falloff * dt;
-                cell.Mass = Math.Max(1f, cell.Mass - drainKg);
-                StoredMass += drainKg * 0.68f;
-                Radius = Math.Clamp(Radius + drainKg * 0.02f, Radius, Radius + 0.8f);
+                float drainedMass = 3.8f * falloff * dt;
+                cell.Mass = Math.Max(1f, cell.Mass - drainedMass);
+                StoredMass += drainedMass * 0.68f;
+                Radius = Math.Clamp(Radius + drainedMass * 0.02f, Radius, Radius + 0.8f);
             }
         }
     }

@@ -142,9 +142,8 @@ internal sealed class MenuScreen : AbsorbScene
         if ((itemCount % columns) == 1 && index == itemCount - 1 && rowCount > 1)
         {
             int packedWidth = (columns * tileSize) + ((columns - 1) * gap);
-            int stretchX = startX;
             int stretchY = startY + (lastRowIndex * (tileSize + gap));
-            return new Rectangle(stretchX, stretchY, packedWidth, tileSize);
+            return new Rectangle(startX, stretchY, packedWidth, tileSize);
         }
 
         int column = index % columns;
@@ -686,10 +685,10 @@ internal sealed class MenuScreen : AbsorbScene
         string closeKey = GameApp.GetKeyBindingLabel(AbsorbGame.ControlAction.UiBack);
         ControllerButton? closeButton = GameApp.GetControllerBinding(AbsorbGame.ControlAction.UiBack) ?? ControllerButton.B;
         string closeGlyph = closeButton != null ? AbsorbGame.ControllerGlyph(closeButton.Value).Replace("(", "").Replace(")", "") : "Menu";
-        string navKey = "L";
-        string exitKey = "Enter";
+        string accountKey = "L";
+        string selectKey = "Enter";
         const ControllerButton accountButton = ControllerButton.Y;
-        ControllerButton exitButton = ControllerButton.A;
+        ControllerButton selectButton = ControllerButton.A;
         string accountLabel = GameApp.IsAccountLoggedIn ? "My Account" : "Login";
         bool showAccountHint = GameApp.IsAccountLoggedIn || GameApp.HasInternetConnection;
 
@@ -703,7 +702,7 @@ internal sealed class MenuScreen : AbsorbScene
             if (GameApp.ControllerConnected)
             {
                 estimatedTotalWidth += EstimateHintWidth("LS", ControllerButton.LStick, "Navigate", hintFontSize);
-                estimatedTotalWidth += EstimateHintWidth("A", exitButton, "Select", hintFontSize);
+                estimatedTotalWidth += EstimateHintWidth("A", selectButton, "Select", hintFontSize);
                 if (showAccountHint)
                 {
                     estimatedTotalWidth += EstimateHintWidth("Y", accountButton, accountLabel, hintFontSize);
@@ -713,10 +712,10 @@ internal sealed class MenuScreen : AbsorbScene
             else
             {
                 estimatedTotalWidth += EstimateHintWidth(GameApp.GetPopupNavigationKeyboardHint(), null, "Navigate", hintFontSize);
-                estimatedTotalWidth += EstimateHintWidth(exitKey, null, "Select", hintFontSize);
+                estimatedTotalWidth += EstimateHintWidth(selectKey, null, "Select", hintFontSize);
                 if (showAccountHint)
                 {
-                    estimatedTotalWidth += EstimateHintWidth(navKey, null, accountLabel, hintFontSize);
+                    estimatedTotalWidth += EstimateHintWidth(accountKey, null, accountLabel, hintFontSize);
                 }
                 estimatedTotalWidth += EstimateHintWidth(closeKey, null, "Back / Exit", hintFontSize);
             }
@@ -738,7 +737,7 @@ internal sealed class MenuScreen : AbsorbScene
         if (GameApp.ControllerConnected)
         {
             x = GameApp.DrawInputHint(batch, hintFont, x, y, "LS", ControllerButton.LStick, "Navigate", new Color(255, 255, 255, 255), hintFontSize);
-            x = GameApp.DrawInputHint(batch, hintFont, x, y, "A", exitButton, "Select", new Color(255, 255, 255, 255), hintFontSize);
+            x = GameApp.DrawInputHint(batch, hintFont, x, y, "A", selectButton, "Select", new Color(255, 255, 255, 255), hintFontSize);
             if (showAccountHint)
             {
                 x = GameApp.DrawInputHint(batch, hintFont, x, y, "Y", accountButton, accountLabel, new Color(255, 255, 255, 255), hintFontSize);
@@ -748,10 +747,10 @@ internal sealed class MenuScreen : AbsorbScene
         }
 
         x = GameApp.DrawInputHint(batch, hintFont, x, y, GameApp.GetPopupNavigationKeyboardHint(), null, "Navigate", new Color(255, 255, 255, 255), hintFontSize);
-        x = GameApp.DrawInputHint(batch, hintFont, x, y, exitKey, null, "Select", new Color(255, 255, 255, 255), hintFontSize);
+        x = GameApp.DrawInputHint(batch, hintFont, x, y, selectKey, null, "Select", new Color(255, 255, 255, 255), hintFontSize);
         if (showAccountHint)
         {
-            x = GameApp.DrawInputHint(batch, hintFont, x, y, navKey, null, accountLabel, new Color(255, 255, 255, 255), hintFontSize);
+            x = GameApp.DrawInputHint(batch, hintFont, x, y, accountKey, null, accountLabel, new Color(255, 255, 255, 255), hintFontSize);
         }
         GameApp.DrawInputHint(batch, hintFont, x, y, closeKey, null, "Back Exit", new Color(255, 255, 255, 255), hintFontSize);
     }

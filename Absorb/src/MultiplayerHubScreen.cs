@@ -516,7 +516,7 @@ internal sealed class MultiplayerHubScreen : AbsorbScene
 
             if (directoryCandidates.Count == 0)
             {
-                directoryCandidates["127.0.0.1:7778"] = new MasterServerEndpoint
+                directoryCandidates[$"127.0.0.1:{MasterServerPort}"] = new MasterServerEndpoint
                 {
                     Host = "127.0.0.1",
                     Port = MasterServerPort
@@ -772,8 +772,7 @@ internal sealed class MultiplayerHubScreen : AbsorbScene
     {
         (_, float top, _, float height) = font.MeasureStringBounds(text, (uint)Math.Max(1, size));
         float safeHeight = MathF.Max(1f, height);
-        float centeredBoundsTop = rect.Y + (rect.Height * 0.5f) - (top + (safeHeight * 0.5f));
-        return centeredBoundsTop;
+        return rect.Y + (rect.Height * 0.5f) - (top + (safeHeight * 0.5f));
     }
 
     private void DrawFooterHints(GraphicsDrawer batch, Font uiFont, Rectangle popup)
@@ -828,8 +827,7 @@ internal sealed class MultiplayerHubScreen : AbsorbScene
     {
         int safeBottom = ServerListRect.Height - 12;
         int available = Math.Max(1, safeBottom - ListHeaderHeight);
-        int rows = Math.Clamp(Math.Max(1, (available + RowGap) / Math.Max(1, RowStep)), 1, MaxVisibleRows);
-        return rows;
+        return Math.Clamp(Math.Max(1, (available + RowGap) / Math.Max(1, RowStep)), 1, MaxVisibleRows);
     }
 
     private static string FitText(string text, int maxLength)

@@ -286,8 +286,7 @@ internal sealed class AccountWebClient : IDisposable
 		{
 			return -1;
 		}
-		var count = ReadInt(root, "onlinePlayers");
-		return Math.Max(0, count);
+		return Math.Max(0, ReadInt(root, "onlinePlayers"));
 	}
 
 	public async Task<AccountLeaderboardResult> GetLeaderboardAsync(string username = "", CancellationToken cancellationToken = default)

@@ -436,8 +436,8 @@ namespace Absorb
 
                 GameApp.TrackAndSubmitAccountStats(smoothedSnapshot, client.PlayerId, dt);
                 HandleRankedRoundOutcome(latestSnapshot ?? smoothedSnapshot, client.PlayerId);
-                var tabHeld = GameApp.IsControlHeld(AbsorbGame.ControlAction.Scoreboard, allowController: true);
-                teamScoreboardVisible = string.Equals(smoothedSnapshot.GameMode, "teams", StringComparison.OrdinalIgnoreCase) && tabHeld;
+                var scoreboardHeld = GameApp.IsControlHeld(AbsorbGame.ControlAction.Scoreboard, allowController: true);
+                teamScoreboardVisible = string.Equals(smoothedSnapshot.GameMode, "teams", StringComparison.OrdinalIgnoreCase) && scoreboardHeld;
                 UpdateJoinNotifications(smoothedSnapshot, client.PlayerId, dt);
                 UpdateKillFeedFromSnapshot(smoothedSnapshot, client.PlayerId);
 
@@ -521,14 +521,14 @@ namespace Absorb
             GameApp.DrawWorldSnapshot(batch, smoothedSnapshot, drawOwnerId, smoothedSnapshot.RoundEnded);
 
             batch.Begin();
-            var hasControls = string.Equals(smoothedSnapshot.GameMode, "teams", StringComparison.OrdinalIgnoreCase);
-            var isTeamsRespawnDraw = hasControls &&
+            var showTeamControls = string.Equals(smoothedSnapshot.GameMode, "teams", StringComparison.OrdinalIgnoreCase);
+            var isTeamsRespawnDraw = showTeamControls &&
                                      !HasOwnerCell(smoothedSnapshot, client.PlayerId) &&
                                      !smoothedSnapshot.RoundEnded;
             var showTeamPowerSelection = RequiresTeamPowerSelection(smoothedSnapshot, client.PlayerId);
             if (!isTeamsRespawnDraw && !showTeamPowerSelection)
             {
-                GameApp.DrawGameplayInputHints(batch, "Browser", hasControls);
+                GameApp.DrawGameplayInputHints(batch, "Browser", showTeamControls);
             }
             DrawJoinNotifications(batch);
             DrawCurrentModeBanner(batch, smoothedSnapshot.GameMode);
@@ -759,8 +759,7 @@ namespace Absorb
 
                 if (input.SubmitTeamPowerSelection)
                 {
-                    var submittedPower = (AbsorbSimulation.TeamPowerKind)input.TeamPowerSelection;
-                    hostPendingPowerSelections[playerId] = submittedPower;
+                    hostPendingPowerSelections[playerId] = (AbsorbSimulation.TeamPowerKind)input.TeamPowerSelection;
                 }
 
                 hostSimulation.SetOwnerBoosts(
@@ -974,9 +973,9 @@ namespace Absorb
             var monitorCts = masterMonitorCts;
             masterMonitorTask = Task.Run(async () =>
             {
-                var webDirectory = IsWebDirectoryEndpoint(resolvedMasterHost);
-                ServerDirectoryClient? tcpDirectory = webDirectory ? null : new ServerDirectoryClient(resolvedMasterHost, directoryPort);
-                using WebServerDirectoryClient? httpDirectory = webDirectory ? new WebServerDirectoryClient(resolvedMasterHost, "YOUR_DIRECTORY_TOKEN", null) : null;
+                var isWebDirectory = IsWebDirectoryEndpoint(resolvedMasterHost);
+                ServerDirectoryClient? tcpDirectory = isWebDirectory ? null : new ServerDirectoryClient(resolvedMasterHost, directoryPort);
+                using WebServerDirectoryClient? httpDirectory = isWebDirectory ? new WebServerDirectoryClient(resolvedMasterHost, "YOUR_DIRECTORY_TOKEN", null) : null;
                 var failures = 0;
                 while (!monitorCts.IsCancellationRequested && registeredServerId != null)
                 {
@@ -986,7 +985,7 @@ namespace Absorb
                         pingCts.CancelAfter(1300);
                         if (registeredServerId != null)
                         {
-                            if (webDirectory)
+                            if (isWebDirectory)
                             {
                                 await httpDirectory!.HeartbeatAsync(
                                     registeredServerId,
@@ -1012,7 +1011,7 @@ namespace Absorb
                         }
                         else
                         {
-                            if (webDirectory)
+                            if (isWebDirectory)
                             {
                                 await httpDirectory!.PingAsync(pingCts.Token);
                             }
@@ -1038,7 +1037,7 @@ namespace Absorb
 
                     if (failures >= 3)
                     {
-                        masterConnectionMessage = webDirectory
+                        masterConnectionMessage = isWebDirectory
                             ? "Web directory went offline. Hosted server closed."
                             : "Directory endpoint went offline. Hosted server closed.";
                         masterConnectionLost = true;
@@ -1117,8 +1116,7 @@ namespace Absorb
                 return directoryHost.Trim();
             }
 
-            var configuredEndpoint = MasterServerDefaults.GetDirectoryEndpoint();
-            AddCandidate(configuredEndpoint);
+            AddCandidate(MasterServerDefaults.GetDirectoryEndpoint());
             var discovery = new MasterServerDiscovery();
             var discovered = await discovery.DiscoverAsync(directoryPort, timeoutMs: 900, cancellationToken);
             foreach (var endpoint in discovered)
@@ -2168,8 +2166,8 @@ namespace Absorb
             var pingText = $"Ping {ping:0} ms";
             var latencyText = $"Latency {latency:0} ms";
             var jitterText = $"Jitter {jitter:0.0} ms";
-            var line2 = $"Queue {debugPendingSnapshots}  Consume {debugConsumedSnapshots}  Interp {debugInterpolationSteps}";
-            var line3 = $"dt {debugFrameDtMs:0.0}ms  max {debugMaxFrameDtMs:0.0}ms  HC/s {debugHardCatchupPerSecond}  Spike/s {debugSpikeFramesPerSecond}  NoSnap/s {debugNoSnapshotPerSecond}";
+            var queueLine = $"Queue {debugPendingSnapshots}  Consume {debugConsumedSnapshots}  Interp {debugInterpolationSteps}";
+            var timingLine = $"dt {debugFrameDtMs:0.0}ms  max {debugMaxFrameDtMs:0.0}ms  HC/s {debugHardCatchupPerSecond}  Spike/s {debugSpikeFramesPerSecond}  NoSnap/s {debugNoSnapshotPerSecond}";
             var metricPad = 8f;
             var metricGap = 8f;
             var metricHeight = MathF.Round(20f * ui);
@@ -2180,8 +2178,8 @@ namespace Absorb
             var pillRowWidth = pingPillWidth + latencyPillWidth + jitterPillWidth + metricGap * 2f;
 
             var detailLineWidth = Math.Max(
-                font.MeasureString(line2, (uint)metricSize).X,
-                font.MeasureString(line3, (uint)metricSize).X);
+                font.MeasureString(queueLine, (uint)metricSize).X,
+                font.MeasureString(timingLine, (uint)metricSize).X);
             var panelWidth = MathF.Max(320f, MathF.Max(font.MeasureString(header, (uint)headerSize).X + 20f, Math.Max(pillRowWidth + 20f, detailLineWidth + 20f)));
             var panelHeight = Math.Clamp((int)MathF.Round(166f * ui), 144, 188);
 
@@ -2194,27 +2192,27 @@ namespace Absorb
             batch.DrawString(header, font, headerSize, new Vector2(x, y), dim);
             var rowY = y + headerSize + 6f;
 
-            var pillX = x;
-            var pillRect = new Rectangle((int)MathF.Round(pillX), (int)MathF.Round(rowY), (int)MathF.Round(pingPillWidth), (int)MathF.Round(metricHeight));
-            batch.DrawRectangleRounded(pillRect, 6f, new Color(68, 144, 224, 70));
-            batch.DrawString(pingText, font, metricSize, new Vector2(pillRect.X + metricPad, pillRect.Y + 3f), new Color(226, 242, 255, 255));
+            var pingPillX = x;
+            var pingPillRect = new Rectangle((int)MathF.Round(pingPillX), (int)MathF.Round(rowY), (int)MathF.Round(pingPillWidth), (int)MathF.Round(metricHeight));
+            batch.DrawRectangleRounded(pingPillRect, 6f, new Color(68, 144, 224, 70));
+            batch.DrawString(pingText, font, metricSize, new Vector2(pingPillRect.X + metricPad, pingPillRect.Y + 3f), new Color(226, 242, 255, 255));
 
-            var pillX2 = pillX + pingPillWidth + metricGap;
-            var pillRect2 = new Rectangle((int)MathF.Round(pillX2), (int)MathF.Round(rowY), (int)MathF.Round(latencyPillWidth), (int)MathF.Round(metricHeight));
-            batch.DrawRectangleRounded(pillRect2, 6f, new Color(90, 162, 126, 70));
-            batch.DrawString(latencyText, font, metricSize, new Vector2(pillRect2.X + metricPad, pillRect2.Y + 3f), new Color(229, 250, 237, 255));
+            var latencyPillX = pingPillX + pingPillWidth + metricGap;
+            var latencyPillRect = new Rectangle((int)MathF.Round(latencyPillX), (int)MathF.Round(rowY), (int)MathF.Round(latencyPillWidth), (int)MathF.Round(metricHeight));
+            batch.DrawRectangleRounded(latencyPillRect, 6f, new Color(90, 162, 126, 70));
+            batch.DrawString(latencyText, font, metricSize, new Vector2(latencyPillRect.X + metricPad, latencyPillRect.Y + 3f), new Color(229, 250, 237, 255));
 
-            var pillX3 = pillX2 + latencyPillWidth + metricGap;
-            var pillRect3 = new Rectangle((int)MathF.Round(pillX3), (int)MathF.Round(rowY), (int)MathF.Round(jitterPillWidth), (int)MathF.Round(metricHeight));
-            batch.DrawRectangleRounded(pillRect3, 6f, new Color(174, 124, 210, 70));
-            batch.DrawString(jitterText, font, metricSize, new Vector2(pillRect3.X + metricPad, pillRect3.Y + 3f), new Color(246, 232, 255, 255));
+            var jitterPillX = latencyPillX + latencyPillWidth + metricGap;
+            var jitterPillRect = new Rectangle((int)MathF.Round(jitterPillX), (int)MathF.Round(rowY), (int)MathF.Round(jitterPillWidth), (int)MathF.Round(metricHeight));
+            batch.DrawRectangleRounded(jitterPillRect, 6f, new Color(174, 124, 210, 70));
+            batch.DrawString(jitterText, font, metricSize, new Vector2(jitterPillRect.X + metricPad, jitterPillRect.Y + 3f), new Color(246, 232, 255, 255));
 
-            var line2Y = rowY + metricHeight + 6f;
-            var line3Y = line2Y + metricSize + 2f;
-            batch.DrawString(line2, font, metricSize, new Vector2(x, line2Y), new Color(203, 222, 244, 255));
-            batch.DrawString(line3, font, metricSize, new Vector2(x, line3Y), new Color(178, 205, 232, 255));
+            var queueLineY = rowY + metricHeight + 6f;
+            var timingLineY = queueLineY + metricSize + 2f;
+            batch.DrawString(queueLine, font, metricSize, new Vector2(x, queueLineY), new Color(203, 222, 244, 255));
+            batch.DrawString(timingLine, font, metricSize, new Vector2(x, timingLineY), new Color(178, 205, 232, 255));
 
-            var graphTop = line3Y + metricSize + 4f;
+            var graphTop = timingLineY + metricSize + 4f;
             var graphRect = new Rectangle(panel.X + 10, (int)MathF.Round(graphTop), Math.Max(120, panel.Width - 20), Math.Max(30, panel.Bottom - (int)MathF.Round(graphTop) - 8));
             batch.DrawRectangleRounded(graphRect, 5f, new Color(9, 15, 24, 118));
             DrawNetworkGraphLine(batch, graphRect, pingHistory, new Color(110, 176, 241, 230));
@@ -2379,8 +2377,7 @@ namespace Absorb
             if (navStep != 0)
             {
                 var count = options.Count;
-                var nextIndex = (teamPowerSelectedIndex + navStep + count) % count;
-                teamPowerSelectedIndex = nextIndex;
+                teamPowerSelectedIndex = (teamPowerSelectedIndex + navStep + count) % count;
                 GameApp.PlayUiNavigateSound();
             }
 
@@ -2660,8 +2657,7 @@ namespace Absorb
             var panel = new Rectangle((GameApp.ScreenWidth - panelWidth) / 2, (GameApp.ScreenHeight - panelHeight) / 2, panelWidth, panelHeight);
 
             batch.DrawRectangleRounded(panel, 12f, new Color(19, 27, 40, 128));
-            var title = titleText;
-            batch.DrawString(title, GameApp.TitleFont ?? GameApp.UiFont, titleSize, new Vector2(panel.X + panelPadding, panel.Y + panelPadding), Color.White);
+            batch.DrawString(titleText, GameApp.TitleFont ?? GameApp.UiFont, titleSize, new Vector2(panel.X + panelPadding, panel.Y + panelPadding), Color.White);
 
             var columnsWidth = panel.Width - panelPadding * 2;
             var columnWidth = Math.Max(180, (columnsWidth - teamGap) / 2);
@@ -2702,14 +2698,14 @@ namespace Absorb
             var columnY = rect.Y + MathF.Max(2f, (rect.Height - columnFont) * 0.28f);
             var killsLabel = "Elims";
             var massLabel = "Mass";
-            var massPatternWidth = 56f;
-            var killsPatternWidth = 56f;
-            var massX = rect.Right - 10f - massPatternWidth;
-            var killsX = massX - 18f - killsPatternWidth;
+            var massColumnWidth = 56f;
+            var killsColumnWidth = 56f;
+            var massX = rect.Right - 10f - massColumnWidth;
+            var killsX = massX - 18f - killsColumnWidth;
             var massWidth = Math.Max(1f, GameApp.UiFont.MeasureString(massLabel, (uint)columnFont).X);
             var killsWidth = Math.Max(1f, GameApp.UiFont.MeasureString(killsLabel, (uint)columnFont).X);
-            var massDrawX = massX + (massPatternWidth - massWidth) * 0.5f;
-            var killsDrawX = killsX + (killsPatternWidth - killsWidth) * 0.5f;
+            var massDrawX = massX + (massColumnWidth - massWidth) * 0.5f;
+            var killsDrawX = killsX + (killsColumnWidth - killsWidth) * 0.5f;
             batch.DrawString(
                 TruncateNameToWidth(teamName, Math.Max(70f, killsX - rect.X - 14f), headerFont),
                 GameApp.UiFont,

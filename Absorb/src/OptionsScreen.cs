@@ -96,7 +96,7 @@ namespace Absorb
         private bool networkStatsEnabled;
         private bool fpsStatsEnabled;
 
-        private float fxaaAmount;
+        private float msaaAmount;
         private float masterVolume;
         private float sfxVolume;
         private bool backgroundSongsEnabled;
@@ -156,9 +156,9 @@ namespace Absorb
             networkStatsEnabled = game.ConfiguredNetworkStats;
             fpsStatsEnabled = game.ConfiguredFpsStats;
 
-            fxaaAmount = game.ConfiguredMsaaAmount;
-            selectedMsaaIndex = FindMsaaIndex(fxaaAmount);
-            fxaaAmount = MsaaOptionValues[selectedMsaaIndex];
+            msaaAmount = game.ConfiguredMsaaAmount;
+            selectedMsaaIndex = FindMsaaIndex(msaaAmount);
+            msaaAmount = MsaaOptionValues[selectedMsaaIndex];
             selectedAnimationSmoothingIndex = FindAnimationSmoothingIndex(game.ConfiguredAnimationSmoothing);
             animationSmoothingCombo.SelectedIndex = selectedAnimationSmoothingIndex;
             masterVolume = game.ConfiguredMasterVolume;
@@ -186,8 +186,7 @@ namespace Absorb
             panelAnim = UpdatePopupAnimation(panelAnim, dt, closing);
             if (closing)
             {
-                var panelCheck = GetPanelRect();
-                if (!ShouldFinalizePopupClose(panelCheck, panelAnim))
+                if (!ShouldFinalizePopupClose(GetPanelRect(), panelAnim))
                     return;
 
                 var closeAction = pendingCloseAction;
@@ -933,7 +932,7 @@ namespace Absorb
                 {
                     var scrollStep = wheel > 0f ? -1 : 1;
                     selectedMsaaIndex = Math.Clamp(selectedMsaaIndex + scrollStep, 0, MsaaOptionLabels.Length - 1);
-                    fxaaAmount = MsaaOptionValues[selectedMsaaIndex];
+                    msaaAmount = MsaaOptionValues[selectedMsaaIndex];
                     GameApp.PlayUiNavigateSound();
                     return true;
                 }
@@ -982,7 +981,7 @@ namespace Absorb
                     if (row >= 0 && row < MsaaOptionLabels.Length)
                     {
                         selectedMsaaIndex = row;
-                        fxaaAmount = MsaaOptionValues[selectedMsaaIndex];
+                        msaaAmount = MsaaOptionValues[selectedMsaaIndex];
                         msaaDropdownOpen = false;
                         GameApp.PlayUiConfirmSound();
                     }
@@ -1273,15 +1272,15 @@ namespace Absorb
                         return false;
                     }
 
-                    var trackRect2 = GetSliderTrackRect(rowRect);
+                    var sliderTrackRect = GetSliderTrackRect(rowRect);
                     var interactionRect = GetSliderInteractionRect(rowRect);
                     if (!Contains(interactionRect, mouse))
                         return false;
 
                     if (rowIndex == 0)
-                        masterVolume = ValueFromSliderMouse(trackRect2, mouse.X);
+                        masterVolume = ValueFromSliderMouse(sliderTrackRect, mouse.X);
                     else if (rowIndex == 1)
-                        sfxVolume = ValueFromSliderMouse(trackRect2, mouse.X);
+                        sfxVolume = ValueFromSliderMouse(sliderTrackRect, mouse.X);
                     else
                         return false;
 
@@ -1342,7 +1341,7 @@ namespace Absorb
                 if (step != 0)
                 {
                     selectedMsaaIndex = Math.Clamp(selectedMsaaIndex + step, 0, MsaaOptionLabels.Length - 1);
-                    fxaaAmount = MsaaOptionValues[selectedMsaaIndex];
+                    msaaAmount = MsaaOptionValues[selectedMsaaIndex];
                     GameApp.PlayUiNavigateSound();
                     return;
                 }
@@ -1351,7 +1350,7 @@ namespace Absorb
                 if (horizontalStep != 0)
                 {
                     selectedMsaaIndex = Math.Clamp(selectedMsaaIndex + horizontalStep, 0, MsaaOptionLabels.Length - 1);
-                    fxaaAmount = MsaaOptionValues[selectedMsaaIndex];
+                    msaaAmount = MsaaOptionValues[selectedMsaaIndex];
                     GameApp.PlayUiNavigateSound();
                     return;
                 }
@@ -1596,7 +1595,7 @@ namespace Absorb
                             break;
                         case 5:
                             selectedMsaaIndex = (selectedMsaaIndex + 1) % MsaaOptionLabels.Length;
-                            fxaaAmount = MsaaOptionValues[selectedMsaaIndex];
+                            msaaAmount = MsaaOptionValues[selectedMsaaIndex];
                             GameApp.PlayUiNavigateSound();
                             break;
                     }
@@ -1665,7 +1664,7 @@ namespace Absorb
                             break;
                         case 5:
                             selectedMsaaIndex = Math.Clamp(selectedMsaaIndex + step, 0, MsaaOptionLabels.Length - 1);
-                            fxaaAmount = MsaaOptionValues[selectedMsaaIndex];
+                            msaaAmount = MsaaOptionValues[selectedMsaaIndex];
                             GameApp.PlayUiNavigateSound();
                             break;
                     }
@@ -1712,12 +1711,12 @@ namespace Absorb
                 previousWidth != resolution.Width ||
                 previousHeight != resolution.Height ||
                 previousMode != selectedWindowMode;
-            var msaaChanged = MathF.Abs(previousMsaaAmount - fxaaAmount) > 0.001f;
+            var msaaChanged = MathF.Abs(previousMsaaAmount - msaaAmount) > 0.001f;
             var restartRequired = resolutionOrModeChanged || msaaChanged;
 
             GameApp.SetDisplaySettings(resolution.Width, resolution.Height, selectedWindowMode);
             GameApp.SetVSyncSetting(vSyncEnabled);
-            GameApp.SetVisualSettings(fxaaAmount, 0f);
+            GameApp.SetVisualSettings(msaaAmount, 0f);
             GameApp.SetGameplayVisualSettings(entityShadowsEnabled, entityBordersEnabled, waveMotionEnabled, miniMapEnabled,
                 AnimationSmoothingValues[Math.Clamp(selectedAnimationSmoothingIndex, 0, AnimationSmoothingValues.Length - 1)]);
             GameApp.SetNetworkSettings(networkStatsEnabled, fpsStatsEnabled);

@@ -41,8 +41,8 @@ public sealed class RiftVirus : Virus
             float falloff = MathF.Pow(1f - Math.Clamp(len / influence, 0f, 1f), 1.55f);
             float massResist = 1f / (MathF.Sqrt(Math.Max(1f, cell.Mass)) + 1.05f);
             float baseMagnetic = 250f * falloff * massResist;
-            float poetic = 330f * (0.35f + 0.65f * (0.5f + 0.5f * MathF.Sin(t + i * 0.23f))) * falloff * massResist;
-            cell.Velocity += (radial * baseMagnetic + tangent * poetic) * dt;
+            float swirlStrength = 330f * (0.35f + 0.65f * (0.5f + 0.5f * MathF.Sin(t + i * 0.23f))) * falloff * massResist;
+            cell.Velocity += (radial * baseMagnetic + tangent * swirlStrength) * dt;
 
             float dampLerp = Math.Clamp(dt * (0.26f + falloff * 0.64f), 0f, 0.42f);
             cell.Velocity *= 1f - dampLerp;

@@ -240,9 +240,9 @@ namespace Absorb
             var titleFont = GameApp.TitleFont ?? GameApp.UiFont;
             var titleSize = Math.Clamp((int)MathF.Round(32f * UiScale), 22, 32);
             var coinsSize = Math.Clamp((int)MathF.Round(16f * UiScale), 12, 16);
-            var itemNameSize = Math.Clamp((int)MathF.Round(15f * UiScale), 11, 16);
-            var itemEffectSize = Math.Clamp((int)MathF.Round(18f * UiScale), 12, 18);
-            var itemStatusSize = Math.Clamp((int)MathF.Round(13f * UiScale), 10, 13);
+            var tabTextSize = Math.Clamp((int)MathF.Round(15f * UiScale), 11, 16);
+            var itemNameSize = Math.Clamp((int)MathF.Round(18f * UiScale), 12, 18);
+            var itemEffectSize = Math.Clamp((int)MathF.Round(13f * UiScale), 10, 13);
             var infoTextSize = Math.Clamp((int)MathF.Round(16f * UiScale), 11, 16);
             var title = "Absorb Store";
             _ = MathF.Max(1f, titleFont.MeasureString(title, (uint)titleSize).X);
@@ -253,19 +253,19 @@ namespace Absorb
                 new Vector2(popup.X + 24, popup.Y + 18f * UiScale),
                 new Color(46, 58, 76, 255));
 
-            var mmrLabel = $"{GameApp.AccountMmr}";
+            var coinsLabel = $"{GameApp.AccountMmr}";
             var coinsY = popup.Y + 64f * UiScale;
             var coinIconRadius = MathF.Max(6f, coinsSize * 0.45f);
             var coinIconGap = MathF.Max(6f, coinsSize * 0.3f);
             DrawCoinIcon(batch, new Vector2(popup.X + 24 + coinIconRadius, coinsY + coinsSize * 0.5f), coinIconRadius);
             batch.DrawString(
-                mmrLabel,
+                coinsLabel,
                 GameApp.UiFont,
                 coinsSize,
                 new Vector2(popup.X + 24 + coinIconRadius * 2f + coinIconGap, coinsY),
                 new Color(92, 104, 121, 255));
 
-            ConfigureTabsLayout(popup, GameApp.UiFont, itemNameSize);
+            ConfigureTabsLayout(popup, GameApp.UiFont, tabTextSize);
             tabsControl.Update(frameTime);
             tabsControl.DrawHeaderBackground = false;
             tabsControl.DrawBodyBackground = false;
@@ -315,13 +315,13 @@ namespace Absorb
                     }
 
                     var effectLine = isSkin ? GetSkinEffectDescription(item.Skin) : item.PowerUp.Description;
-                    var textBlockHeight = itemEffectSize + itemStatusSize + 2f;
+                    var textBlockHeight = itemNameSize + itemEffectSize + 2f;
                     var textY = rowRect.Y + MathF.Max(3f, (rowRect.Height - textBlockHeight) * 0.5f);
                     var leftTextColor = selected ? new Color(248, 252, 255, 255) : new Color(55, 67, 84, 255);
                     var secondaryTextColor = selected ? new Color(228, 238, 252, 255) : new Color(110, 124, 144, 255);
                     var middleTextX = rowRect.X + 70f;
-                    batch.DrawString(item.Name, GameApp.UiFont, itemEffectSize, new Vector2(middleTextX, textY), leftTextColor);
-                    batch.DrawString(effectLine, GameApp.UiFont, itemStatusSize, new Vector2(middleTextX, textY + itemEffectSize + 2f), secondaryTextColor);
+                    batch.DrawString(item.Name, GameApp.UiFont, itemNameSize, new Vector2(middleTextX, textY), leftTextColor);
+                    batch.DrawString(effectLine, GameApp.UiFont, itemEffectSize, new Vector2(middleTextX, textY + itemNameSize + 2f), secondaryTextColor);
 
                     var rightText = owned
                         ? (equipped ? "Equipped" : "Owned")
@@ -472,16 +472,16 @@ namespace Absorb
             if (selectedTab == 1)
             {
                 var powerUpCatalog = GameApp.GetPowerUpCatalog();
-                var boosterItems = new List<StoreItem>(powerUpCatalog.Count);
+                var powerUpItems = new List<StoreItem>(powerUpCatalog.Count);
                 for (var i = 0; i < powerUpCatalog.Count; i++)
                 {
                     if (!IsCoinBoost(powerUpCatalog[i].Kind))
                     {
-                        boosterItems.Add(new StoreItem(powerUpCatalog[i]));
+                        powerUpItems.Add(new StoreItem(powerUpCatalog[i]));
                     }
                 }
 
-                return boosterItems;
+                return powerUpItems;
             }
 
             if (selectedTab == 2)
@@ -600,14 +600,14 @@ namespace Absorb
             var pointCount = SkinShapeHelper.BuildShapePoints(skin.Shape, center, radius, new Vector2(1f, 0f), shapePoints);
             if (pointCount >= 3)
             {
-                var arr = new Vector2[pointCount];
+                var shapePolygon = new Vector2[pointCount];
                 for (var i = 0; i < pointCount; i++)
                 {
-                    arr[i] = shapePoints[i];
+                    shapePolygon[i] = shapePoints[i];
                 }
 
-                batch.DrawPolygon(arr, new Color(skin.Primary.R, skin.Primary.G, skin.Primary.B, 232));
-                batch.DrawPolygon(arr, new Color(skin.Accent.R, skin.Accent.G, skin.Accent.B, 246), false, 1.5f);
+                batch.DrawPolygon(shapePolygon, new Color(skin.Primary.R, skin.Primary.G, skin.Primary.B, 232));
+                batch.DrawPolygon(shapePolygon, new Color(skin.Accent.R, skin.Accent.G, skin.Accent.B, 246), false, 1.5f);
             }
             else
             {
@@ -621,7 +621,7 @@ namespace Absorb
                 Math.Clamp(skin.Accent.G - 72, 0, 255),
                 Math.Clamp(skin.Accent.B - 72, 0, 255),
                 236);
-            var lightEye = new Color(skin.Accent.R, skin.Accent.G, skin.Accent.B, 240);
+            var pigEarColor = new Color(skin.Accent.R, skin.Accent.G, skin.Accent.B, 240);
             var eyeRadius = MathF.Max(1.3f, radius * 0.12f);
             var eyeDx = radius * 0.26f;
             var eyeDy = radius * 0.12f;
@@ -649,8 +649,8 @@ namespace Absorb
 
             if (string.Equals(skinId, "pig", StringComparison.OrdinalIgnoreCase))
             {
-                batch.DrawCircle(center + new Vector2(-radius * 0.44f, -radius * 0.86f), radius * 0.22f, lightEye);
-                batch.DrawCircle(center + new Vector2(radius * 0.44f, -radius * 0.86f), radius * 0.22f, lightEye);
+                batch.DrawCircle(center + new Vector2(-radius * 0.44f, -radius * 0.86f), radius * 0.22f, pigEarColor);
+                batch.DrawCircle(center + new Vector2(radius * 0.44f, -radius * 0.86f), radius * 0.22f, pigEarColor);
                 var pigEyeLeft = center + new Vector2(-eyeDx * 0.9f, -eyeDy * 0.62f);
                 var pigEyeRight = center + new Vector2(eyeDx * 0.9f, -eyeDy * 0.62f);
                 var pigEyeRadius = MathF.Max(1.5f, radius * 0.16f);

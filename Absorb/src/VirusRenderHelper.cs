@@ -266,9 +266,9 @@ internal static class VirusRenderHelper
                             (byte)Math.Clamp(206 + (int)(26 * massIntensity), 0, 255),
                             (byte)Math.Clamp(114 + (int)(38 * massIntensity), 0, 255),
                             (byte)alpha);
-        var p = 0.5f + 0.5f * MathF.Sin(time * 4.8f);
-        var hotOuterR = radius * (1.28f + p * 0.16f);
-        var hotInnerR = radius * (1.06f + p * 0.08f);
+        var pulse = 0.5f + 0.5f * MathF.Sin(time * 4.8f);
+        var hotOuterR = radius * (1.28f + pulse * 0.16f);
+        var hotInnerR = radius * (1.06f + pulse * 0.08f);
         spriteBatch.DrawCircle(
             center,
             hotOuterR,
@@ -472,11 +472,10 @@ internal static class VirusRenderHelper
                 spriteBatch.DrawCircle(sporeCenter, sporeSize, new Color(228, 255, 222, (int)(alpha * 0.52f)));
             }
         }
-        var coreDepth = coreColor;
-        spriteBatch.DrawCircle(center, radius * (0.2f + 0.18f * massIntensity), coreDepth);
+        spriteBatch.DrawCircle(center, radius * (0.2f + 0.18f * massIntensity), coreColor);
         spriteBatch.DrawCircle(center + new Vector2(-radius * 0.2f, -radius * 0.22f), Math.Max(1.2f, radius * 0.2f), new Color(234, 252, 236, Math.Min(alpha, 132)));
 
-        var microSparks = (int)Math.Clamp(2 + (int)MathF.Round(massIntensity * 3), 2, 5);
+        var microSparks = Math.Clamp(2 + (int)MathF.Round(massIntensity * 3), 2, 5);
         for (var i = 0; i < microSparks; ++i)
         {
             var angle = i / (float)microSparks * MathF.PI * 2f + time * 0.75f;
@@ -501,7 +500,7 @@ internal static class VirusRenderHelper
             {
                 var angle = i / (float)facetCount * MathF.PI * 2f + time * (0.52f + i * 0.03f);
                 var dir = new Vector2(MathF.Cos(angle), MathF.Sin(angle));
-                var shellLength = radius * (0.14f + 0.18f * p + 0.06f * MathF.Sin(time * 3.4f + i)) * (isCancer ? 1.26f : isRift ? 1.18f : isLeech ? 1.12f : isSplitter ? 1.16f : 1f);
+                var shellLength = radius * (0.14f + 0.18f * pulse + 0.06f * MathF.Sin(time * 3.4f + i)) * (isCancer ? 1.26f : isRift ? 1.18f : isLeech ? 1.12f : isSplitter ? 1.16f : 1f);
                 var shellStart = center + dir * (radius * 0.82f);
                 var shellEnd = shellStart + dir * shellLength;
                 spriteBatch.DrawLine(shellStart, shellEnd,
@@ -525,7 +524,7 @@ internal static class VirusRenderHelper
             {
                 var angle = i / (float)appendageCount * MathF.PI * 2f + time * (0.8f + i * 0.12f);
                 var extension = radius * (1.42f + 0.12f * MathF.Sin(time * 1.6f + i));
-                var c = center + new Vector2(MathF.Cos(angle), MathF.Sin(angle)) * extension;
+                var barnacleCenter = center + new Vector2(MathF.Cos(angle), MathF.Sin(angle)) * extension;
                 var barnacleRadius = Math.Max(2f, radius * (0.18f + 0.03f * MathF.Sin(time * 2.6f + i)));
                 var isGreenBarnacle = i % 2 == 0;
                 var barnacleColor = isGreenBarnacle
@@ -534,11 +533,11 @@ internal static class VirusRenderHelper
                 var barnacleStroke = isGreenBarnacle
                     ? new Color(31, 68, 41, Math.Min(255, alpha))
                     : new Color(72, 46, 44, Math.Min(255, alpha));
-                spriteBatch.DrawCircle(c + new Vector2(barnacleRadius * 0.12f, barnacleRadius * 0.18f), barnacleRadius * 0.9f, new Color(7, 12, 19, Math.Min(alpha, 38)));
-                spriteBatch.DrawCircle(c, barnacleRadius, barnacleColor);
+                spriteBatch.DrawCircle(barnacleCenter + new Vector2(barnacleRadius * 0.12f, barnacleRadius * 0.18f), barnacleRadius * 0.9f, new Color(7, 12, 19, Math.Min(alpha, 38)));
+                spriteBatch.DrawCircle(barnacleCenter, barnacleRadius, barnacleColor);
                 if (drawBorder)
                 {
-                    spriteBatch.DrawCircle(c, barnacleRadius, barnacleStroke, false, Math.Max(0.8f, barnacleRadius * 0.16f));
+                    spriteBatch.DrawCircle(barnacleCenter, barnacleRadius, barnacleStroke, false, Math.Max(0.8f, barnacleRadius * 0.16f));
                 }
             }
         }
