@@ -429,7 +429,7 @@ internal sealed class MenuScreen : AbsorbScene
         Color baseTile = GetCellButtonColor(label);
         Color fill = new(baseTile.R, baseTile.G, baseTile.B, 190);
         Color fillHover = new(baseTile.R, baseTile.G, baseTile.B, 224);
-        Color bg = selected ? AdjustColor(baseTile, TileBaseGap, TileBaseGap, TileBaseGap) : (hovered ? AdjustColor(fillHover, 8, 8, 8) : fill);
+        Color bg = selected ? AdjustColor(baseTile, 18, 18, 18) : (hovered ? AdjustColor(fillHover, 8, 8, 8) : fill);
         bool wideTile = rect.Width > rect.Height * 1.25f;
         // Selected border pulses and fades in/out instead of using a fixed color.
         bool solidSelectedBorder = selected && !wideTile;
@@ -819,9 +819,9 @@ internal sealed class MenuScreen : AbsorbScene
         // Blurred shadow pass (approx: layered offsets + alpha fade).
         if (GameApp.ConfiguredEntityShadows)
         {
-            for (int i = 0; i < TileBaseGap; i++)
+            for (int i = 0; i < 18; i++)
             {
-                float t = (float)i / TileBaseGap;
+                float t = (float)i / 18;
                 float angle = t * MathF.PI * 2f;
                 Vector2 offset = new Vector2(MathF.Cos(angle), MathF.Sin(angle)) * 9.6f;
                 batch.DrawString(text, font, size, position + offset, new Color(0, 0, 0, 3));
